@@ -16,17 +16,18 @@ public sealed class CraftSettingsAddon : MonoBehaviour {
     Texture2D icon;
     bool visible = true;
     bool historyVisible;
+    bool notesVisible;
     bool helpVisible;
     float preferredHeaderWidth = 360f;
     EditorDockRects docks;
     HeaderMenu headerMenu = HeaderMenu.None;
-    Rect menuRect, historyWindow = new Rect(310f, 100f, 360f, 470f), helpWindow = new Rect(420f, 150f, 700f, 460f);
+    Rect menuRect, historyWindow = new Rect(310f, 100f, 360f, 470f), notesWindow = new Rect(310f, 100f, 360f, 300f), helpWindow = new Rect(420f, 150f, 700f, 460f);
     /// <summary>
-    /// Kept parallel with sidebarLabels. Index 0 opens the controller window and index 1 toggles
-    /// history.
+    /// Kept parallel with sidebarLabels. Index 0 opens the controller window, index 1 toggles
+    /// history and index 2 the notes.
     /// </summary>
-    readonly string[] sidebarIcons = { "kal", "history" };
-    readonly string[] sidebarLabels = { "KAL 컨트롤러 설정", "작업 내역" };
+    readonly string[] sidebarIcons = { "kal", "history", "note" };
+    readonly string[] sidebarLabels = { "KAL 컨트롤러 설정", "작업 내역", "메모" };
     bool exitVisible;
     Rect exitRect = new Rect(0, 0, 430, 120);
     Action pendingAction;
@@ -234,6 +235,7 @@ public sealed class CraftSettingsAddon : MonoBehaviour {
             historyWindow.y = Mathf.Clamp(historyWindow.y, 0f, Mathf.Max(0f, Screen.height - historyWindow.height));
             historyWindow = Ui.FixedWindow(GetInstanceID() ^ 0x3C550002, historyWindow, DrawHistory, "작업 내역");
         }
+        if (notesVisible) notesWindow = Ui.FixedWindow(GetInstanceID() ^ 0x3C55000A, notesWindow, DrawNotes, "메모");
         if (helpVisible) {
             helpWindow.width = Mathf.Min(700f, Mathf.Max(180f, Screen.width - 24f));
             helpWindow.height = Mathf.Min(460f, Mathf.Max(140f, Screen.height - 40f));
@@ -408,11 +410,12 @@ public sealed class CraftSettingsAddon : MonoBehaviour {
     }
     void DrawSidebar(int id) {
         for (int i = 0; i < sidebarIcons.Length; i++) {
-            // Only the history button has an on state.
-            bool active = i == 1 && historyVisible;
+            // Only the history and notes buttons have an on state.
+            bool active = i == 1 && historyVisible || i == 2 && notesVisible;
             if (DarkTheme.SidebarButton(SidebarButtonRect(i, false), sidebarIcons[i],
                 L10n.Text(sidebarLabels[i]), active)) {
                 if (i == 0) GetComponent<KalControllerWindow>().Open();
+                else if (i == 2) notesVisible = !notesVisible;
                 else {
                     historyVisible = !historyVisible;
                     if (historyVisible) {
@@ -430,6 +433,14 @@ public sealed class CraftSettingsAddon : MonoBehaviour {
         GetComponent<CraftHistory>().DrawHistory(historyWindow.width - 24f, historyWindow.height - 56f);
         GUILayout.EndArea();
         GUI.DragWindow(new Rect(0, 0, historyWindow.width - 42, 32));
+    }
+    void DrawNotes(int id) {
+        DarkTheme.DrawWindowBody(notesWindow.width, notesWindow.height, false);
+        if (Ui.CloseButton(notesWindow.width)) notesVisible = false;
+        GUILayout.BeginArea(new Rect(12, 44, notesWindow.width - 24, notesWindow.height - 56));
+        GetComponent<CraftNotes>().DrawNotes(notesWindow.width - 24f, notesWindow.height - 56f);
+        GUILayout.EndArea();
+        GUI.DragWindow(new Rect(0, 0, notesWindow.width - 42, 32));
     }
     void DrawHelp(int id) {
         DrawHelpContents(id);
@@ -822,7 +833,7 @@ public sealed class CraftSettingsAddon : MonoBehaviour {
         return connectionMenuVisible || connectionConfirmVisible ||
             headerMenu != HeaderMenu.None || exitVisible || dock.Header.Contains(p) ||
             dock.Secondary.Contains(p) || dock.Sidebar.Contains(p) ||
-            historyVisible && historyWindow.Contains(p) || helpVisible && helpWindow.Contains(p);
+            historyVisible && historyWindow.Contains(p) || notesVisible && notesWindow.Contains(p) || helpVisible && helpWindow.Contains(p);
     }
     void DrawHelpContents(int id) {
         // The category switch is applied only on the Layout event. IMGUI needs the same controls

@@ -12,7 +12,7 @@ using UnityEngine;
 namespace CraftSettings {
     public sealed partial class KalControllerWindow : MonoBehaviour {
         private void TickKalEditorActions() {
-            if (!HighLogic.LoadedSceneIsEditor || !EditorActionsVisible()) {
+            if (!HighLogic.LoadedSceneIsEditor || (!EditorActionsVisible() && actionGroupOwner == null)) {
                 ResetControllerNameDraft();
                 return;
             }

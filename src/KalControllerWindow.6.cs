@@ -507,10 +507,11 @@ namespace CraftSettings
                 if (KalKeyRemovalRules.CanRemove(track.axis == null, i, track.points.Length) && DarkTheme.IconButton("remove_key", L10n.Text("제거")))
                 {
                     ResetDelayPopup();
-                    // Removal drops delay links that involve this key, rebuilds the keys from the
-                    // remaining rows, and selects the nearest surviving index. For example,
-                    // removing key 3 of 3 selects index 1.
-                    Action captured = remove ?? (remove = () => { KalDelayLinks.RemoveLinksInvolving(track.axis, track.points[i].time); KalPoint[] remaining = track.rows.Where((_, n) => n != i).Select(v => v.ToPoint()).ToArray(); SetKeys(track, remaining); SelectTrack(track, 0, Mathf.Min(i, remaining.Length - 1), 0f, false); });
+                    // Removal drops delay links that start at this key and takes it out of the
+                    // others, rebuilds the keys from the live curve (action keys on the next Update),
+                    // and selects a surviving neighbour: the next key on axis tracks, the nearest in
+                    // time on action tracks. For example, removing key 3 of 3 selects index 1.
+                    Action captured = remove ?? (remove = () => { GUI.FocusControl(null); SelectKeyInputRow(track, i); RemoveKey(track, i); if (track.axis != null) { SyncTracks(); SelectKeyInputRow(track, i); } });
                     Try(captured);
                 }
                 GUILayout.EndHorizontal();
@@ -523,9 +524,9 @@ namespace CraftSettings
             }
             GUILayout.BeginHorizontal();
             // The new key is placed at the playhead, clamped to 0..1. Its value is sampled from
-            // the current curve, so adding it does not change the curve's shape. After sorting, it
-            // is found again by time and value; if no match is found, index 0 is selected.
-            if (DarkTheme.IconButton("add_key", L10n.Text("키 추가"))) { ResetDelayPopup(); Action addKey = () => { double time = Mathf.Clamp01((float)(controller.SequencePosition / SequenceSeconds)); float value = (float)ValueAt(track, time, track.world); List<KalPoint> points = new List<KalPoint>(track.points) { new KalPoint((float)time, value, 0f) }; points.Sort((a, b) => a.time.CompareTo(b.time)); SetKeys(track, points); SaveKeyEditorState(); RefreshKeyEditor(); SelectTrack(track, 0, Mathf.Max(0, points.FindIndex(v => Math.Abs(v.time - time) < 0.0001d && Math.Abs(v.value - value) < 0.001f)), 0f, false); }; Try(addKey); }
+            // the current curve, so adding it does not change the curve's shape. The new key is
+            // then selected; a playhead on a key, or at either end of an axis track, is refused.
+            if (DarkTheme.IconButton("add_key", L10n.Text("키 추가"))) { ResetDelayPopup(); Action addKey = () => { float time = Mathf.Clamp01(controller.SequencePosition / SequenceSeconds); GUI.FocusControl(null); InsertGraphPoint(track, controller, time, track.axis == null ? 1f : track.axis.timeValue.Curve.Evaluate(time)); }; Try(addKey); }
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
         }

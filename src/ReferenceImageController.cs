@@ -611,7 +611,7 @@ namespace CraftSettings {
                 // From here on the ship may be partly detached. Only after this point does a
                 // failure try to restore the snapshot.
                 mutationStarted = true;
-                HelperRemovalSnapshot.DetachedParts detached = helperSnapshot.Detach(removal, false);
+                HelperRemovalSnapshot detached = helperSnapshot.Detach(removal, false);
                 GameEvents.onEditorShipModified.Fire(ship);
                 detached.RequireCurrent();
                 editor.SetBackup();

@@ -1965,7 +1965,7 @@ namespace CraftSettings
             var constraint = markers.FirstOrDefault(m => m != marker && m.measurement == marker.measurement &&
                 (marker.tool == 2 && marker.endpoint >= 3 ? m.markerId == marker.fromMarkerId :
                     (marker.tool <= 0 ?
-                        (string.IsNullOrEmpty(marker.fromMarkerId) ? m.endpoint != marker.endpoint :
+                        (string.IsNullOrEmpty(marker.fromMarkerId) ? m.endpoint == 1 - marker.endpoint :
                             m.markerId == marker.fromMarkerId)
                         : m.endpoint == (marker.tool == 2 ? (marker.endpoint == 1 ? 0 : 1) : 0))));
             if (constraint == null) return;

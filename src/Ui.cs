@@ -109,7 +109,7 @@ namespace CraftSettings
             return GUILayout.Toolbar(value, names.Select(L10n.Text).ToArray(), options);
         }
 
-        public static void Message(string text, float duration, ScreenMessageStyle style)
+        public static void Message(string text, float duration = 5f, ScreenMessageStyle style = ScreenMessageStyle.UPPER_LEFT)
         {
             var localized = L10n.Text(text);
             // The stock screen message is used only when the overlay does not show the text.

@@ -12,7 +12,7 @@ public class ProtoCrewMember
 
     public string name = "";
     public KerbalType type = KerbalType.Crew;
-    public string trait = "Pilot";
+    public string trait = "";
     public KerbalSuit suit = KerbalSuit.Default;
     public float experience;
     public int experienceLevel;

@@ -64,6 +64,7 @@ public class EditorLogic : EditorLogicBase {
     public int symmetryModeTmp;
     public AudioSource audioSource;
     public AudioClip partGrabClip, partReleaseClip, attachClip, deletePartClip, cannotPlaceClip, tweakGrabClip, tweakReleaseClip, reRootClip;
+    public Component partPanelBtn, actionPanelBtn, crewPanelBtn, cargoPanelBtn, switchEditorBtn;
     public TMPro.TMP_InputField shipNameField;
     public TMPro.TMP_InputField shipDescriptionField;
 

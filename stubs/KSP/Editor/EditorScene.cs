@@ -46,6 +46,12 @@ public class EditorDriver : MonoBehaviour {
         foreach (string clip in new[] { "partGrabClip", "partReleaseClip", "attachClip", "deletePartClip", "cannotPlaceClip", "tweakGrabClip", "tweakReleaseClip", "reRootClip" })
             typeof(EditorLogic).GetField(clip).SetValue(logic, new AudioClip { name = clip });
 
+        // The top bar as the game lays it out at 1920x1080: the panel buttons at the top left, the name field
+        // in the middle (x, y from the top left of the screen).
+        ScreenRect(logic.shipNameField.gameObject, 880f, 4f, 300f, 28f);
+        string[] buttons = { "partPanelBtn", "actionPanelBtn", "crewPanelBtn", "cargoPanelBtn", "switchEditorBtn" };
+        for (int i = 0; i < buttons.Length; i++)
+            typeof(EditorLogic).GetField(buttons[i]).SetValue(logic, ScreenRect(new GameObject(buttons[i]), 306f + 36f * i, 2f, 32f, 32f));
         new GameObject("UIPartActionController").AddComponent<UIPartActionController>();
         new GameObject("EditorActionGroups").AddComponent<EditorActionGroups>();
         if (KSP.UI.UIMasterController.Instance == null) {
@@ -60,6 +66,14 @@ public class EditorDriver : MonoBehaviour {
         }
         else KSP.UI.Screens.ApplicationLauncher.Instance.SceneReady();
         return driver;
+    }
+
+    static RectTransform ScreenRect(GameObject item, float x, float y, float width, float height) {
+        RectTransform rect = item.AddComponent<RectTransform>();
+        rect.pivot = new Vector2(0f, 1f);
+        rect.sizeDelta = new Vector2(width, height);
+        rect.position = new Vector3(x, Screen.height - y, 0f);
+        return rect;
     }
 }
 

@@ -90,9 +90,10 @@ namespace UnityEngine
             return h + PadV;
         }
 
-        // Not painted: the stand-in only lets a tooltip under the mouse reach GUI.tooltip on Repaint.
+        // Not painted: content is recorded like a label, so what a script draws itself shows in the frame's record.
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) {
-            GUIState.OfferTooltip(position, content);
+            if (content == null || string.IsNullOrEmpty(content.text) && string.IsNullOrEmpty(content.tooltip)) GUIState.OfferTooltip(position, content);
+            else GUIState.DoLabel("Draw", position, content);
         }
 
         public Vector2 GetCursorPixelPosition(Rect position, GUIContent content, int cursorStringIndex) {

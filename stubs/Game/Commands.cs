@@ -1,0 +1,534 @@
+// Stand-in for the player (mouse, keyboard and eyes on the game): typed commands that drive the editor and the
+// plug-in through the engine's input and print what the last frame showed.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using KSP.UI.Screens;
+using UnityEngine;
+
+namespace GameStart {
+    public sealed class Commands {
+        const int Settle = 2;
+        readonly GameHost host;
+        readonly TextWriter output;
+        int logMark;
+
+        public Commands(GameHost host, TextWriter output) {
+            this.host = host;
+            this.output = output;
+        }
+
+        public static readonly string Help =
+            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag <text|@x,y> @x,y · rclick <part> · pick <part> · drop [part] · select <part> · " +
+            "delete <part> · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · " +
+            "log [n] · quit   (parts: craft id, name_id, name or title, name#n, root, held; GUI coordinates from the top left)";
+
+        // Runs one command line; false when the game should end.
+        public bool Run(string line) {
+            string raw = (line ?? "").TrimStart().TrimEnd('\r', '\n');
+            line = raw.Trim();
+            if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) return true;
+            int space = line.IndexOf(' ');
+            string verb = (space < 0 ? line : line.Substring(0, space)).ToLowerInvariant();
+            string arg = space < 0 ? "" : line.Substring(space + 1).Trim();
+            int mark = host.LogTotal;
+            output.WriteLine("> " + line);
+            try {
+                switch (verb) {
+                    case "quit": case "exit": return false;
+                    case "help": output.WriteLine(Help); break;
+                    case "frames": Frames(arg); break;
+                    case "load": Load(arg); break;
+                    case "click": Click(arg); break;
+                    case "drag": Drag(arg); break;
+                    case "rclick": RightClick(arg); break;
+                    case "pick": Pick(arg); break;
+                    case "drop": Drop(arg); break;
+                    case "select": Select(arg); break;
+                    case "delete": Delete(arg); break;
+                    case "key": Key(arg); break;
+                    case "type": Type(space < 0 ? "" : raw.Substring(raw.IndexOf(' ') + 1)); break;
+                    case "mouse": MouseTo(arg); break;
+                    case "launcher": Launcher(); break;
+                    case "paw": PartWindows(null); break;
+                    case "slide": Slide(arg); break;
+                    case "amount": Amount(arg); break;
+                    case "screen": Screen(arg); break;
+                    case "craft": Craft(); break;
+                    case "log": PrintLog(arg); break;
+                    default: output.WriteLine("unknown command; " + Help); break;
+                }
+            } catch (Exception e) {
+                output.WriteLine("error: " + e.GetType().Name + ": " + e.Message);
+            }
+            if (verb != "log") {
+                int count = host.LogFrom(mark).Count(l => l.Kind == "Error" || l.Kind == "Exception");
+                if (count > 0) output.WriteLine("(" + count + " error" + (count == 1 ? "" : "s") + " logged; see log)");
+            }
+            output.Flush();
+            return !host.QuitRequested;
+        }
+
+        // ---- frames and input ----
+
+        void Frames(string arg) {
+            int n;
+            if (!int.TryParse(arg, NumberStyles.Integer, CultureInfo.InvariantCulture, out n) || n < 0) n = 1;
+            host.Frames(n);
+            output.WriteLine("frame " + Time.frameCount);
+        }
+
+        static Vector2 InputPoint(Vector2 gui) { return new Vector2(gui.x, UnityEngine.Screen.height - gui.y); }
+
+        void MoveMouse(Vector2 gui) {
+            Host.MouseMove(InputPoint(gui));
+            GUIHost.SetMousePosition(gui);
+        }
+
+        void MouseTo(string arg) {
+            string[] items = arg.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
+            float x, y;
+            if (items.Length != 2 || !float.TryParse(items[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x) ||
+                !float.TryParse(items[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y)) {
+                output.WriteLine("usage: mouse <x> <y>");
+                return;
+            }
+            SetHoveredPart(null);
+            MoveMouse(new Vector2(x, y));
+            host.Frames(Settle);
+            output.WriteLine("mouse " + Num(x) + "," + Num(y));
+        }
+
+        // A point: "@x,y" (GUI coordinates) or the centre of the control showing that text or tooltip.
+        bool Point(string text, out Vector2 at, out string what) {
+            at = new Vector2(); what = null;
+            text = text.Trim();
+            if (text.StartsWith("@", StringComparison.Ordinal)) {
+                string[] xy = text.Substring(1).Split(',');
+                float x, y;
+                if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x) &&
+                    float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y)) {
+                    at = new Vector2(x, y);
+                    what = "point";
+                    return true;
+                }
+                output.WriteLine("bad point: " + text + " (use @x,y)");
+                return false;
+            }
+            GUIControlRecord control = GUIHost.Find(text);
+            if (control == null) { output.WriteLine("no control: " + text); return false; }
+            at = control.Center;
+            what = control.Kind + " " + Quote(control.Text) + (control.Tooltip.Length > 0 ? " tip=" + Quote(control.Tooltip) : "");
+            return true;
+        }
+
+        // A left click: pointer there, button down in one frame, up in the next.
+        void Click(string text) {
+            Vector2 at;
+            string what;
+            if (!Point(text, out at, out what)) return;
+            SetHoveredPart(null);
+            MoveMouse(at);
+            Host.MouseButton(0, true);
+            GUIHost.QueueMouseDown(at, 0);
+            host.Frames(1);
+            Host.MouseButton(0, false);
+            GUIHost.QueueMouseUp(at, 0);
+            host.Frames(1 + Settle);
+            output.WriteLine("clicked " + what + " at " + Num(at.x) + "," + Num(at.y));
+        }
+
+        // A left drag: down at the first point, moved to the second over four frames, up there.
+        void Drag(string arg) {
+            int split = arg.LastIndexOf(" @", StringComparison.Ordinal);
+            Vector2 from, to;
+            string what, unused;
+            if (split < 0) { output.WriteLine("usage: drag <text|@x,y> @x,y"); return; }
+            if (!Point(arg.Substring(0, split), out from, out what) || !Point(arg.Substring(split + 1), out to, out unused)) return;
+            SetHoveredPart(null);
+            MoveMouse(from);
+            Host.MouseButton(0, true);
+            GUIHost.QueueMouseDown(from, 0);
+            host.Frames(1);
+            for (int i = 1; i <= 4; i++) {
+                Vector2 p = new Vector2(from.x + (to.x - from.x) * i / 4f, from.y + (to.y - from.y) * i / 4f);
+                Host.MouseMove(InputPoint(p));
+                GUIHost.QueueMouseDrag(p, 0);
+                host.Frames(1);
+            }
+            Host.MouseButton(0, false);
+            GUIHost.QueueMouseUp(to, 0);
+            host.Frames(1 + Settle);
+            output.WriteLine("dragged " + what + " from " + Num(from.x) + "," + Num(from.y) + " to " + Num(to.x) + "," + Num(to.y));
+        }
+
+        static readonly Dictionary<string, KeyCode> Aliases = new Dictionary<string, KeyCode>(StringComparer.OrdinalIgnoreCase) {
+            { "esc", KeyCode.Escape }, { "enter", KeyCode.Return }, { "del", KeyCode.Delete }, { "space", KeyCode.Space },
+            { "up", KeyCode.UpArrow }, { "down", KeyCode.DownArrow }, { "left", KeyCode.LeftArrow }, { "right", KeyCode.RightArrow }
+        };
+
+        static bool ParseKey(string name, out KeyCode key) {
+            if (Aliases.TryGetValue(name, out key)) return true;
+            if (name.Length == 1 && char.IsLetter(name[0])) return Enum.TryParse(name.ToUpperInvariant(), out key);
+            if (name.Length == 1 && char.IsDigit(name[0])) return Enum.TryParse("Alpha" + name, out key);
+            return Enum.TryParse(name, true, out key) && Enum.IsDefined(typeof(KeyCode), key);
+        }
+
+        // The key and its modifiers go down in one frame and up in the next (Input), and the key is one IMGUI KeyDown.
+        void Key(string arg) {
+            var held = new List<KeyCode>();
+            EventModifiers modifiers = EventModifiers.None;
+            string[] items = arg.Split('+');
+            KeyCode key;
+            string last = items[items.Length - 1].Trim();
+            if (last.Length == 0 && arg.EndsWith("+", StringComparison.Ordinal)) last = "+";
+            for (int i = 0; i < items.Length - 1; i++) {
+                switch (items[i].Trim().ToLowerInvariant()) {
+                    case "ctrl": case "control": modifiers |= EventModifiers.Control; held.Add(KeyCode.LeftControl); break;
+                    case "shift": modifiers |= EventModifiers.Shift; held.Add(KeyCode.LeftShift); break;
+                    case "alt": modifiers |= EventModifiers.Alt; held.Add(KeyCode.LeftAlt); break;
+                    case "cmd": case "command": modifiers |= EventModifiers.Command; held.Add(KeyCode.LeftCommand); break;
+                    default: output.WriteLine("unknown modifier: " + items[i]); return;
+                }
+            }
+            if (!ParseKey(last, out key)) { output.WriteLine("unknown key: " + last); return; }
+            foreach (KeyCode k in held) Host.KeyDown(k);
+            Host.KeyDown(key);
+            Host.KeyUp(key);
+            foreach (KeyCode k in held) Host.KeyUp(k);
+            GUIHost.QueueKey(key, Character(key, modifiers), modifiers);
+            host.Frames(2 + Settle);
+            output.WriteLine("key " + (modifiers == EventModifiers.None ? "" : modifiers.ToString().Replace(", ", "+") + "+") + key);
+        }
+
+        static char Character(KeyCode key, EventModifiers modifiers) {
+            if ((modifiers & (EventModifiers.Control | EventModifiers.Alt | EventModifiers.Command)) != 0) return '\0';
+            bool shift = (modifiers & EventModifiers.Shift) != 0;
+            if (key >= KeyCode.A && key <= KeyCode.Z) return (char)((shift ? 'A' : 'a') + (key - KeyCode.A));
+            if (key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9 && !shift) return (char)('0' + (key - KeyCode.Alpha0));
+            switch (key) {
+                case KeyCode.Return: case KeyCode.KeypadEnter: return '\n';
+                case KeyCode.Tab: return '\t';
+                case KeyCode.Space: return ' ';
+                default: return '\0';
+            }
+        }
+
+        // Each character is an IMGUI KeyDown without a key code, as Unity sends typed text.
+        void Type(string text) {
+            foreach (char c in text) GUIHost.QueueKey(KeyCode.None, c);
+            host.Frames(1 + Settle);
+            output.WriteLine("typed " + Quote(text));
+        }
+
+        void Launcher() {
+            ApplicationLauncher launcher = ApplicationLauncher.Instance;
+            ApplicationLauncherButton button = launcher == null ? null : launcher.appList.LastOrDefault(b => b != null);
+            if (button == null) { output.WriteLine("no launcher button"); return; }
+            button.HostClick();
+            host.Frames(Settle);
+            output.WriteLine("launcher button " + (button.IsOn ? "on" : "off"));
+        }
+
+        // ---- editor ----
+
+        static EditorLogic Editor() {
+            EditorLogic editor = EditorLogic.fetch;
+            if (editor == null) throw new InvalidOperationException("no editor");
+            return editor;
+        }
+
+        // A craft file: a path, else <name>.craft in the save's Ships/VAB and Ships/SPH, then GameData/Ships.
+        string FindCraft(string name) {
+            if (File.Exists(name)) return Path.GetFullPath(name);
+            string file = name.EndsWith(".craft", StringComparison.OrdinalIgnoreCase) ? name : name + ".craft";
+            string[] folders = {
+                Path.Combine(host.Folder.Save, "Ships", "VAB"), Path.Combine(host.Folder.Save, "Ships", "SPH"), Path.Combine(host.Folder.GameData, "Ships")
+            };
+            foreach (string folder in folders) {
+                if (!Directory.Exists(folder)) continue;
+                foreach (string path in Directory.GetFiles(folder, "*.craft"))
+                    if (string.Equals(Path.GetFileName(path), file, StringComparison.OrdinalIgnoreCase)) return path;
+            }
+            return null;
+        }
+
+        public void Load(string name) {
+            string path = FindCraft(name);
+            if (path == null) { output.WriteLine("no craft: " + name); return; }
+            bool loaded = Editor().HostLoadCraft(path);
+            host.Frames(Settle);
+            ShipConstruct ship = Editor().ship;
+            output.WriteLine(loaded ? "loaded " + Quote(ship.shipName) + " (" + ship.parts.Count + " parts) from " + path : "cannot load " + path);
+        }
+
+        static string PartId(Part part) {
+            if (part == null) return "none";
+            string name = part.partInfo != null ? part.partInfo.name : part.name;
+            return name + "_" + part.craftID.ToString(CultureInfo.InvariantCulture);
+        }
+
+        static string Describe(Part part) {
+            return part == null ? "none" : PartId(part) + (part.partInfo != null ? " " + Quote(part.partInfo.title) : "");
+        }
+
+        // root, held, a craft id, name_id, name#n (n-th of that name), or a part name or title (the first in craft order).
+        static Part FindPart(string text) {
+            EditorLogic editor = Editor();
+            text = text.Trim();
+            if (text.Equals("root", StringComparison.OrdinalIgnoreCase)) return EditorLogic.RootPart;
+            if (text.Equals("held", StringComparison.OrdinalIgnoreCase) || text.Equals("selected", StringComparison.OrdinalIgnoreCase)) return EditorLogic.SelectedPart;
+            var parts = editor.ship.parts.Where(p => p != null).ToList();
+            Part held = EditorLogic.SelectedPart;
+            if (held != null && !parts.Contains(held)) parts.Add(held);
+            uint id;
+            if (uint.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out id)) return parts.FirstOrDefault(p => p.craftID == id);
+            Part exact = parts.FirstOrDefault(p => string.Equals(PartId(p), text, StringComparison.OrdinalIgnoreCase));
+            if (exact != null) return exact;
+            int index = 1, hash = text.LastIndexOf('#');
+            if (hash > 0 && int.TryParse(text.Substring(hash + 1), out index)) text = text.Substring(0, hash).Trim();
+            else index = 1;
+            var named = parts.Where(p => Matches(p.partInfo, p.name, text)).ToList();
+            return index >= 1 && index <= named.Count ? named[index - 1] : null;
+        }
+
+        static bool Matches(AvailablePart info, string name, string text) {
+            return info != null && (string.Equals(info.name, text, StringComparison.OrdinalIgnoreCase) || string.Equals(info.title, text, StringComparison.OrdinalIgnoreCase))
+                || string.Equals(name, text, StringComparison.OrdinalIgnoreCase);
+        }
+
+        Part RequirePart(string text) {
+            Part part = FindPart(text);
+            if (part == null) output.WriteLine("no part: " + text);
+            return part;
+        }
+
+        void Pick(string name) {
+            AvailablePart info = PartLoader.LoadedPartsList.FirstOrDefault(p => Matches(p, null, name.Trim()));
+            if (info == null) { output.WriteLine("no part kind: " + name); return; }
+            Part part = Editor().HostSpawnPart(info.name);
+            host.Frames(Settle);
+            output.WriteLine(part != null ? "holding " + Describe(part) : "cannot pick " + info.name);
+        }
+
+        void Drop(string target) {
+            Part held = EditorLogic.SelectedPart;
+            if (held == null) { output.WriteLine("nothing held"); return; }
+            Part onto = null;
+            if (target.Length > 0 && (onto = RequirePart(target)) == null) return;
+            bool dropped = Editor().HostDropOn(onto);
+            host.Frames(Settle);
+            output.WriteLine(dropped ? "dropped " + Describe(held) + (onto != null ? " on " + Describe(onto) : " as root") : "cannot drop " + Describe(held));
+        }
+
+        void Select(string text) {
+            Part part = RequirePart(text);
+            if (part == null) return;
+            bool selected = Editor().HostSelect(part);
+            host.Frames(Settle);
+            output.WriteLine((selected ? "selected " : "cannot select ") + Describe(part) + "; held " + Describe(EditorLogic.SelectedPart));
+        }
+
+        void Delete(string text) {
+            Part part = RequirePart(text);
+            if (part == null) return;
+            string name = Describe(part);
+            bool deleted = Editor().HostDelete(part);
+            host.Frames(Settle);
+            output.WriteLine((deleted ? "deleted " : "cannot delete ") + name + "; " + Editor().ship.parts.Count + " parts");
+        }
+
+        // Mouse.HoveredPart is the game's part under the pointer (written by K2; set by name until it is there).
+        static void SetHoveredPart(Part part) {
+            Type mouse = typeof(EditorLogic).Assembly.GetType("Mouse");
+            if (mouse == null) return;
+            const BindingFlags flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+            FieldInfo field = mouse.GetField("HoveredPart", flags);
+            if (field != null) { field.SetValue(null, part); return; }
+            PropertyInfo property = mouse.GetProperty("HoveredPart", flags);
+            MethodInfo setter = property == null ? null : property.GetSetMethod(true);
+            if (setter != null) setter.Invoke(null, new object[] { part });
+        }
+
+        // The nearest part a ray from the editor camera through a screen point (GUI coordinates) hits, as the game's
+        // part picking does; parts without a collider are never hit.
+        static Part PartUnder(Camera camera, Vector2 gui) {
+            if (camera == null) return null;
+            Part best = null;
+            float nearest = float.MaxValue;
+            foreach (RaycastHit hit in Physics.RaycastAll(camera.ScreenPointToRay(new Vector3(gui.x, UnityEngine.Screen.height - gui.y, 0f)), 100000f)) {
+                Part part = hit.collider == null ? null : hit.collider.GetComponentInParent<Part>();
+                if (part != null && hit.distance < nearest) { nearest = hit.distance; best = part; }
+            }
+            return best;
+        }
+
+        // A short right click on a part: the pointer moves onto it and the right button goes down and up over two frames.
+        // When the part can be hit there (it has a collider), the game's own mouse-up handling picks it; otherwise the part
+        // action controller takes the click on the hovered part through K2's hook in the frame of the release.
+        void RightClick(string text) {
+            Part part = RequirePart(text);
+            if (part == null) return;
+            UIPartActionController controller = UIPartActionController.Instance;
+            if (controller == null) { output.WriteLine("no part action controller"); return; }
+            Camera camera = Editor().editorCamera != null ? Editor().editorCamera : Camera.main;
+            bool hit = false;
+            if (camera != null) {
+                Vector3 screen = camera.WorldToScreenPoint(part.transform.position);
+                var at = new Vector2(screen.x, UnityEngine.Screen.height - screen.y);
+                Part under = screen.z > 0f ? PartUnder(camera, at) : null;
+                hit = under == part;
+                if (screen.z > 0f && (hit || under == null)) MoveMouse(at);
+            }
+            SetHoveredPart(hit ? part : null);
+            Host.MouseButton(1, true);
+            host.Frames(1);
+            Host.MouseButton(1, false);
+            host.Frames(1);
+            SetHoveredPart(part);
+            if (!hit) controller.HostRightClick(part);
+            host.Frames(Settle);
+            bool open = controller.windows.Any(w => w != null && w.part == part);
+            output.WriteLine("right-clicked " + Describe(part) + "; part window " + (open ? "open" : "closed"));
+        }
+
+        // ---- part action windows (the game's uGUI, not IMGUI) ----
+
+        static Rect ScreenRect(Component c) {
+            RectTransform rt = c == null ? null : c.transform as RectTransform;
+            if (rt == null) return new Rect();
+            var corners = new Vector3[4];
+            rt.GetWorldCorners(corners);
+            float h = UnityEngine.Screen.height;
+            return Rect.MinMaxRect(corners[0].x, h - corners[1].y, corners[2].x, h - corners[0].y);
+        }
+
+        // The open part action windows (of one part when given): sliders and resources as the game shows them.
+        void PartWindows(Part only) {
+            UIPartActionController controller = UIPartActionController.Instance;
+            var windows = controller == null ? new List<UIPartActionWindow>() : controller.windows.Where(w => w != null && (only == null || w.part == only)).ToList();
+            if (windows.Count == 0) { output.WriteLine("(no part window)"); return; }
+            foreach (UIPartActionWindow w in windows) {
+                output.WriteLine("part window " + Describe(w.part) + " " + RectText(ScreenRect(w)));
+                foreach (UIPartActionItem item in w.ListItems) {
+                    if (item is UIPartActionFloatRange range && range.Field != null) {
+                        var ui = range.Field.uiControlEditor as UI_FloatRange;
+                        output.WriteLine("  slider " + range.Field.name + " " + Quote(range.Field.guiName) + " = " + Num(range.slider != null ? range.slider.value : 0f)
+                            + (ui != null ? " [" + Num(ui.minValue) + ".." + Num(ui.maxValue) + "]" : ""));
+                    } else if (item is UIPartActionResourceItem res && res.Resource != null) {
+                        PartResource r = res.Resource;
+                        output.WriteLine("  resource " + r.resourceName + " = " + r.amount.ToString(CultureInfo.InvariantCulture) + "/" + r.maxAmount.ToString(CultureInfo.InvariantCulture)
+                            + (r.flowState ? "" : " flow off"));
+                    }
+                }
+            }
+        }
+
+        // The open window's item for a field (name or label) or a resource of the part.
+        UIPartActionItem WindowItem(string args, out string rest) {
+            rest = null;
+            string[] items = args.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+            if (items.Length < 3) { output.WriteLine("usage: <part> <field|resource> <value>"); return null; }
+            Part part = RequirePart(items[0]);
+            if (part == null) return null;
+            UIPartActionController controller = UIPartActionController.Instance;
+            UIPartActionWindow window = controller == null ? null : controller.windows.FirstOrDefault(w => w != null && w.part == part);
+            if (window == null) { output.WriteLine("no part window for " + Describe(part) + " (rclick it first)"); return null; }
+            rest = items[2];
+            string name = items[1];
+            foreach (UIPartActionItem item in window.ListItems) {
+                if (item is UIPartActionFloatRange range && range.Field != null &&
+                    (string.Equals(range.Field.name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(range.Field.guiName, name, StringComparison.OrdinalIgnoreCase))) return item;
+                if (item is UIPartActionResourceItem res && res.Resource != null && string.Equals(res.Resource.resourceName, name, StringComparison.OrdinalIgnoreCase)) return item;
+            }
+            output.WriteLine("no item " + name + " in the part window of " + Describe(part));
+            return null;
+        }
+
+        void Slide(string args) {
+            string rest;
+            UIPartActionItem item = WindowItem(args, out rest);
+            if (item == null) return;
+            float value;
+            if (!float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out value)) { output.WriteLine("not a number: " + rest); return; }
+            if (item is UIPartActionFloatRange range) range.HostSetSlider(value);
+            else if (item is UIPartActionResourceEditor editor) editor.HostSetSlider(value);
+            else { output.WriteLine("not a slider"); return; }
+            host.Frames(Settle);
+            PartWindows(item.Part);
+        }
+
+        void Amount(string args) {
+            string rest;
+            UIPartActionResourceEditor editor = WindowItem(args, out rest) as UIPartActionResourceEditor;
+            if (editor == null) { if (rest != null) output.WriteLine("not a resource"); return; }
+            editor.HostType(rest);
+            host.Frames(Settle);
+            PartWindows(editor.Part);
+        }
+
+        // ---- reading ----
+
+        // Window by window, each control of the last frame; textures (pictures, not controls) only with `screen all`.
+        void Screen(string arg) {
+            bool all = arg.Equals("all", StringComparison.OrdinalIgnoreCase);
+            List<GUIWindowRecord> windows = GUIHost.LastFrame;
+            if (windows == null || windows.Count == 0) { output.WriteLine("(nothing drawn)"); return; }
+            foreach (GUIWindowRecord w in windows.OrderBy(w => w.Order)) {
+                output.WriteLine((w.IsScreen ? "screen" : "window " + w.Id + " " + Quote(w.Title)) + " " + RectText(w.Rect));
+                foreach (GUIControlRecord c in w.Controls) {
+                    if (c.Kind == "Texture" && !all) continue;
+                    var line = new StringBuilder("  ").Append(c.Kind);
+                    if (c.Text.Length > 0) line.Append(' ').Append(Quote(c.Text));
+                    if (c.Tooltip.Length > 0) line.Append(" tip=").Append(Quote(c.Tooltip));
+                    line.Append(' ').Append(RectText(c.Rect));
+                    if (c.Kind == "Toggle" || c.On) line.Append(c.On ? " on" : " off");
+                    if (c.Kind == "Slider" || c.Kind == "Scrollbar") line.Append(" value=").Append(Num(c.Value));
+                    if (!c.Enabled) line.Append(" disabled");
+                    if (c.Focused) line.Append(" focused");
+                    if (!c.Visible) line.Append(" clipped");
+                    output.WriteLine(line.ToString());
+                }
+            }
+        }
+
+        // The craft as the game writes the .craft file.
+        void Craft() {
+            ConfigNode craft = Editor().ship.SaveShip();
+            string path = Path.Combine(Path.GetTempPath(), "craft-" + Guid.NewGuid().ToString("N") + ".craft");
+            try {
+                if (!craft.Save(path)) { output.WriteLine(craft.ToString()); return; }
+                output.Write(File.ReadAllText(path));
+            } finally {
+                if (File.Exists(path)) File.Delete(path);
+            }
+        }
+
+        // Debug lines logged since the last `log` (the last n when given).
+        void PrintLog(string arg) {
+            int n;
+            bool last = int.TryParse(arg, NumberStyles.Integer, CultureInfo.InvariantCulture, out n) && n > 0;
+            List<GameHost.LogLine> lines = (last ? host.LogFrom(0).Reverse().Take(n).Reverse() : host.LogFrom(logMark)).ToList();
+            logMark = host.LogTotal;
+            if (lines.Count == 0) output.WriteLine("(no new log lines)");
+            foreach (GameHost.LogLine l in lines) {
+                string[] text = l.Text.Replace("\r", "").Split('\n');
+                output.WriteLine("[" + l.Kind + "] " + string.Join("\n    ", text.Take(l.Kind == "Exception" ? 12 : 4)));
+            }
+        }
+
+        // ---- text ----
+
+        static string Num(float v) { return Math.Round(v, 1).ToString(CultureInfo.InvariantCulture); }
+
+        static string RectText(Rect r) { return "[" + Num(r.x) + "," + Num(r.y) + " " + Num(r.width) + "x" + Num(r.height) + "]"; }
+
+        static string Quote(string s) {
+            return "\"" + (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "").Replace("\t", "\\t") + "\"";
+        }
+    }
+}

@@ -20,10 +20,10 @@ float barX = Mathf.Clamp(partPanelRight, 0f, Mathf.Max(0f, width - barWidth));
 float top = Mathf.Clamp(nativeTop, 0f, Mathf.Max(0f, height - 1f));
 // The rail is the lower of the native top and sidebarTop, and the sidebar starts 60 px below it.
 float rail = Finite(sidebarTop) ? Mathf.Max(top, sidebarTop) : top;
-// Scales the docks down on screens shorter than 268 px, e.g. height 134 gives 0.5 and a sidebar 86
+// Scales the docks down on screens shorter than 310 px, e.g. height 155 gives 0.5 and a sidebar 86
 // px tall.
-float nativeScale = Mathf.Min(268f, height) / 268f;
-float sidebarY = Mathf.Clamp(rail + SidebarOffset, 0f, Mathf.Max(0f, height - Mathf.Min(268f, height)));
+float nativeScale = Mathf.Min(310f, height) / 310f;
+float sidebarY = Mathf.Clamp(rail + SidebarOffset, 0f, Mathf.Max(0f, height - Mathf.Min(310f, height)));
 float sidebarHeight = SidebarHeight * nativeScale;
 Rect sidebar = new Rect(barX, sidebarY, barWidth, sidebarHeight);
 float measurementsWindowTop = sidebar.yMax + 8f * nativeScale;

@@ -15,9 +15,9 @@ namespace CraftSettings {
     }
     public static class VesselMassMath {
         /// <summary>
-        /// Returns the gas units that move current to target; a negative result means removal. For
-        /// example, current 10, target 12 and density 0.0001 give 20000. A NaN density passes the
-        /// check but yields NaN, which then throws.
+        /// Returns the gas units that move current to target; a negative result means removal, and
+        /// no more than the available gas is removed. For example, current 10, target 12 and density
+        /// 0.0001 give 20000. A NaN density passes the check but yields NaN, which then throws.
         /// </summary>
         public static double RequiredUnits(double current,double target,double density,double available) {
             if (double.IsNaN(target) || double.IsInfinity(target) || target <= 0d)
@@ -26,7 +26,7 @@ namespace CraftSettings {
             double needed = (target - current) / density;
             if (double.IsNaN(needed) || double.IsInfinity(needed))
                 throw new ArgumentException("질량 입력값이 너무 큽니다.");
-            return needed;
+            return Math.Max(needed, -available);
         }
     }
 }

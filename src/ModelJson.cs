@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace CraftSettings
@@ -97,7 +98,7 @@ namespace CraftSettings
                     case 't': result.Append('\t'); break;
                     case 'u':
                         int code;
-                        if (at + 4 > text.Length || !int.TryParse(text.Substring(at, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out code))
+                        if (at + 4 > text.Length || !text.Substring(at, 4).All(Uri.IsHexDigit) || !int.TryParse(text.Substring(at, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out code))
                             throw new IOException("Invalid GLB JSON escape");
                         result.Append((char)code); at += 4; break;
                     default: throw new IOException("Invalid GLB JSON escape");

@@ -602,7 +602,7 @@ namespace CraftSettings
         void CaptureShortcut()
         {
             Event e = Event.current;
-            if (!CapturingShortcut || e == null || e.type != EventType.KeyDown) return;
+            if (!CapturingShortcut || e == null || e.type != EventType.KeyDown || e.keyCode == KeyCode.None) return;
             if (e.keyCode == KeyCode.Escape)
             {
                 shortcutCapture = -1; e.Use(); return;

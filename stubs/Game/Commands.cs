@@ -24,7 +24,7 @@ namespace GameStart {
 
         public static readonly string Help =
             "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag <text|@x,y> @x,y · rclick <part> · pick <part> · drop [part] · select <part> · " +
-            "delete <part> · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · " +
+            "delete <part> · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · editor · " +
             "log [n] · quit   (parts: craft id, name_id, name or title, name#n, root, held; GUI coordinates from the top left)";
 
         // Runs one command line; false when the game should end.
@@ -59,6 +59,7 @@ namespace GameStart {
                     case "amount": Amount(arg); break;
                     case "screen": Screen(arg); break;
                     case "craft": Craft(); break;
+                    case "editor": EditorState(); break;
                     case "log": PrintLog(arg); break;
                     default: output.WriteLine("unknown command; " + Help); break;
                 }
@@ -507,6 +508,38 @@ namespace GameStart {
                 if (File.Exists(path)) File.Delete(path);
             }
         }
+
+        // What the player sees of the editor beyond the windows: the tool, the view, the UI, sound and shading.
+        void EditorState() {
+            EditorLogic editor = Editor();
+            output.WriteLine("tool " + (editor.toolsUI != null ? editor.toolsUI.constructionMode.ToString() : "none") + " (" + editor.currentStateName + "); selected " + Describe(EditorLogic.SelectedPart));
+            Camera camera = editor.editorCamera;
+            if (camera != null) {
+                Transform t = camera.transform;
+                output.WriteLine("camera " + (camera.orthographic ? "orthographic size " + Num(camera.orthographicSize) : "perspective fov " + Num(camera.fieldOfView)) +
+                    " at " + VectorText(t.position) + " looking " + VectorText(t.rotation * Vector3.forward) + " clear " + camera.clearFlags);
+            }
+            KSP.UI.UIMasterController master = KSP.UI.UIMasterController.Instance;
+            output.WriteLine("ui " + (master == null || master.IsUIShowing ? "shown" : "hidden") + "; locks " + (InputLockManager.lockStack.Count == 0 ? "none" : string.Join(", ", InputLockManager.lockStack.Keys)));
+            AudioSource[] sources = UnityEngine.Object.FindObjectsOfType<AudioSource>();
+            output.WriteLine("sound " + (sources.Length == 0 ? "no sources" : string.Join(", ", sources.Select(a => a.gameObject.name + (a.mute ? " muted" : " on")))));
+            Light[] lights = UnityEngine.Object.FindObjectsOfType<Light>();
+            output.WriteLine("lights " + (lights.Length == 0 ? "none" : string.Join(", ", lights.Select(l => l.gameObject.name + " shadows " + l.shadows + (l.enabled ? "" : " off")))));
+            // The part shaders as the editor camera draws them: read between the cull and the draw of one render.
+            var drawn = new SortedSet<string>();
+            Camera.CameraCallback look = c => {
+                if (c != camera) return;
+                foreach (Part part in editor.ship.parts)
+                    foreach (Renderer r in part != null ? part.GetComponentsInChildren<Renderer>(false) : new Renderer[0])
+                        if (r.enabled) foreach (Material m in r.sharedMaterials) if (m != null && m.shader != null) drawn.Add(m.shader.name);
+            };
+            Camera.onPreRender += look;
+            try { if (camera != null) camera.Render(); } finally { Camera.onPreRender -= look; }
+            output.WriteLine("part shaders " + (drawn.Count == 0 ? "none" : string.Join(", ", drawn)));
+            output.WriteLine("display " + UnityEngine.Screen.width + "x" + UnityEngine.Screen.height + " " + UnityEngine.Screen.fullScreenMode + " " + UnityEngine.Screen.currentResolution.refreshRate + "Hz");
+        }
+
+        static string VectorText(Vector3 v) { return "(" + Num(v.x) + "," + Num(v.y) + "," + Num(v.z) + ")"; }
 
         // Debug lines logged since the last `log` (the last n when given).
         void PrintLog(string arg) {

@@ -45,6 +45,7 @@ namespace GameStart {
 
             host.Folder = GameFolder.Lay(root, output);
             output.WriteLine("root: " + host.Folder.Root);
+            GameSettings.LoadGameSettingsOnly();
             HighLogic.LoadedScene = GameScenes.LOADING;
             host.LoadPlugins();
             host.StartAddons(GameScenes.LOADING);

@@ -76,6 +76,20 @@ public static class GameSettings {
         node.SetValue("MUSIC_VOLUME", MUSIC_VOLUME.ToString("R", CultureInfo.InvariantCulture), true);
         node.Save(path);
     }
+
+    // Host hook, the game's start: reads back what <game>/settings.cfg holds of these settings.
+    public static void LoadGameSettingsOnly() {
+        string path = KSPUtil.ApplicationRootPath + "settings.cfg";
+        ConfigNode node = File.Exists(path) ? ConfigNode.Load(path) : null;
+        if (node == null) return;
+        node.TryGetValue("VAB_FINE_OFFSET_THRESHOLD", ref VAB_FINE_OFFSET_THRESHOLD);
+        node.TryGetValue("SCREEN_RESOLUTION_WIDTH", ref SCREEN_RESOLUTION_WIDTH);
+        node.TryGetValue("SCREEN_RESOLUTION_HEIGHT", ref SCREEN_RESOLUTION_HEIGHT);
+        node.TryGetValue("FULLSCREEN", ref FULLSCREEN);
+        node.TryGetValue("ADVANCED_TWEAKABLES", ref ADVANCED_TWEAKABLES);
+        node.TryGetValue("MASTER_VOLUME", ref MASTER_VOLUME);
+        node.TryGetValue("MUSIC_VOLUME", ref MUSIC_VOLUME);
+    }
 }
 
 public enum ScreenMessageStyle {

@@ -98,12 +98,14 @@ namespace UnityEngine
             Enqueue(e, guiPos, lastButton);
         }
 
-        // A KeyDown; typed text is a KeyDown with KeyCode.None and the character, as Unity sends it.
+        // A KeyDown; typed text is a KeyDown with KeyCode.None and the character, as Unity sends it. A key that types a
+        // character comes as two KeyDowns, as in Unity: the key code first, then KeyCode.None with the character.
         public static void QueueKey(KeyCode key, char character, EventModifiers modifiers = EventModifiers.None) {
             Event e = Event.Make(EventType.KeyDown, mouse, 0, modifiers);
             e.keyCode = key;
-            e.character = character;
+            e.character = key != KeyCode.None ? '\0' : character;
             queue.Add(e);
+            if (key != KeyCode.None && character != '\0') QueueKey(KeyCode.None, character, modifiers);
         }
 
         static void Enqueue(Event e, Vector2 pos, int button) {

@@ -23,7 +23,7 @@ namespace GameStart {
         }
 
         public static readonly string Help =
-            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag <text|@x,y> @x,y · rclick <part> · pick <part> · drop [part] · select <part> · " +
+            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag [right] <text|@x,y> @x,y · rclick <part> · pick <part> · drop [part] · select <part> · " +
             "delete <part> · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · editor · " +
             "log [n] · quit   (parts: craft id, name_id, name or title, name#n, root, held; GUI coordinates from the top left)";
 
@@ -143,28 +143,31 @@ namespace GameStart {
             output.WriteLine("clicked " + what + " at " + Num(at.x) + "," + Num(at.y));
         }
 
-        // A left drag: down at the first point, moved to the second over four frames, up there.
+        // A left (or right) drag: down at the first point, moved to the second over four frames, up there.
         void Drag(string arg) {
+            int button = arg.StartsWith("right ", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+            if (button == 1) arg = arg.Substring(6).Trim();
             int split = arg.LastIndexOf(" @", StringComparison.Ordinal);
             Vector2 from, to;
             string what, unused;
-            if (split < 0) { output.WriteLine("usage: drag <text|@x,y> @x,y"); return; }
+            if (split < 0) { output.WriteLine("usage: drag [right] <text|@x,y> @x,y"); return; }
             if (!Point(arg.Substring(0, split), out from, out what) || !Point(arg.Substring(split + 1), out to, out unused)) return;
             SetHoveredPart(null);
             MoveMouse(from);
-            Host.MouseButton(0, true);
-            GUIHost.QueueMouseDown(from, 0);
+            host.Frames(1);
+            Host.MouseButton(button, true);
+            GUIHost.QueueMouseDown(from, button);
             host.Frames(1);
             for (int i = 1; i <= 4; i++) {
                 Vector2 p = new Vector2(from.x + (to.x - from.x) * i / 4f, from.y + (to.y - from.y) * i / 4f);
                 Host.MouseMove(InputPoint(p));
-                GUIHost.QueueMouseDrag(p, 0);
+                GUIHost.QueueMouseDrag(p, button);
                 host.Frames(1);
             }
-            Host.MouseButton(0, false);
-            GUIHost.QueueMouseUp(to, 0);
+            Host.MouseButton(button, false);
+            GUIHost.QueueMouseUp(to, button);
             host.Frames(1 + Settle);
-            output.WriteLine("dragged " + what + " from " + Num(from.x) + "," + Num(from.y) + " to " + Num(to.x) + "," + Num(to.y));
+            output.WriteLine((button == 1 ? "right-dragged " : "dragged ") + what + " from " + Num(from.x) + "," + Num(from.y) + " to " + Num(to.x) + "," + Num(to.y));
         }
 
         static readonly Dictionary<string, KeyCode> Aliases = new Dictionary<string, KeyCode>(StringComparer.OrdinalIgnoreCase) {
@@ -383,7 +386,7 @@ namespace GameStart {
                 var at = new Vector2(screen.x, UnityEngine.Screen.height - screen.y);
                 Part under = screen.z > 0f ? PartUnder(camera, at) : null;
                 hit = under == part;
-                if (screen.z > 0f && (hit || under == null)) MoveMouse(at);
+                if (screen.z > 0f && (hit || under == null)) { MoveMouse(at); host.Frames(1); }
             }
             SetHoveredPart(hit ? part : null);
             Host.MouseButton(1, true);

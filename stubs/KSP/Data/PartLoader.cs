@@ -176,12 +176,69 @@ public class PartLoader {
                 Debug.LogWarning("[PartLoader] " + name + ": unknown resource " + resourceNode.GetValue("name"));
         }
 
+        BuildModel(model, part);
         GameObject icon = UnityEngine.Object.Instantiate(model);
         icon.name = name + " icon";
         icon.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(icon);
         info.iconPrefab = icon;
         return info;
+    }
+
+    // The part's model as the game loads it from the part's mesh files, which the stand-in does not ship: a body of
+    // the part's size (a 16-sided cylinder from its lowest to its highest node, as wide as its stack node size or
+    // surface node offset) with a textured KSP material and a mesh collider, as the part's collider.
+    private static void BuildModel(GameObject model, Part part) {
+        var nodes = new List<AttachNode>(part.attachNodes);
+        if (part.srfAttachNode != null) nodes.Add(part.srfAttachNode);
+        float bottom = 0f, top = 0f, radius = 0f;
+        for (int i = 0; i < nodes.Count; i++) {
+            Vector3 p = nodes[i].position;
+            if (i == 0 || p.y < bottom) bottom = p.y;
+            if (i == 0 || p.y > top) top = p.y;
+            radius = Mathf.Max(radius, new Vector2(p.x, p.z).magnitude);
+            if (nodes[i].nodeType == AttachNode.NodeType.Stack) radius = Mathf.Max(radius, 0.3125f * Mathf.Pow(2f, nodes[i].size));
+        }
+        if (radius < 0.1f) radius = 0.15f;
+        if (top - bottom < 0.1f) {
+            // A radial part stands out from its node, away from the way the node faces.
+            if (part.srfAttachNode != null && part.srfAttachNode.orientation.y < 0f) top = bottom + 0.3f;
+            else bottom = top - 0.3f;
+        }
+        const int sides = 16;
+        var vertices = new List<Vector3>();
+        var uv = new List<Vector2>();
+        var triangles = new List<int>();
+        for (int i = 0; i <= sides; i++) {
+            float a = i * Mathf.PI * 2f / sides;
+            var rim = new Vector3(Mathf.Cos(a) * radius, 0f, Mathf.Sin(a) * radius);
+            vertices.Add(rim + Vector3.up * bottom); uv.Add(new Vector2((float)i / sides, 0f));
+            vertices.Add(rim + Vector3.up * top); uv.Add(new Vector2((float)i / sides, 1f));
+            if (i == sides) continue;
+            int b = i * 2;
+            triangles.AddRange(new[] { b, b + 1, b + 3, b, b + 3, b + 2 });
+        }
+        int low = vertices.Count, high = low + 1;
+        vertices.Add(Vector3.up * bottom); uv.Add(new Vector2(0.5f, 0.5f));
+        vertices.Add(Vector3.up * top); uv.Add(new Vector2(0.5f, 0.5f));
+        for (int i = 0; i < sides; i++) triangles.AddRange(new[] { low, i * 2 + 2, i * 2, high, i * 2 + 1, i * 2 + 3 });
+        var mesh = new Mesh { name = part.partInfo.name + " body" };
+        mesh.vertices = vertices.ToArray();
+        mesh.uv = uv.ToArray();
+        mesh.triangles = triangles.ToArray();
+        mesh.RecalculateNormals();
+        mesh.RecalculateBounds();
+        GameObject body = new GameObject("body");
+        body.transform.SetParent(model.transform, false);
+        body.AddComponent<MeshFilter>().sharedMesh = mesh;
+        var material = new Material(Shader.Find("KSP/Bumped Specular")) { name = part.partInfo.name };
+        material.SetTexture("_MainTex", new Texture2D(4, 4));
+        material.SetTexture("_BumpMap", new Texture2D(4, 4));
+        material.SetColor("_Color", Color.white);
+        body.AddComponent<MeshRenderer>().sharedMaterial = material;
+        MeshCollider collider = body.AddComponent<MeshCollider>();
+        collider.sharedMesh = mesh;
+        part.collider = collider;
     }
 
     // A type by its class name in any loaded assembly (the game's AssemblyLoader lookup).

@@ -156,9 +156,11 @@ public class VABCamera : MonoBehaviour {
                 else scrollHeight += wheel * scrollStep;
             }
         }
-        lastMouse = mouse;
         Place();
     }
+
+    // The pointer's movement is counted from frame to frame, also over frames whose Update did not run.
+    private void LateUpdate() { lastMouse = Input.mousePosition; }
 
     private void Place() {
         EditorBounds bounds = EditorBounds.Instance;
@@ -220,9 +222,11 @@ public class SPHCamera : MonoBehaviour {
                 else distance -= wheel * zoomStep;
             }
         }
-        lastMouse = mouse;
         Place();
     }
+
+    // The pointer's movement is counted from frame to frame, also over frames whose Update did not run.
+    private void LateUpdate() { lastMouse = Input.mousePosition; }
 
     private void Place() {
         EditorBounds bounds = EditorBounds.Instance;

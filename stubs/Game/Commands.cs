@@ -23,7 +23,7 @@ namespace GameStart {
         }
 
         public static readonly string Help =
-            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag [right] <text|@x,y> @x,y · rclick <part> · pick <part> · drop [part] · select <part> · " +
+            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag [right] <text|@x,y> @x,y · rclick <part> · pick <part> · drop [part] · select <part> · gizmo <[-]x|y|z> <amount> [shift] | gizmo release · " +
             "delete <part> · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · editor · " +
             "log [n] · quit   (parts: craft id, name_id, name or title, name#n, root, held; GUI coordinates from the top left)";
 
@@ -50,6 +50,7 @@ namespace GameStart {
                     case "drop": Drop(arg); break;
                     case "select": Select(arg); break;
                     case "delete": Delete(arg); break;
+                    case "gizmo": Gizmo(arg); break;
                     case "key": Key(arg); break;
                     case "type": Type(space < 0 ? "" : raw.Substring(raw.IndexOf(' ') + 1)); break;
                     case "mouse": MouseTo(arg); break;
@@ -346,6 +347,40 @@ namespace GameStart {
             output.WriteLine((deleted ? "deleted " : "cannot delete ") + name + "; " + Editor().ship.parts.Count + " parts");
         }
 
+        // The held gizmo of the selected part (Move or Rotate tool): its handle nearest a world axis dragged to an amount
+        // (metres or degrees from where the drag began), with Shift held for the step when asked; it stays held until
+        // `gizmo release`.
+        void Gizmo(string arg) {
+            EditorLogic editor = Editor();
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            var offset = typeof(EditorLogic).GetField("gizmoOffset", flags).GetValue(editor) as EditorGizmos.GizmoOffset;
+            var rotate = typeof(EditorLogic).GetField("gizmoRotate", flags).GetValue(editor) as EditorGizmos.GizmoRotate;
+            if (offset == null && rotate == null) { output.WriteLine("no gizmo (select a part with the Move or Rotate tool)"); return; }
+            string[] items = arg.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (items.Length == 1 && items[0].Equals("release", StringComparison.OrdinalIgnoreCase)) {
+                if (offset != null) offset.HostEndDrag(); else rotate.HostEndDrag();
+                host.Frames(Settle);
+                output.WriteLine("released; " + Describe(EditorLogic.SelectedPart) + " at " + VectorText(EditorLogic.SelectedPart.transform.position));
+                return;
+            }
+            var axes = new Dictionary<string, Vector3> { { "x", Vector3.right }, { "y", Vector3.up }, { "z", Vector3.forward }, { "-x", Vector3.left }, { "-y", Vector3.down }, { "-z", Vector3.back } };
+            Vector3 axis;
+            float amount;
+            if (items.Length < 2 || !axes.TryGetValue(items[0].ToLowerInvariant(), out axis) || !float.TryParse(items[1], NumberStyles.Float, CultureInfo.InvariantCulture, out amount)) {
+                output.WriteLine("usage: gizmo <[-]x|y|z> <amount> [shift] | gizmo release");
+                return;
+            }
+            bool shift = items.Length > 2 && items[2].Equals("shift", StringComparison.OrdinalIgnoreCase);
+            if (shift) { Host.KeyDown(KeyCode.LeftShift); host.Frames(1); }
+            if (offset != null) { offset.HostBeginDrag(axis); host.Frames(1); offset.HostDragTo(amount); }
+            else { rotate.HostBeginDrag(axis); host.Frames(1); rotate.HostDragTo(amount); }
+            host.Frames(Settle);
+            if (shift) { Host.KeyUp(KeyCode.LeftShift); host.Frames(1); }
+            Part part = EditorLogic.SelectedPart;
+            output.WriteLine((offset != null ? "moving " : "turning ") + Describe(part) + (shift ? " with shift" : "") + ": at " + VectorText(part.transform.position) +
+                " up " + VectorText(part.transform.rotation * Vector3.up));
+        }
+
         // Mouse.HoveredPart is the game's part under the pointer (written by K2; set by name until it is there).
         static void SetHoveredPart(Part part) {
             Type mouse = typeof(EditorLogic).Assembly.GetType("Mouse");
@@ -517,6 +552,8 @@ namespace GameStart {
             EditorLogic editor = Editor();
             output.WriteLine("tool " + (editor.toolsUI != null ? editor.toolsUI.constructionMode.ToString() : "none") + " (" + editor.currentStateName + "); selected " + Describe(EditorLogic.SelectedPart));
             Camera camera = editor.editorCamera;
+            var pointer = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y);
+            output.WriteLine("pointer @" + Num(pointer.x) + "," + Num(pointer.y) + " over " + Describe(PartUnder(camera, pointer)));
             if (camera != null) {
                 Transform t = camera.transform;
                 output.WriteLine("camera " + (camera.orthographic ? "orthographic size " + Num(camera.orthographicSize) : "perspective fov " + Num(camera.fieldOfView)) +

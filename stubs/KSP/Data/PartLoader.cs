@@ -210,7 +210,7 @@ public class PartLoader {
         var uv = new List<Vector2>();
         var triangles = new List<int>();
         for (int i = 0; i <= sides; i++) {
-            float a = i * Mathf.PI * 2f / sides;
+            float a = (i + 0.5f) * Mathf.PI * 2f / sides;
             var rim = new Vector3(Mathf.Cos(a) * radius, 0f, Mathf.Sin(a) * radius);
             vertices.Add(rim + Vector3.up * bottom); uv.Add(new Vector2((float)i / sides, 0f));
             vertices.Add(rim + Vector3.up * top); uv.Add(new Vector2((float)i / sides, 1f));
@@ -221,7 +221,7 @@ public class PartLoader {
         int low = vertices.Count, high = low + 1;
         vertices.Add(Vector3.up * bottom); uv.Add(new Vector2(0.5f, 0.5f));
         vertices.Add(Vector3.up * top); uv.Add(new Vector2(0.5f, 0.5f));
-        for (int i = 0; i < sides; i++) triangles.AddRange(new[] { low, i * 2 + 2, i * 2, high, i * 2 + 1, i * 2 + 3 });
+        for (int i = 0; i < sides; i++) triangles.AddRange(new[] { low, i * 2, i * 2 + 2, high, i * 2 + 3, i * 2 + 1 });
         var mesh = new Mesh { name = part.partInfo.name + " body" };
         mesh.vertices = vertices.ToArray();
         mesh.uv = uv.ToArray();

@@ -23,6 +23,7 @@ public class EditorDriver : MonoBehaviour {
         HighLogic.LoadedScene = GameScenes.EDITOR;
 
         GameObject scenery = new GameObject(facility == EditorFacility.SPH ? "SPHlvl1" : "VABlvl2");
+        BuildHangar(scenery.transform, facility);
         GameObject cameraObject = new GameObject("Main Camera");
         cameraObject.tag = "MainCamera";
         Camera camera = cameraObject.AddComponent<Camera>();
@@ -66,6 +67,31 @@ public class EditorDriver : MonoBehaviour {
         }
         else KSP.UI.Screens.ApplicationLauncher.Instance.SceneReady();
         return driver;
+    }
+
+    // The hangar under the scenery root: its building, the floor's shadow catcher beside the crew, the sun casting
+    // shadows and the hangar's ambient sound, playing.
+    static void BuildHangar(Transform scenery, EditorFacility facility) {
+        string prefix = facility == EditorFacility.SPH ? "SPH" : "VAB";
+        GameObject building = new GameObject(prefix + "_Interior_Geometry");
+        building.transform.SetParent(scenery, false);
+        building.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Diffuse")) { name = prefix + " hangar" };
+        GameObject crew = new GameObject(prefix + "Crew");
+        crew.transform.SetParent(scenery, false);
+        GameObject plane = new GameObject("ShadowPlane");
+        plane.transform.SetParent(scenery, false);
+        plane.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Diffuse")) { name = "ShadowPlane" };
+        GameObject sun = new GameObject("Hangar light");
+        sun.transform.SetParent(scenery, false);
+        sun.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
+        Light light = sun.AddComponent<Light>();
+        light.type = LightType.Directional;
+        light.shadows = LightShadows.Soft;
+        GameObject ambience = new GameObject("Hangar ambience");
+        ambience.transform.SetParent(scenery, false);
+        AudioSource sound = ambience.AddComponent<AudioSource>();
+        sound.clip = new AudioClip { name = prefix + " ambience" };
+        sound.Play();
     }
 
     static RectTransform ScreenRect(GameObject item, float x, float y, float width, float height) {

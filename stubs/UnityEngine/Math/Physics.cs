@@ -1,5 +1,5 @@
 // Stand-in for Unity's engine (UnityEngine): Physics ray casts as simple geometric tests against the
-// enabled colliders of active objects (box, sphere, mesh triangles); no simulation.
+// enabled colliders of active objects (box, sphere, capsule, mesh triangles); no simulation.
 using System;
 using System.Collections.Generic;
 
@@ -45,6 +45,20 @@ namespace UnityEngine {
                 hit.normal = (hit.point - c).normalized;
                 return true;
             }
+            if (collider is CapsuleCollider capsule) {
+                // As in Unity: the radius scales by the larger of the two cross axes, the height by its own axis, and a
+                // capsule shorter than its diameter is a sphere.
+                Vector3 axis = capsule.direction == 0 ? Vector3.right : capsule.direction == 2 ? Vector3.forward : Vector3.up;
+                Vector3 cross1 = capsule.direction == 0 ? Vector3.up : Vector3.right, cross2 = capsule.direction == 2 ? Vector3.up : Vector3.forward;
+                Vector3 c = toWorld.MultiplyPoint3x4(capsule.center), along = toWorld.MultiplyVector(axis);
+                float radius = capsule.radius * Math.Max(toWorld.MultiplyVector(cross1).magnitude, toWorld.MultiplyVector(cross2).magnitude);
+                float half = Math.Max(0f, capsule.height * along.magnitude * 0.5f - radius);
+                if (!Capsule(ray.origin, ray.direction, c - along.normalized * half, c + along.normalized * half, radius, out t, out Vector3 nearest)) return false;
+                hit.distance = t;
+                hit.point = ray.GetPoint(t);
+                hit.normal = (hit.point - nearest).normalized;
+                return true;
+            }
             if (collider is BoxCollider box) {
                 if (!Box(o, d, box.center - box.size * 0.5f, box.center + box.size * 0.5f, out t, out localNormal)) return false;
             } else if (collider is MeshCollider meshCollider && meshCollider.sharedMesh != null) {
@@ -66,6 +80,36 @@ namespace UnityEngine {
             double near = -b - Math.Sqrt(disc);
             if (near < 0) return false;
             t = (float)near;
+            return true;
+        }
+
+        // The nearest hit of a unit ray on the capsule around segment p0-p1: its side (the cylinder, between the ends)
+        // or one of its end spheres; nearest is the point of the segment under the hit. A ray starting inside misses.
+        static bool Capsule(Vector3 o, Vector3 d, Vector3 p0, Vector3 p1, float radius, out float t, out Vector3 nearest) {
+            t = 0f; nearest = p0;
+            Vector3 axis = p1 - p0;
+            double length = axis.magnitude;
+            Vector3 u = length > 1e-9 ? axis / (float)length : Vector3.zero;
+            Vector3 w = o - p0;
+            double along = Vector3.Dot(w, u);
+            Vector3 radial = w - u * (float)Math.Max(0.0, Math.Min(length, along));
+            if (radial.sqrMagnitude <= (double)radius * radius) return false;
+            double best = double.PositiveInfinity;
+            if (length > 1e-9) {
+                Vector3 dp = d - u * Vector3.Dot(d, u), wp = w - u * (float)along;
+                double a = dp.sqrMagnitude, b = Vector3.Dot(wp, dp), c = wp.sqrMagnitude - (double)radius * radius;
+                double disc = b * b - a * c;
+                if (a > 1e-12 && disc >= 0) {
+                    double side = (-b - Math.Sqrt(disc)) / a, at = along + side * Vector3.Dot(d, u);
+                    if (side >= 0 && at >= 0 && at <= length) { best = side; nearest = p0 + u * (float)at; }
+                }
+            }
+            foreach (Vector3 end in new[] { p0, p1 }) {
+                float cap;
+                if (Sphere(o - end, d, radius, out cap) && cap < best) { best = cap; nearest = end; }
+            }
+            if (double.IsPositiveInfinity(best)) return false;
+            t = (float)best;
             return true;
         }
 

@@ -328,6 +328,7 @@ namespace GameStart {
         void Select(string text) {
             Part part = RequirePart(text);
             if (part == null) return;
+            PointAt(part);
             bool selected = Editor().HostSelect(part);
             host.Frames(Settle);
             output.WriteLine((selected ? "selected " : "cannot select ") + Describe(part) + "; held " + Describe(EditorLogic.SelectedPart));
@@ -367,6 +368,26 @@ namespace GameStart {
             return best;
         }
 
+        // Where the player sees a part: the centre of its collider when it has one (a pin's is above its foot), else its origin.
+        static Vector3 AimPoint(Part part) {
+            Collider c = part.collider;
+            if (c == null || !c.enabled || !c.gameObject.activeInHierarchy) return part.transform.position;
+            Vector3 center = c is CapsuleCollider capsule ? capsule.center : c is SphereCollider sphere ? sphere.center : c is BoxCollider box ? box.center : Vector3.zero;
+            return c.transform.TransformPoint(center);
+        }
+
+        // Before a click on a part the pointer is on it (unless another part is hit in front of it), for a frame.
+        void PointAt(Part part) {
+            Camera camera = Editor().editorCamera != null ? Editor().editorCamera : Camera.main;
+            Vector3 screen = camera != null ? camera.WorldToScreenPoint(AimPoint(part)) : Vector3.zero;
+            if (screen.z <= 0f) return;
+            var at = new Vector2(screen.x, UnityEngine.Screen.height - screen.y);
+            Part under = PartUnder(camera, at);
+            if (under != null && under != part) return;
+            MoveMouse(at);
+            host.Frames(1);
+        }
+
         // A short right click on a part: the pointer moves onto it and the right button goes down and up over two frames.
         // When the part can be hit there (it has a collider), the game's own mouse-up handling picks it; otherwise the part
         // action controller takes the click on the hovered part through K2's hook in the frame of the release.
@@ -378,7 +399,7 @@ namespace GameStart {
             Camera camera = Editor().editorCamera != null ? Editor().editorCamera : Camera.main;
             bool hit = false;
             if (camera != null) {
-                Vector3 screen = camera.WorldToScreenPoint(part.transform.position);
+                Vector3 screen = camera.WorldToScreenPoint(AimPoint(part));
                 var at = new Vector2(screen.x, UnityEngine.Screen.height - screen.y);
                 Part under = screen.z > 0f ? PartUnder(camera, at) : null;
                 hit = under == part;

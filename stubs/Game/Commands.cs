@@ -23,7 +23,7 @@ namespace GameStart {
         }
 
         public static readonly string Help =
-            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag <text|@x,y> @x,y · rclick <part> · pick <part> · drop [part] · select <part> · " +
+            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag <text|@x,y> @x,y · scroll <text|@x,y> <lines> · rclick <part> · pick <part> · drop [part] · select <part> · " +
             "delete <part> · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · " +
             "log [n] · quit   (parts: craft id, name_id, name or title, name#n, root, held; GUI coordinates from the top left)";
 
@@ -45,6 +45,7 @@ namespace GameStart {
                     case "load": Load(arg); break;
                     case "click": Click(arg); break;
                     case "drag": Drag(arg); break;
+                    case "scroll": Scroll(arg); break;
                     case "rclick": RightClick(arg); break;
                     case "pick": Pick(arg); break;
                     case "drop": Drop(arg); break;
@@ -164,6 +165,21 @@ namespace GameStart {
             GUIHost.QueueMouseUp(to, 0);
             host.Frames(1 + Settle);
             output.WriteLine("dragged " + what + " from " + Num(from.x) + "," + Num(from.y) + " to " + Num(to.x) + "," + Num(to.y));
+        }
+
+        // The mouse wheel over a point: lines > 0 scroll down (a scroll view moves 20 px a line).
+        void Scroll(string arg) {
+            int split = arg.LastIndexOf(' ');
+            float lines;
+            Vector2 at;
+            string what;
+            if (split < 0 || !float.TryParse(arg.Substring(split + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out lines)) { output.WriteLine("usage: scroll <text|@x,y> <lines>"); return; }
+            if (!Point(arg.Substring(0, split), out at, out what)) return;
+            SetHoveredPart(null);
+            MoveMouse(at);
+            GUIHost.QueueScroll(at, new Vector2(0f, lines));
+            host.Frames(1 + Settle);
+            output.WriteLine("scrolled " + Num(lines) + " over " + what + " at " + Num(at.x) + "," + Num(at.y));
         }
 
         static readonly Dictionary<string, KeyCode> Aliases = new Dictionary<string, KeyCode>(StringComparer.OrdinalIgnoreCase) {

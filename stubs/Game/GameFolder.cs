@@ -56,6 +56,7 @@ namespace GameStart {
             }
 
             foreach (string facility in new[] { "VAB", "SPH" }) Directory.CreateDirectory(Path.Combine(folder.Save, "Ships", facility));
+            Directory.CreateDirectory(Path.Combine(folder.GameData, "Squad", "Flags"));
             return folder;
         }
 

@@ -47,6 +47,7 @@ namespace GameStart {
             output.WriteLine("root: " + host.Folder.Root);
             HighLogic.LoadedScene = GameScenes.LOADING;
             host.LoadPlugins();
+            Desktop.Install(output);
             host.StartAddons(GameScenes.LOADING);
             host.Frames(1);
             PartLoader.LoadParts(host.Folder.GameData);

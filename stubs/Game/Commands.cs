@@ -23,7 +23,7 @@ namespace GameStart {
         }
 
         public static readonly string Help =
-            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag [right] <text|@x,y> @x,y · rclick <part> · pick <part> · drop [part] · select <part> · gizmo <[-]x|y|z> <amount> [shift] | gizmo release · " +
+            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag [right] <text|@x,y> @x,y · scroll <text|@x,y> <lines> · rclick <part> · pick <part> · drop [part] · select <part> · gizmo <[-]x|y|z> <amount> [shift] | gizmo release · " +
             "delete <part> · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · editor · " +
             "log [n] · quit   (parts: craft id, name_id, name or title, name#n, root, held; GUI coordinates from the top left)";
 
@@ -45,6 +45,7 @@ namespace GameStart {
                     case "load": Load(arg); break;
                     case "click": Click(arg); break;
                     case "drag": Drag(arg); break;
+                    case "scroll": Scroll(arg); break;
                     case "rclick": RightClick(arg); break;
                     case "pick": Pick(arg); break;
                     case "drop": Drop(arg); break;
@@ -169,6 +170,21 @@ namespace GameStart {
             GUIHost.QueueMouseUp(to, button);
             host.Frames(1 + Settle);
             output.WriteLine((button == 1 ? "right-dragged " : "dragged ") + what + " from " + Num(from.x) + "," + Num(from.y) + " to " + Num(to.x) + "," + Num(to.y));
+        }
+
+        // The mouse wheel over a point: lines > 0 scroll down (a scroll view moves 20 px a line).
+        void Scroll(string arg) {
+            int split = arg.LastIndexOf(' ');
+            float lines;
+            Vector2 at;
+            string what;
+            if (split < 0 || !float.TryParse(arg.Substring(split + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out lines)) { output.WriteLine("usage: scroll <text|@x,y> <lines>"); return; }
+            if (!Point(arg.Substring(0, split), out at, out what)) return;
+            SetHoveredPart(null);
+            MoveMouse(at);
+            GUIHost.QueueScroll(at, new Vector2(0f, lines));
+            host.Frames(1 + Settle);
+            output.WriteLine("scrolled " + Num(lines) + " over " + what + " at " + Num(at.x) + "," + Num(at.y));
         }
 
         static readonly Dictionary<string, KeyCode> Aliases = new Dictionary<string, KeyCode>(StringComparer.OrdinalIgnoreCase) {
@@ -333,6 +349,7 @@ namespace GameStart {
         void Select(string text) {
             Part part = RequirePart(text);
             if (part == null) return;
+            PointAt(part);
             bool selected = Editor().HostSelect(part);
             host.Frames(Settle);
             output.WriteLine((selected ? "selected " : "cannot select ") + Describe(part) + "; held " + Describe(EditorLogic.SelectedPart));
@@ -406,6 +423,26 @@ namespace GameStart {
             return best;
         }
 
+        // Where the player sees a part: the centre of its collider when it has one (a pin's is above its foot), else its origin.
+        static Vector3 AimPoint(Part part) {
+            Collider c = part.collider;
+            if (c == null || !c.enabled || !c.gameObject.activeInHierarchy) return part.transform.position;
+            Vector3 center = c is CapsuleCollider capsule ? capsule.center : c is SphereCollider sphere ? sphere.center : c is BoxCollider box ? box.center : Vector3.zero;
+            return c.transform.TransformPoint(center);
+        }
+
+        // Before a click on a part the pointer is on it (unless another part is hit in front of it), for a frame.
+        void PointAt(Part part) {
+            Camera camera = Editor().editorCamera != null ? Editor().editorCamera : Camera.main;
+            Vector3 screen = camera != null ? camera.WorldToScreenPoint(AimPoint(part)) : Vector3.zero;
+            if (screen.z <= 0f) return;
+            var at = new Vector2(screen.x, UnityEngine.Screen.height - screen.y);
+            Part under = PartUnder(camera, at);
+            if (under != null && under != part) return;
+            MoveMouse(at);
+            host.Frames(1);
+        }
+
         // A short right click on a part: the pointer moves onto it and the right button goes down and up over two frames.
         // When the part can be hit there (it has a collider), the game's own mouse-up handling picks it; otherwise the part
         // action controller takes the click on the hovered part through K2's hook in the frame of the release.
@@ -417,7 +454,7 @@ namespace GameStart {
             Camera camera = Editor().editorCamera != null ? Editor().editorCamera : Camera.main;
             bool hit = false;
             if (camera != null) {
-                Vector3 screen = camera.WorldToScreenPoint(part.transform.position);
+                Vector3 screen = camera.WorldToScreenPoint(AimPoint(part));
                 var at = new Vector2(screen.x, UnityEngine.Screen.height - screen.y);
                 Part under = screen.z > 0f ? PartUnder(camera, at) : null;
                 hit = under == part;

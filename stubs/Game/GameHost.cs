@@ -48,6 +48,7 @@ namespace GameStart {
             GameSettings.LoadGameSettingsOnly();
             HighLogic.LoadedScene = GameScenes.LOADING;
             host.LoadPlugins();
+            Desktop.Install(output);
             host.StartAddons(GameScenes.LOADING);
             host.Frames(1);
             PartLoader.LoadParts(host.Folder.GameData);

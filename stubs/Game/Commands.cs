@@ -23,8 +23,8 @@ namespace GameStart {
         }
 
         public static readonly string Help =
-            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag <text|@x,y> @x,y · rclick <part> · pick <part> · drop [part] · select <part> · " +
-            "delete <part> · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · " +
+            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · dclick <text|tooltip|@x,y> · drag <text|@x,y> @x,y · rclick <part> · pick <part> · drop [part] · select <part> · " +
+            "delete <part> · panel <parts|actions> · actions [part [item]] · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · " +
             "log [n] · quit   (parts: craft id, name_id, name or title, name#n, root, held; GUI coordinates from the top left)";
 
         // Runs one command line; false when the game should end.
@@ -44,6 +44,7 @@ namespace GameStart {
                     case "frames": Frames(arg); break;
                     case "load": Load(arg); break;
                     case "click": Click(arg); break;
+                    case "dclick": Click(arg, 2); break;
                     case "drag": Drag(arg); break;
                     case "rclick": RightClick(arg); break;
                     case "pick": Pick(arg); break;
@@ -55,6 +56,8 @@ namespace GameStart {
                     case "mouse": MouseTo(arg); break;
                     case "launcher": Launcher(); break;
                     case "paw": PartWindows(null); break;
+                    case "panel": Panel(arg); break;
+                    case "actions": Actions(arg); break;
                     case "slide": Slide(arg); break;
                     case "amount": Amount(arg); break;
                     case "screen": Screen(arg); break;
@@ -126,20 +129,23 @@ namespace GameStart {
             return true;
         }
 
-        // A left click: pointer there, button down in one frame, up in the next.
-        void Click(string text) {
+        // A left click: pointer there, button down in one frame, up in the next; a double click is two, the second
+        // mouse-down with clickCount 2 as Unity sends it.
+        void Click(string text, int count = 1) {
             Vector2 at;
             string what;
             if (!Point(text, out at, out what)) return;
             SetHoveredPart(null);
             MoveMouse(at);
-            Host.MouseButton(0, true);
-            GUIHost.QueueMouseDown(at, 0);
-            host.Frames(1);
-            Host.MouseButton(0, false);
-            GUIHost.QueueMouseUp(at, 0);
-            host.Frames(1 + Settle);
-            output.WriteLine("clicked " + what + " at " + Num(at.x) + "," + Num(at.y));
+            for (int n = 1; n <= count; n++) {
+                Host.MouseButton(0, true);
+                GUIHost.QueueMouseDown(at, 0, n);
+                host.Frames(1);
+                Host.MouseButton(0, false);
+                GUIHost.QueueMouseUp(at, 0);
+                host.Frames(n < count ? 1 : 1 + Settle);
+            }
+            output.WriteLine((count == 2 ? "double-clicked " : "clicked ") + what + " at " + Num(at.x) + "," + Num(at.y));
         }
 
         // A left drag: down at the first point, moved to the second over four frames, up there.
@@ -323,6 +329,44 @@ namespace GameStart {
             bool dropped = Editor().HostDropOn(onto);
             host.Frames(Settle);
             output.WriteLine(dropped ? "dropped " + Describe(held) + (onto != null ? " on " + Describe(onto) : " as root") : "cannot drop " + Describe(held));
+        }
+
+        // The top bar's Parts and Actions panel buttons.
+        void Panel(string arg) {
+            if (arg.Equals("parts", StringComparison.OrdinalIgnoreCase)) Editor().SelectPanelParts();
+            else if (arg.Equals("actions", StringComparison.OrdinalIgnoreCase)) Editor().SelectPanelActions();
+            else { output.WriteLine("usage: panel <parts|actions>"); return; }
+            host.Frames(Settle);
+            output.WriteLine("screen " + Editor().editorScreen);
+        }
+
+        // The Actions screen: the picked controller and what it drives; a part's list of axes and actions; a click on
+        // one of them adds it to the controller.
+        void Actions(string arg) {
+            EditorActionGroups groups = EditorActionGroups.Instance;
+            if (groups == null) { output.WriteLine("no action groups"); return; }
+            string[] items = arg.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+            Part part = items.Length > 0 ? RequirePart(items[0]) : null;
+            if (items.Length > 0 && part == null) return;
+            if (items.Length == 2) {
+                object added = groups.HostAdd(part, items[1].Trim());
+                host.Frames(Settle);
+                output.WriteLine("added " + (added is Expansions.Serenity.ControlledAxis ? "axis " : "action ") + ((Expansions.Serenity.ControlledBase)added).BaseName + " of " + Describe(part));
+                return;
+            }
+            if (part != null) {
+                foreach (var item in EditorActionGroups.HostItems(part)) {
+                    BaseField field = item.Value as BaseField;
+                    BaseAction action = item.Value as BaseAction;
+                    output.WriteLine(field != null ? "  axis " + field.name + " " + Quote(field.guiName) : "  action " + action.name + " " + Quote(action.guiName));
+                }
+                return;
+            }
+            var controller = groups.HostController;
+            output.WriteLine("screen " + Editor().editorScreen + "; controller " + (controller == null ? "none" : Quote(controller.displayName) + " on " + Describe(controller.part)));
+            if (controller == null) return;
+            foreach (var axis in controller.ControlledAxes) output.WriteLine("  axis " + axis.BaseName + " of " + Describe(axis.Part));
+            foreach (var action in controller.ControlledActions) output.WriteLine("  action " + action.BaseName + " of " + Describe(action.Part));
         }
 
         void Select(string text) {

@@ -104,6 +104,38 @@ public class EditorActionGroups : MonoBehaviour {
 
     // The controller whose axes and actions the action group screen edits.
     private void SelectController(Expansions.Serenity.ModuleRoboticController controller) { selectedController = controller; }
+
+    // Host hooks, the Actions screen with a controller picked: a part's list holds its slider fields (the axes a
+    // controller can drive) and its actions; clicking one adds it to the controller.
+    public Expansions.Serenity.ModuleRoboticController HostController {
+        get { return EditorLogic.fetch != null && EditorLogic.fetch.editorScreen == EditorScreen.Actions ? selectedController : null; }
+    }
+
+    public static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<PartModule, object>> HostItems(Part part) {
+        var items = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<PartModule, object>>();
+        foreach (PartModule module in part.Modules) {
+            if (module == null || module is Expansions.Serenity.ModuleRoboticController) continue;
+            foreach (BaseField field in module.Fields)
+                if (field.FieldType == typeof(float) && field.uiControlEditor is UI_FloatRange) items.Add(new System.Collections.Generic.KeyValuePair<PartModule, object>(module, field));
+            foreach (BaseAction action in module.Actions) items.Add(new System.Collections.Generic.KeyValuePair<PartModule, object>(module, action));
+        }
+        return items;
+    }
+
+    // The item is named by its field or action name or its gui name.
+    public object HostAdd(Part part, string item) {
+        Expansions.Serenity.ModuleRoboticController controller = HostController;
+        if (controller == null) throw new System.InvalidOperationException("no controller picked on the Actions screen");
+        foreach (var entry in HostItems(part)) {
+            BaseField field = entry.Value as BaseField;
+            BaseAction action = entry.Value as BaseAction;
+            string name = field != null ? field.name : action.name, gui = field != null ? field.guiName : action.guiName;
+            if (!string.Equals(name, item, System.StringComparison.OrdinalIgnoreCase) && !string.Equals(gui, item, System.StringComparison.OrdinalIgnoreCase)) continue;
+            if (field != null) return controller.AddAxis(part, entry.Key, field);
+            return controller.AddAction(part, entry.Key, action);
+        }
+        throw new System.ArgumentException("no item " + item + " on " + part.name);
+    }
 }
 
 public class EditorBounds : MonoBehaviour {

@@ -131,6 +131,24 @@ namespace Expansions.Serenity
             foreach (ControlledAction action in actions) if (action != null && action.Part == null) action.Resolve(found);
         }
 
+        // The action group editor's add: a part's axis field or action joins the sequence, once.
+        internal ControlledAxis AddAxis(Part target, PartModule module, BaseField field) {
+            foreach (ControlledAxis axis in ControlledAxes)
+                if (axis != null && axis.Module == module && axis.BaseName == field.name) throw new InvalidOperationException(field.guiName + " is already controlled");
+            var added = new ControlledAxis();
+            added.Control(target, module, field);
+            axes.Add(added);
+            return added;
+        }
+        internal ControlledAction AddAction(Part target, PartModule module, BaseAction action) {
+            foreach (ControlledAction item in ControlledActions)
+                if (item != null && item.Module == module && item.BaseName == action.name) throw new InvalidOperationException(action.guiName + " is already controlled");
+            var added = new ControlledAction();
+            added.Control(target, module, action);
+            actions.Add(added);
+            return added;
+        }
+
         public override void OnSave(ConfigNode node) {
             base.OnSave(node);
             node.AddValue("priority", priority.ToString(CultureInfo.InvariantCulture));
@@ -214,6 +232,7 @@ namespace Expansions.Serenity
             }
         }
         protected abstract bool Bind(PartModule module);
+        protected void Target(Part part, PartModule module) { Part = part; Module = module; }
 
         static int Ordinal(Part part, PartModule target) {
             if (part == null) return 0;
@@ -246,6 +265,18 @@ namespace Expansions.Serenity
         string fieldName = "";
 
         public override string BaseName { get { return AxisField != null ? AxisField.name : fieldName; } }
+
+        // A new axis holds the field's current value over the whole sequence, within the field's slider range.
+        internal void Control(Part part, PartModule module, BaseField field) {
+            Target(part, module);
+            AxisField = field;
+            fieldName = field.name;
+            var range = field.uiControlEditor as UI_FloatRange;
+            if (range != null) { axisMin = range.minValue; axisMax = range.maxValue; }
+            float value = Convert.ToSingle(field.GetValue(module), CultureInfo.InvariantCulture);
+            timeValue = new FloatCurve();
+            timeValue.Curve.keys = new[] { new Keyframe(0f, value, 0f, 0f), new Keyframe(1f, value, 0f, 0f) };
+        }
 
         protected override bool Bind(PartModule module) {
             BaseField field = module.Fields[fieldName];
@@ -313,6 +344,12 @@ namespace Expansions.Serenity
         string actionName = "";
 
         public override string BaseName { get { return Action != null ? Action.name : actionName; } }
+
+        internal void Control(Part part, PartModule module, BaseAction action) {
+            Target(part, module);
+            Action = action;
+            actionName = action.name;
+        }
 
         protected override bool Bind(PartModule module) {
             foreach (BaseAction action in module.Actions)

@@ -23,8 +23,8 @@ namespace GameStart {
         }
 
         public static readonly string Help =
-            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag [right] <text|@x,y> @x,y · scroll <text|@x,y> <lines> · rclick <part> · pick <part> · drop [part] · select <part> · gizmo <[-]x|y|z> <amount> [shift] | gizmo release · " +
-            "delete <part> · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · editor · " +
+            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag [right] <text|@x,y> @x,y · scroll <text|@x,y> <lines> · lclick <part> · rclick <part> · pick <part> · drop [part] · select <part> · gizmo <[-]x|y|z> <amount> [shift] | gizmo release · " +
+            "delete <part> · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · editor · roster · " +
             "log [n] · quit   (parts: craft id, name_id, name or title, name#n, root, held; GUI coordinates from the top left)";
 
         // Runs one command line; false when the game should end.
@@ -46,6 +46,7 @@ namespace GameStart {
                     case "click": Click(arg); break;
                     case "drag": Drag(arg); break;
                     case "scroll": Scroll(arg); break;
+                    case "lclick": LeftClick(arg); break;
                     case "rclick": RightClick(arg); break;
                     case "pick": Pick(arg); break;
                     case "drop": Drop(arg); break;
@@ -62,6 +63,7 @@ namespace GameStart {
                     case "screen": Screen(arg); break;
                     case "craft": Craft(); break;
                     case "editor": EditorState(); break;
+                    case "roster": Roster(); break;
                     case "log": PrintLog(arg); break;
                     default: output.WriteLine("unknown command; " + Help); break;
                 }
@@ -443,6 +445,42 @@ namespace GameStart {
             host.Frames(1);
         }
 
+        // A left click on a part as the player aims it: the pointer onto a point where the part is seen (its centre first),
+        // then the button down in one frame and up in the next.
+        void LeftClick(string text) {
+            Part part = RequirePart(text);
+            if (part == null) return;
+            Camera camera = Editor().editorCamera != null ? Editor().editorCamera : Camera.main;
+            Vector2 at;
+            if (!SeenAt(camera, part, out at)) { output.WriteLine("cannot see " + Describe(part)); return; }
+            MoveMouse(at);
+            host.Frames(1);
+            Host.MouseButton(0, true);
+            GUIHost.QueueMouseDown(at, 0);
+            host.Frames(1);
+            Host.MouseButton(0, false);
+            GUIHost.QueueMouseUp(at, 0);
+            host.Frames(1 + Settle);
+            output.WriteLine("left-clicked " + Describe(part) + " at " + Num(at.x) + "," + Num(at.y) + " over " + Describe(PartUnder(camera, at)));
+        }
+
+        // A screen point (GUI coordinates) where a ray from the camera hits the part first: points of its body's box, the centre first.
+        static bool SeenAt(Camera camera, Part part, out Vector2 at) {
+            at = new Vector2();
+            MeshCollider body = part.collider as MeshCollider;
+            if (camera == null || body == null || body.sharedMesh == null) return false;
+            Bounds box = body.sharedMesh.bounds;
+            float[] steps = { 0.5f, 0.25f, 0.75f, 0.1f, 0.9f };
+            foreach (float y in steps) foreach (float x in steps) foreach (float z in steps) {
+                Vector3 local = box.min + Vector3.Scale(box.size, new Vector3(x, y, z));
+                Vector3 screen = camera.WorldToScreenPoint(body.transform.TransformPoint(local));
+                if (screen.z <= 0f) continue;
+                at = new Vector2(screen.x, UnityEngine.Screen.height - screen.y);
+                if (PartUnder(camera, at) == part) return true;
+            }
+            return false;
+        }
+
         // A short right click on a part: the pointer moves onto it and the right button goes down and up over two frames.
         // When the part can be hit there (it has a collider), the game's own mouse-up handling picks it; otherwise the part
         // action controller takes the click on the hovered part through K2's hook in the frame of the release.
@@ -614,6 +652,13 @@ namespace GameStart {
             try { if (camera != null) camera.Render(); } finally { Camera.onPreRender -= look; }
             output.WriteLine("part shaders " + (drawn.Count == 0 ? "none" : string.Join(", ", drawn)));
             output.WriteLine("display " + UnityEngine.Screen.width + "x" + UnityEngine.Screen.height + " " + UnityEngine.Screen.fullScreenMode + " " + UnityEngine.Screen.currentResolution.refreshRate + "Hz");
+        }
+
+        // The crew of the running game as the Astronaut Complex lists them: name, status and type.
+        void Roster() {
+            KerbalRoster roster = HighLogic.CurrentGame != null ? HighLogic.CurrentGame.CrewRoster : null;
+            if (roster == null || roster.Count == 0) { output.WriteLine("(no crew)"); return; }
+            for (int i = 0; i < roster.Count; i++) output.WriteLine(roster[i].name + ": " + roster[i].rosterStatus + " (" + roster[i].type + ")");
         }
 
         static string VectorText(Vector3 v) { return "(" + Num(v.x) + "," + Num(v.y) + "," + Num(v.z) + ")"; }

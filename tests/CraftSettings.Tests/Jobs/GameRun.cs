@@ -11,6 +11,9 @@ public sealed class GameRun : IDisposable
 {
     public readonly string Root = Path.Combine(Path.GetTempPath(), "CraftSettingsJob-" + Guid.NewGuid().ToString("N"));
 
+    /// <summary>Environment variables the start runs with, e.g. HOME for a desktop folder of the test's own.</summary>
+    public readonly System.Collections.Generic.Dictionary<string, string> Environment = new System.Collections.Generic.Dictionary<string, string>();
+
     static string Repo()
     {
         for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
@@ -30,6 +33,7 @@ public sealed class GameRun : IDisposable
         {
             var info = new ProcessStartInfo("mono", "\"" + exe + "\" --root \"" + Root + "\" --script \"" + script + "\"" + (craft == null ? "" : " --craft " + craft))
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var variable in Environment) info.EnvironmentVariables[variable.Key] = variable.Value;
             using (Process process = Process.Start(info))
             {
                 var error = process.StandardError.ReadToEndAsync();

@@ -24,7 +24,7 @@ namespace GameStart {
 
         public static readonly string Help =
             "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · drag <text|@x,y> @x,y · rclick <part> · pick <part> · drop [part] · select <part> · " +
-            "delete <part> · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · " +
+            "delete <part> · where <part> · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · " +
             "log [n] · quit   (parts: craft id, name_id, name or title, name#n, root, held; GUI coordinates from the top left)";
 
         // Runs one command line; false when the game should end.
@@ -50,6 +50,7 @@ namespace GameStart {
                     case "drop": Drop(arg); break;
                     case "select": Select(arg); break;
                     case "delete": Delete(arg); break;
+                    case "where": Where(arg); break;
                     case "key": Key(arg); break;
                     case "type": Type(space < 0 ? "" : raw.Substring(raw.IndexOf(' ') + 1)); break;
                     case "mouse": MouseTo(arg); break;
@@ -382,7 +383,8 @@ namespace GameStart {
                 var at = new Vector2(screen.x, UnityEngine.Screen.height - screen.y);
                 Part under = screen.z > 0f ? PartUnder(camera, at) : null;
                 hit = under == part;
-                if (screen.z > 0f && (hit || under == null)) MoveMouse(at);
+                // The pointer comes to rest there before the button goes down, so the camera's right drag does not turn it.
+                if (screen.z > 0f && (hit || under == null)) { MoveMouse(at); host.Frames(1); }
             }
             SetHoveredPart(hit ? part : null);
             Host.MouseButton(1, true);
@@ -394,6 +396,30 @@ namespace GameStart {
             host.Frames(Settle);
             bool open = controller.windows.Any(w => w != null && w.part == part);
             output.WriteLine("right-clicked " + Describe(part) + "; part window " + (open ? "open" : "closed"));
+        }
+
+        // Where a part shows on screen (GUI coordinates): the centre and box of its enabled renderers' world bounds, or
+        // its position when none is drawn.
+        void Where(string text) {
+            Part part = RequirePart(text);
+            if (part == null) return;
+            Camera camera = Editor().editorCamera != null ? Editor().editorCamera : Camera.main;
+            if (camera == null) { output.WriteLine("no camera"); return; }
+            Bounds box = new Bounds(part.transform.position, Vector3.zero);
+            bool drawn = false;
+            foreach (Renderer r in part.GetComponentsInChildren<Renderer>(false)) {
+                if (r == null || !r.enabled || r.GetComponentInParent<Part>() != part) continue;
+                if (drawn) box.Encapsulate(r.bounds); else box = r.bounds;
+                drawn = true;
+            }
+            float h = UnityEngine.Screen.height;
+            Vector3 centre = camera.WorldToScreenPoint(box.center);
+            Rect area = Rect.MinMaxRect(float.MaxValue, float.MaxValue, float.MinValue, float.MinValue);
+            for (int i = 0; i < 8; i++) {
+                Vector3 corner = camera.WorldToScreenPoint(new Vector3((i & 1) == 0 ? box.min.x : box.max.x, (i & 2) == 0 ? box.min.y : box.max.y, (i & 4) == 0 ? box.min.z : box.max.z));
+                area = Rect.MinMaxRect(Math.Min(area.xMin, corner.x), Math.Min(area.yMin, h - corner.y), Math.Max(area.xMax, corner.x), Math.Max(area.yMax, h - corner.y));
+            }
+            output.WriteLine(Describe(part) + (centre.z > 0f ? " at " + Num(centre.x) + "," + Num(h - centre.y) + " box " + RectText(area) : " behind the camera"));
         }
 
         // ---- part action windows (the game's uGUI, not IMGUI) ----

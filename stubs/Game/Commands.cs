@@ -54,6 +54,7 @@ namespace GameStart {
                     case "select": Select(arg); break;
                     case "delete": Delete(arg); break;
                     case "gizmo": Gizmo(arg); break;
+                    case "where": Where(arg); break;
                     case "key": Key(arg); break;
                     case "type": Type(space < 0 ? "" : raw.Substring(raw.IndexOf(' ') + 1)); break;
                     case "mouse": MouseTo(arg); break;
@@ -511,9 +512,11 @@ namespace GameStart {
         // A screen point (GUI coordinates) where a ray from the camera hits the part first: points of its body's box, the centre first.
         static bool SeenAt(Camera camera, Part part, out Vector2 at) {
             at = new Vector2();
-            MeshCollider body = part.collider as MeshCollider;
-            if (camera == null || body == null || body.sharedMesh == null) return false;
-            Bounds box = body.sharedMesh.bounds;
+            Collider body = part.collider;
+            MeshCollider mesh = body as MeshCollider;
+            BoxCollider board = body as BoxCollider;
+            if (camera == null || (mesh == null || mesh.sharedMesh == null) && board == null) return false;
+            Bounds box = board != null ? new Bounds(board.center, board.size) : mesh.sharedMesh.bounds;
             float[] steps = { 0.5f, 0.25f, 0.75f, 0.1f, 0.9f };
             foreach (float y in steps) foreach (float x in steps) foreach (float z in steps) {
                 Vector3 local = box.min + Vector3.Scale(box.size, new Vector3(x, y, z));
@@ -539,7 +542,10 @@ namespace GameStart {
                 Vector3 screen = camera.WorldToScreenPoint(AimPoint(part));
                 var at = new Vector2(screen.x, UnityEngine.Screen.height - screen.y);
                 Part under = screen.z > 0f ? PartUnder(camera, at) : null;
+                // Another part in front of the aim point: a point of the part's own body that the player sees instead.
+                if (under != null && under != part && SeenAt(camera, part, out at)) under = part;
                 hit = under == part;
+                // The pointer comes to rest there before the button goes down, so the camera's right drag does not turn it.
                 if (screen.z > 0f && (hit || under == null)) { MoveMouse(at); host.Frames(1); }
             }
             SetHoveredPart(hit ? part : null);
@@ -552,6 +558,30 @@ namespace GameStart {
             host.Frames(Settle);
             bool open = controller.windows.Any(w => w != null && w.part == part);
             output.WriteLine("right-clicked " + Describe(part) + "; part window " + (open ? "open" : "closed"));
+        }
+
+        // Where a part shows on screen (GUI coordinates): the centre and box of its enabled renderers' world bounds, or
+        // its position when none is drawn.
+        void Where(string text) {
+            Part part = RequirePart(text);
+            if (part == null) return;
+            Camera camera = Editor().editorCamera != null ? Editor().editorCamera : Camera.main;
+            if (camera == null) { output.WriteLine("no camera"); return; }
+            Bounds box = new Bounds(part.transform.position, Vector3.zero);
+            bool drawn = false;
+            foreach (Renderer r in part.GetComponentsInChildren<Renderer>(false)) {
+                if (r == null || !r.enabled || r.GetComponentInParent<Part>() != part) continue;
+                if (drawn) box.Encapsulate(r.bounds); else box = r.bounds;
+                drawn = true;
+            }
+            float h = UnityEngine.Screen.height;
+            Vector3 centre = camera.WorldToScreenPoint(box.center);
+            Rect area = Rect.MinMaxRect(float.MaxValue, float.MaxValue, float.MinValue, float.MinValue);
+            for (int i = 0; i < 8; i++) {
+                Vector3 corner = camera.WorldToScreenPoint(new Vector3((i & 1) == 0 ? box.min.x : box.max.x, (i & 2) == 0 ? box.min.y : box.max.y, (i & 4) == 0 ? box.min.z : box.max.z));
+                area = Rect.MinMaxRect(Math.Min(area.xMin, corner.x), Math.Min(area.yMin, h - corner.y), Math.Max(area.xMax, corner.x), Math.Max(area.yMax, h - corner.y));
+            }
+            output.WriteLine(Describe(part) + (centre.z > 0f ? " at " + Num(centre.x) + "," + Num(h - centre.y) + " box " + RectText(area) : " behind the camera"));
         }
 
         // ---- part action windows (the game's uGUI, not IMGUI) ----

@@ -445,17 +445,8 @@ namespace GameStart {
                 " up " + VectorText(part.transform.rotation * Vector3.up));
         }
 
-        // Mouse.HoveredPart is the game's part under the pointer (written by K2; set by name until it is there).
-        static void SetHoveredPart(Part part) {
-            Type mouse = typeof(EditorLogic).Assembly.GetType("Mouse");
-            if (mouse == null) return;
-            const BindingFlags flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-            FieldInfo field = mouse.GetField("HoveredPart", flags);
-            if (field != null) { field.SetValue(null, part); return; }
-            PropertyInfo property = mouse.GetProperty("HoveredPart", flags);
-            MethodInfo setter = property == null ? null : property.GetSetMethod(true);
-            if (setter != null) setter.Invoke(null, new object[] { part });
-        }
+        // Mouse.HoveredPart is the game's part under the pointer.
+        static void SetHoveredPart(Part part) { Mouse.HoveredPart = part; }
 
         // The nearest part a ray from the editor camera through a screen point (GUI coordinates) hits, as the game's
         // part picking does; parts without a collider are never hit.
@@ -530,7 +521,7 @@ namespace GameStart {
 
         // A short right click on a part: the pointer moves onto it and the right button goes down and up over two frames.
         // When the part can be hit there (it has a collider), the game's own mouse-up handling picks it; otherwise the part
-        // action controller takes the click on the hovered part through K2's hook in the frame of the release.
+        // action controller takes the click on the hovered part through its host hook in the frame of the release.
         void RightClick(string text) {
             Part part = RequirePart(text);
             if (part == null) return;

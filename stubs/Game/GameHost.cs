@@ -73,7 +73,7 @@ namespace GameStart {
             Host.DestroyScene();
         }
 
-        // The editor scene: K2's scene load (EditorLogic, camera, launcher, part action controller ...), then the
+        // The editor scene: the game's scene load (EditorLogic, camera, launcher, part action controller ...), then the
         // editor's addons, then the launcher's ready event once they have started.
         public void EnterEditor(EditorFacility facility) {
             Host.DestroyScene();

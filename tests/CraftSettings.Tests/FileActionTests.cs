@@ -11,7 +11,7 @@ using Xunit;
 
 public class FileActionTests : IDisposable
 {
-    readonly string root = Path.Combine(Path.GetTempPath(), "T1-Files-" + Guid.NewGuid().ToString("N"));
+    readonly string root = Path.Combine(Path.GetTempPath(), "CraftSettingsFiles-" + Guid.NewGuid().ToString("N"));
     readonly string oldRoot = KSPUtil.ApplicationRootPath;
     readonly GameScenes oldScene = HighLogic.LoadedScene;
     readonly EditorFacility oldFacility = EditorDriver.editorFacility;
@@ -35,7 +35,7 @@ public class FileActionTests : IDisposable
     EditorLogic EditorWithTwoParts()
     {
         KSPUtil.ApplicationRootPath = root;
-        string parts = Path.Combine(root, "GameData", "T1", "tank.cfg");
+        string parts = Path.Combine(root, "GameData", "Test", "tank.cfg");
         Directory.CreateDirectory(Path.GetDirectoryName(parts));
         File.WriteAllText(parts, "PART\n{\n\tname = testTank\n\tmodule = Part\n\tnode_attach = 0, 0, 0, 1, 0, 0, 1\n" +
             "\tRESOURCE\n\t{\n\t\tname = LiquidFuel\n\t\tamount = 5\n\t\tmaxAmount = 10\n\t}\n}\n");

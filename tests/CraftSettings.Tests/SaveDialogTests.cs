@@ -5,7 +5,7 @@ using Xunit;
 
 public class SaveDialogTests : IDisposable
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "T1-SaveDialog-" + Guid.NewGuid().ToString("N"));
+    readonly string folder = Path.Combine(Path.GetTempPath(), "CraftSettingsSaveDialog-" + Guid.NewGuid().ToString("N"));
 
     public SaveDialogTests() { Directory.CreateDirectory(folder); }
 

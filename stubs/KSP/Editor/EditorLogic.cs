@@ -404,20 +404,13 @@ public class EditorLogic : EditorLogicBase {
 
     // Deletes a craft part (the root: the whole craft) with its subtree and fires onEditorPartDeleted.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DeletePart(Part part) {
-        if (part == null) return;
-        bool attached = ship.parts.Contains(part);
-        RemovePart(part);
-        GameEvents.onEditorPartDeleted.Fire(part);
-        if (!attached) return;
-        GameEvents.onEditorShipModified.Fire(ship);
-        SetBackup();
-    }
+    public void DeletePart(Part part) { Delete(part); }
 
     // Deletes the part held on the cursor or selected by a gizmo, with its subtree.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DestroySelectedPart() {
-        Part part = selectedPart;
+    public void DestroySelectedPart() { Delete(selectedPart); }
+
+    private void Delete(Part part) {
         if (part == null) return;
         bool attached = ship.parts.Contains(part);
         RemovePart(part);

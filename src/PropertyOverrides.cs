@@ -332,9 +332,9 @@ public static void ResetPartProperties(Part part)
             var value=field.GetValue(source);if(value==null)continue;
             var type=value.GetType();
             if(type!=typeof(float)&&type!=typeof(double)&&type!=typeof(int)&&type!=typeof(bool)&&type!=typeof(Vector2)&&!(module.GetType().Name=="ModulePartFirework"&&type==typeof(string)&&source0.guiActiveEditor))continue;
-            // Fields hidden in the editor and not persisted are skipped, except gimbalRange and
-            // maxShots.
-            if(!source0.guiActiveEditor&&!source0.isPersistant&&source0.name!="gimbalRange"&&source0.name!="maxShots")continue;
+            // Fields hidden in the editor and not persisted are skipped, except gimbalRange with its
+            // four axis ranges, and maxShots.
+            if(!source0.guiActiveEditor&&!source0.isPersistant&&!source0.name.StartsWith("gimbalRange",StringComparison.Ordinal)&&source0.name!="maxShots")continue;
             // Staging is never reset through the field path. Parachutes get it from the prefab
             // below.
             if(source0.name=="stagingEnabled")continue;

@@ -171,8 +171,8 @@ namespace CraftSettings
 
         /// <summary>
         /// Always returns false, so the original never runs. Outside setup, the amount goes to
-        /// every symmetry counterpart holding a resource of the same name; during setup nothing is
-        /// copied.
+        /// every symmetry counterpart holding a resource of the same name, each within its own
+        /// capacity; during setup nothing is copied.
         /// </summary>
         static bool AmountPrefix(UIPartActionResourceItem __instance, double __0)
         {
@@ -185,7 +185,7 @@ namespace CraftSettings
             string name = resource.info.name;
             ApplyExisting(part.symmetryCounterparts,
                 counterpart => FindResource(counterpart, name),
-                counterpart => counterpart.amount = __0);
+                counterpart => counterpart.amount = Math.Min(__0, counterpart.maxAmount));
             return false;
         }
 

@@ -333,11 +333,13 @@ public class PropertyTests
         Assert.True(ResourceEditorSafety.Ready, ResourceEditorSafety.Error);
         Part part = NewPart(), twin = NewPart(), empty = NewPart();
         PartResource fuel = AddResource(part, "LiquidFuel", 10, 100);
-        PartResource twinFuel = AddResource(twin, "LiquidFuel", 0, 100);
+        PartResource twinFuel = AddResource(twin, "LiquidFuel", 0, 30);
         part.symmetryCounterparts.AddRange(new[] { null, empty, twin });
         UIPartActionResourceEditor row = ResourceRow(part, fuel);
-        row.HostSetSlider(40f);
-        Assert.Equal(40, twinFuel.amount);
+        row.HostSetSlider(20f);
+        Assert.Equal(20, twinFuel.amount);
+        row.HostType("40");
+        Assert.Equal(30, twinFuel.amount);
         row.HostSetFlowState(false);
         Assert.False(twinFuel.flowState);
         Assert.Null(empty.Resources.Get("LiquidFuel"));

@@ -65,12 +65,15 @@ public class PropertyJobTests
         {
             string output = game.Run("Sample", PickTank.Concat(new[] {
                 "click @1016,325", "key ctrl+a", "type 90", "key enter", "click Reset properties",
-                "click Change", "lclick hinge.01", "click @999,284", "key ctrl+a", "type 30", "key enter", "craft", "click Reset properties", "craft" }).ToArray());
+                "click Change", "lclick hinge.01", "click @999,284", "key ctrl+a", "type 30", "key enter", "craft", "click Reset properties", "craft",
+                "click Change", "lclick liquidEngine2", "click @999,477", "key ctrl+a", "type 7", "key enter", "click Reset properties", "craft" }).ToArray());
             Assert.Contains("targetAngle = 30\n", Part(After(output, "craft"), "hinge.01_8"));
             string craft = After(output, "craft", 2);
             Assert.Contains("name = LiquidFuel\n\t\tamount = 180\n", Part(craft, "fuelTank_5"));
             Assert.Contains("targetAngle = 0\n", Part(craft, "hinge.01_7"));
             Assert.Contains("targetAngle = 0\n", Part(craft, "hinge.01_8"));
+            foreach (string range in new[] { "gimbalRange", "gimbalRangeXP", "gimbalRangeXN", "gimbalRangeYP", "gimbalRangeYN" })
+                Assert.Contains("name = " + range + "\n\t\t\t\tvalue = 3\n", Part(After(output, "craft", 3), "liquidEngine2_6"));
         }
     }
 

@@ -84,6 +84,16 @@ namespace GameStart {
             Frames(2);
         }
 
+        // The flight scene after a launch: the scene change (the editor and its addons go), the vessel built from the
+        // launched craft file, the flight's addons, then frames in which the parts start.
+        public Vessel EnterFlight(string craftPath) {
+            ChangeScene(GameScenes.FLIGHT);
+            Vessel vessel = Vessel.Launch(craftPath);
+            StartAddons(GameScenes.FLIGHT);
+            Frames(3);
+            return vessel;
+        }
+
         void LoadPlugins() {
             foreach (string mod in Directory.GetDirectories(Folder.GameData).OrderBy(d => d, StringComparer.OrdinalIgnoreCase)) {
                 string folder = Path.Combine(mod, "Plugins");
@@ -131,9 +141,10 @@ namespace GameStart {
                 case (int)KSPAddon.Startup.EveryScene:
                 case (int)KSPAddon.Startup.AllGameScenes: return true;
                 case (int)KSPAddon.Startup.MainMenu: return scene == GameScenes.MAINMENU;
-                case (int)KSPAddon.Startup.EditorAny:
+                case (int)KSPAddon.Startup.EditorAny: return scene == GameScenes.EDITOR;
+                case (int)KSPAddon.Startup.Flight: return scene == GameScenes.FLIGHT;
                 case (int)KSPAddon.Startup.FlightAndEditor:
-                case (int)KSPAddon.Startup.FlightEditorAndKSC: return scene == GameScenes.EDITOR;
+                case (int)KSPAddon.Startup.FlightEditorAndKSC: return scene == GameScenes.EDITOR || scene == GameScenes.FLIGHT;
                 default: return false;
             }
         }

@@ -64,6 +64,7 @@ public class Part : MonoBehaviour {
     public Collider collider;
     public MaterialPropertyBlock mpb = new MaterialPropertyBlock();
     public UIPartActionWindow PartActionWindow;
+    public Vessel vessel;
     private ShipConstruct shipConstruct;
 
     // The part whose per-part lists these are; a copy made by Instantiate still holds its original's.
@@ -129,9 +130,14 @@ public class Part : MonoBehaviour {
         CollectModules();
     }
 
+    // The modules' start state: the vessel's in flight, Editor in the editor.
+    private PartModule.StartState StartState {
+        get { return vessel != null ? vessel.StartState : HighLogic.LoadedSceneIsEditor ? PartModule.StartState.Editor : PartModule.StartState.None; }
+    }
+
     public void ModulesOnStart() {
         modulesStarted = true;
-        PartModule.StartState state = HighLogic.LoadedSceneIsEditor ? PartModule.StartState.Editor : PartModule.StartState.None;
+        PartModule.StartState state = StartState;
         foreach (PartModule module in Modules.GetModules<PartModule>()) {
             try { module.OnStart(state); } catch (Exception e) { Debug.LogException(e); }
         }
@@ -140,7 +146,7 @@ public class Part : MonoBehaviour {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ModulesOnStartFinished() {
         modulesStartFinished = true;
-        PartModule.StartState state = HighLogic.LoadedSceneIsEditor ? PartModule.StartState.Editor : PartModule.StartState.None;
+        PartModule.StartState state = StartState;
         foreach (PartModule module in Modules.GetModules<PartModule>()) {
             try { module.OnStartFinished(state); } catch (Exception e) { Debug.LogException(e); }
         }

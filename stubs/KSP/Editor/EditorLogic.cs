@@ -564,6 +564,17 @@ public class EditorLogic : EditorLogicBase {
         return !ReferenceEquals(before, ship);
     }
 
+    // The launch button: the craft as it stands is written to saves/<save>/Ships/<VAB|SPH>/Auto-Saved Ship.craft, the
+    // file the flight scene builds the vessel from; null when there is nothing to launch or the file cannot be written.
+    public string HostLaunch() {
+        if (rootPart == null || !SelectedPartIsAttachedOrNone()) return null;
+        ship.shipName = NameText();
+        string path = ShipConstruction.GetSavePath("Auto-Saved Ship");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        ShipConstruction.ShipConfig = ship.SaveShip();
+        return ShipConstruction.ShipConfig.Save(path) ? path : null;
+    }
+
     // Picks a part of the named kind from the part list onto the cursor; returns it (null for an unknown name).
     public Part HostSpawnPart(string partName) {
         SpawnPart(PartLoader.getPartInfoByName(partName));

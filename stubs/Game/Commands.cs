@@ -24,7 +24,7 @@ namespace GameStart {
 
         public static readonly string Help =
             "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · dclick <text|tooltip|@x,y> · drag [right] <text|@x,y> @x,y · scroll <text|@x,y> <lines> · lclick <part> · rclick <part> · pick <part> · drop [part] · select <part> · gizmo <[-]x|y|z> <amount> [shift] | gizmo release · " +
-            "delete <part> · panel <parts|actions> · actions [part [item]] · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · editor · roster · " +
+            "delete <part> · panel <parts|actions> · actions [part [item]] · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · launch · screen [all] · craft · editor · parts · roster · " +
             "log [n] · quit   (parts: craft id, name_id, name or title, name#n, root, held; GUI coordinates from the top left)";
 
         // Runs one command line; false when the game should end.
@@ -59,6 +59,7 @@ namespace GameStart {
                     case "type": Type(space < 0 ? "" : raw.Substring(raw.IndexOf(' ') + 1)); break;
                     case "mouse": MouseTo(arg); break;
                     case "launcher": Launcher(); break;
+                    case "launch": Launch(); break;
                     case "paw": PartWindows(null); break;
                     case "panel": Panel(arg); break;
                     case "actions": Actions(arg); break;
@@ -67,6 +68,7 @@ namespace GameStart {
                     case "screen": Screen(arg); break;
                     case "craft": Craft(); break;
                     case "editor": EditorState(); break;
+                    case "parts": Parts(); break;
                     case "roster": Roster(); break;
                     case "log": PrintLog(arg); break;
                     default: output.WriteLine("unknown command; " + Help); break;
@@ -262,6 +264,13 @@ namespace GameStart {
             button.HostClick();
             host.Frames(Settle);
             output.WriteLine("launcher button " + (button.IsOn ? "on" : "off"));
+        }
+
+        // The editor's launch button: the flight scene starts with the craft as a vessel.
+        void Launch() {
+            string craft = Editor().HostLaunch();
+            Vessel vessel = craft == null ? null : host.EnterFlight(craft);
+            output.WriteLine(vessel != null ? "launched " + Quote(vessel.vesselName) + " (" + vessel.parts.Count + " parts); scene " + HighLogic.LoadedScene : "cannot launch");
         }
 
         // ---- editor ----
@@ -718,6 +727,21 @@ namespace GameStart {
             output.WriteLine("part shaders " + (drawn.Count == 0 ? "none" : string.Join(", ", drawn)));
             output.WriteLine("display " + UnityEngine.Screen.width + "x" + UnityEngine.Screen.height + " " + UnityEngine.Screen.fullScreenMode + " " + UnityEngine.Screen.currentResolution.refreshRate + "Hz");
         }
+
+        // Part by part (the editor craft, in flight the vessels'): its enabled renderers and colliders, and the size of the
+        // box its drawn renderers span.
+        void Parts() {
+            IEnumerable<Part> parts = HighLogic.LoadedSceneIsFlight ? UnityEngine.Object.FindObjectsOfType<Vessel>().SelectMany(v => v.parts) : Editor().ship.parts;
+            foreach (Part part in parts.Where(p => p != null)) {
+                Renderer[] drawn = part.GetComponentsInChildren<Renderer>(false).Where(r => r.enabled && r.GetComponentInParent<Part>() == part).ToArray();
+                Collider[] hit = part.GetComponentsInChildren<Collider>(false).Where(c => c.enabled && c.GetComponentInParent<Part>() == part).ToArray();
+                Bounds box = drawn.Length > 0 ? drawn[0].bounds : new Bounds();
+                foreach (Renderer r in drawn) box.Encapsulate(r.bounds);
+                output.WriteLine(Describe(part) + ": renderers " + Names(drawn) + "; colliders " + Names(hit) + (drawn.Length > 0 ? "; drawn " + VectorText(box.size) : ""));
+            }
+        }
+
+        static string Names(Component[] items) { return items.Length == 0 ? "none" : string.Join(", ", items.Select(c => c.gameObject.name + " " + c.GetType().Name)); }
 
         // The crew of the running game as the Astronaut Complex lists them: name, status and type.
         void Roster() {

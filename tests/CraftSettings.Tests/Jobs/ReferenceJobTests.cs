@@ -114,6 +114,29 @@ public class ReferenceJobTests
     }
 
     [Fact]
+    public void InFlightPinsAndImagesShowNothingAndAModelShowsAtItsWidthWithItsCutUnlessItsFileIsGone()
+    {
+        using (var game = new GameRun())
+        {
+            string output = Run(game, "click Measure length", "drop fuelTank", "drop liquidEngine2", "click Add", "click Image", "click side.png", "drop fuelTank",
+                "click Add", "click 3D (OBJ/GLB)", "click ship/hull.obj", "drop liquidEngine2", "click Close", "click 3D cut", "click @945,631", "click Remove left",
+                "key esc", "rclick CraftSettingsReferenceImage#2", "click @1167,797", "key ctrl+a", "type 3", "key enter", "drag @1264,915 @1169,915",
+                "click @1500,300", "click File", "click Save", "parts", "launch", "parts");
+            File.Delete(Path.Combine(game.Root, "GameData", "CraftHelper", "Model", "ship", "hull.obj"));
+            string missing = game.Run("Sample", "launch", "parts");
+            string[] parts = After(output, "parts");
+            string model = parts[0].Split('\n').Single(l => l.StartsWith("CraftSettingsReferenceImage_13"));
+            // Width 3 makes the 2 x 1 x 0.5 box 1.5 high and 0.75 deep; the cut leaves less than its 3 m length.
+            Assert.Matches(@"; drawn \([12]\.\d,1\.5,0\.8\)$", model);
+            Assert.Contains(model.Replace("colliders CraftSettings.ReferenceModel MeshCollider", "colliders none"), parts[1]);
+            foreach (string part in new[] { "RulerMarker_10", "RulerMarker_11", "ReferenceImage_12" })
+                Assert.Matches("CraftSettings" + part + " .*: renderers none; colliders none\n", parts[1]);
+            Assert.Contains("[Warning] [CraftHelper] Flight model could not be displayed: ship/hull.obj", missing);
+            Assert.Contains("CraftSettingsReferenceImage_13 \"Reference image/3D\": renderers none; colliders none", missing);
+        }
+    }
+
+    [Fact]
     public void PropertiesPopupSizesByDialStepAndTypingAndItsPinKeepsItOpen()
     {
         using (var game = new GameRun())

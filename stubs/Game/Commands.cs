@@ -23,7 +23,7 @@ namespace GameStart {
         }
 
         public static readonly string Help =
-            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · dclick <text|tooltip|@x,y> · drag [right] <text|@x,y> @x,y · scroll <text|@x,y> <lines> · lclick <part> · rclick <part> · pick <part> · drop [part] · select <part> · gizmo <[-]x|y|z> <amount> [shift] | gizmo release · " +
+            "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · dclick <text|tooltip|@x,y> · drag [right|middle] [shift|ctrl|alt] <text|@x,y> @x,y · scroll <text|@x,y> <lines> · lclick <part> · rclick <part> · pick <part> · drop [part] · select <part> · where <part> · gizmo <[-]x|y|z> <amount> [shift] | gizmo release · " +
             "delete <part> · panel <parts|actions> · actions [part [item]] · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · editor · roster · " +
             "log [n] · quit   (parts: craft id, name_id, name or title, name#n, root, held; GUI coordinates from the top left)";
 
@@ -154,34 +154,52 @@ namespace GameStart {
             output.WriteLine((count == 2 ? "double-clicked " : "clicked ") + what + " at " + Num(at.x) + "," + Num(at.y));
         }
 
-        // A left (or right) drag: down at the first point, moved to the second over four frames, up there.
+        // A left, right or middle drag: down at the first point, moved to the second over four frames, up there; keys held
+        // through it (shift, ctrl, alt) go down a frame before the button and up a frame after it.
         void Drag(string arg) {
-            int button = arg.StartsWith("right ", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
-            if (button == 1) arg = arg.Substring(6).Trim();
+            int button = 0;
+            var held = new List<KeyCode>();
+            EventModifiers modifiers = EventModifiers.None, flag;
+            KeyCode key;
+            string[] words = arg.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            int used = 0;
+            for (; used < words.Length; used++) {
+                if (words[used].Equals("right", StringComparison.OrdinalIgnoreCase)) button = 1;
+                else if (words[used].Equals("middle", StringComparison.OrdinalIgnoreCase)) button = 2;
+                else if (Modifier(words[used], out flag, out key)) { modifiers |= flag; held.Add(key); }
+                else break;
+            }
+            arg = string.Join(" ", words.Skip(used));
             int split = arg.LastIndexOf(" @", StringComparison.Ordinal);
             Vector2 from, to;
             string what, unused;
-            if (split < 0) { output.WriteLine("usage: drag [right] <text|@x,y> @x,y"); return; }
+            if (split < 0) { output.WriteLine("usage: drag [right|middle] [shift|ctrl|alt] <text|@x,y> @x,y"); return; }
             if (!Point(arg.Substring(0, split), out from, out what) || !Point(arg.Substring(split + 1), out to, out unused)) return;
             SetHoveredPart(null);
+            foreach (KeyCode k in held) Host.KeyDown(k);
             MoveMouse(from);
             host.Frames(1);
             Host.MouseButton(button, true);
-            GUIHost.QueueMouseDown(from, button);
+            GUIHost.QueueMouseDown(from, button, 1, modifiers);
             host.Frames(1);
             for (int i = 1; i <= 4; i++) {
                 Vector2 p = new Vector2(from.x + (to.x - from.x) * i / 4f, from.y + (to.y - from.y) * i / 4f);
                 Host.MouseMove(InputPoint(p));
-                GUIHost.QueueMouseDrag(p, button);
+                GUIHost.QueueMouseDrag(p, button, modifiers);
                 host.Frames(1);
             }
             Host.MouseButton(button, false);
-            GUIHost.QueueMouseUp(to, button);
-            host.Frames(1 + Settle);
-            output.WriteLine((button == 1 ? "right-dragged " : "dragged ") + what + " from " + Num(from.x) + "," + Num(from.y) + " to " + Num(to.x) + "," + Num(to.y));
+            GUIHost.QueueMouseUp(to, button, modifiers);
+            host.Frames(1);
+            foreach (KeyCode k in held) Host.KeyUp(k);
+            host.Frames(Settle);
+            output.WriteLine(new[] { "dragged ", "right-dragged ", "middle-dragged " }[button] + what + " from " + Num(from.x) + "," + Num(from.y) + " to " + Num(to.x) + "," + Num(to.y) +
+                (held.Count > 0 ? " with " + modifiers.ToString().Replace(", ", "+").ToLowerInvariant() : ""));
         }
 
-        // The mouse wheel over a point: lines > 0 scroll down (a scroll view moves 20 px a line).
+        // The mouse wheel over a point: lines > 0 scroll down (a scroll view moves 20 px a line). IMGUI's wheel event and
+        // Input.mouseScrollDelta both get it, with opposite signs as in the engine (Input's y > 0 scrolls up); the pointer
+        // comes to rest there a frame before the wheel turns.
         void Scroll(string arg) {
             int split = arg.LastIndexOf(' ');
             float lines;
@@ -191,7 +209,9 @@ namespace GameStart {
             if (!Point(arg.Substring(0, split), out at, out what)) return;
             SetHoveredPart(null);
             MoveMouse(at);
+            host.Frames(1);
             GUIHost.QueueScroll(at, new Vector2(0f, lines));
+            Host.MouseScroll(new Vector2(0f, -lines));
             host.Frames(1 + Settle);
             output.WriteLine("scrolled " + Num(lines) + " over " + what + " at " + Num(at.x) + "," + Num(at.y));
         }
@@ -217,13 +237,11 @@ namespace GameStart {
             string last = items[items.Length - 1].Trim();
             if (last.Length == 0 && arg.EndsWith("+", StringComparison.Ordinal)) last = "+";
             for (int i = 0; i < items.Length - 1; i++) {
-                switch (items[i].Trim().ToLowerInvariant()) {
-                    case "ctrl": case "control": modifiers |= EventModifiers.Control; held.Add(KeyCode.LeftControl); break;
-                    case "shift": modifiers |= EventModifiers.Shift; held.Add(KeyCode.LeftShift); break;
-                    case "alt": modifiers |= EventModifiers.Alt; held.Add(KeyCode.LeftAlt); break;
-                    case "cmd": case "command": modifiers |= EventModifiers.Command; held.Add(KeyCode.LeftCommand); break;
-                    default: output.WriteLine("unknown modifier: " + items[i]); return;
-                }
+                EventModifiers flag;
+                KeyCode down;
+                if (!Modifier(items[i], out flag, out down)) { output.WriteLine("unknown modifier: " + items[i]); return; }
+                modifiers |= flag;
+                held.Add(down);
             }
             if (!ParseKey(last, out key)) { output.WriteLine("unknown key: " + last); return; }
             foreach (KeyCode k in held) Host.KeyDown(k);
@@ -233,6 +251,17 @@ namespace GameStart {
             GUIHost.QueueKey(key, Character(key, modifiers), modifiers);
             host.Frames(2 + Settle);
             output.WriteLine("key " + (modifiers == EventModifiers.None ? "" : modifiers.ToString().Replace(", ", "+") + "+") + key);
+        }
+
+        // A modifier by name: its IMGUI flag and the left key of the pair.
+        static bool Modifier(string name, out EventModifiers flag, out KeyCode key) {
+            switch (name.Trim().ToLowerInvariant()) {
+                case "ctrl": case "control": flag = EventModifiers.Control; key = KeyCode.LeftControl; return true;
+                case "shift": flag = EventModifiers.Shift; key = KeyCode.LeftShift; return true;
+                case "alt": flag = EventModifiers.Alt; key = KeyCode.LeftAlt; return true;
+                case "cmd": case "command": flag = EventModifiers.Command; key = KeyCode.LeftCommand; return true;
+                default: flag = EventModifiers.None; key = KeyCode.None; return false;
+            }
         }
 
         static char Character(KeyCode key, EventModifiers modifiers) {

@@ -34,6 +34,17 @@ public class MeasureJobTests
     }
 
     [Fact]
+    public void ShiftHeldWhilePlacingPutsTheEndPinOnAnAxisFromTheFirst()
+    {
+        using (var game = new GameRun())
+        {
+            string output = game.Run("Sample", "click Measure length", "drop fuelTank", "drag shift @960,637 @960,660", "screen", "craft");
+            Assert.Contains("Box \"23.863 m\"", Screens(output)[0]);
+            Assert.Contains("pos = 0,13.2625,-24.5016632", output);
+        }
+    }
+
+    [Fact]
     public void AngleShowsTheExteriorAndInteriorAngleAtTheSecondPin()
     {
         using (var game = new GameRun())

@@ -60,13 +60,13 @@ public class ViewportJobTests
     }
 
     [Fact]
-    public void TheAxisWidgetLooksAlongAnAxisUntilARightDrag()
+    public void TheAxisWidgetLooksAlongAnAxisZoomsPansAndLeavesOnARightDrag()
     {
         using (var game = new GameRun())
         {
-            string output = game.Run("Sample", "click 3D", "click X", "editor", "drag right @900,600 @1000,620", "editor");
-            Assert.Contains("camera orthographic", After(output, "editor", 1));
-            Assert.Contains("looking (-1,0,0)", After(output, "editor", 1));
+            string output = game.Run("Sample", "click 3D", "click X", "scroll @960,540 -2", "drag right shift @900,600 @1000,620", "editor",
+                "drag right @900,600 @1000,620", "editor");
+            Assert.Contains("camera orthographic size 14.6 at (35,15.5,-2.7) looking (-1,0,0)", After(output, "editor", 1));
             Assert.Contains("camera perspective", After(output, "editor", 2));
         }
     }
@@ -76,8 +76,9 @@ public class ViewportJobTests
     {
         using (var game = new GameRun())
         {
-            string output = game.Run("Sample", "click Settings", "click No shadows in 3D viewport", "click Apply", "click Close", "click 3D", "editor", "click 3D", "editor");
+            string output = game.Run("Sample", "click Settings", "click No shadows in 3D viewport", "click Apply", "click Close", "click 3D", "scroll @960,540 20", "editor", "click 3D", "editor");
             string on = After(output, "editor", 1), off = After(output, "editor", 2);
+            Assert.Contains("camera perspective fov 60 at (0,2,-34.3)", on);
             Assert.Contains("Hangar ambience muted", on);
             Assert.Contains("Hangar light shadows None", on);
             Assert.Contains("part shaders KSP/Unlit", on);

@@ -529,14 +529,18 @@ namespace GameStart {
             output.WriteLine("left-clicked " + Describe(part) + " at " + Num(at.x) + "," + Num(at.y) + " over " + Describe(PartUnder(camera, at)));
         }
 
-        // A screen point (GUI coordinates) where a ray from the camera hits the part first: points of its body's box, the centre first.
+        // A screen point (GUI coordinates) where a ray from the camera hits the part first: points of its body's box (a
+        // sphere's or capsule's: the cube of its diameter about its centre), the centre first.
         static bool SeenAt(Camera camera, Part part, out Vector2 at) {
             at = new Vector2();
             Collider body = part.collider;
             MeshCollider mesh = body as MeshCollider;
             BoxCollider board = body as BoxCollider;
-            if (camera == null || (mesh == null || mesh.sharedMesh == null) && board == null) return false;
-            Bounds box = board != null ? new Bounds(board.center, board.size) : mesh.sharedMesh.bounds;
+            SphereCollider ball = body as SphereCollider;
+            CapsuleCollider pill = body as CapsuleCollider;
+            if (camera == null || (mesh == null || mesh.sharedMesh == null) && board == null && ball == null && pill == null) return false;
+            Bounds box = board != null ? new Bounds(board.center, board.size) : ball != null ? new Bounds(ball.center, Vector3.one * 2f * ball.radius)
+                : pill != null ? new Bounds(pill.center, Vector3.one * 2f * pill.radius) : mesh.sharedMesh.bounds;
             float[] steps = { 0.5f, 0.25f, 0.75f, 0.1f, 0.9f };
             foreach (float y in steps) foreach (float x in steps) foreach (float z in steps) {
                 Vector3 local = box.min + Vector3.Scale(box.size, new Vector3(x, y, z));
@@ -719,7 +723,8 @@ namespace GameStart {
         // What the player sees of the editor beyond the windows: the tool, the view, the UI, sound and shading.
         void EditorState() {
             EditorLogic editor = Editor();
-            output.WriteLine("tool " + (editor.toolsUI != null ? editor.toolsUI.constructionMode.ToString() : "none") + " (" + editor.currentStateName + "); selected " + Describe(EditorLogic.SelectedPart));
+            output.WriteLine("tool " + (editor.toolsUI != null ? editor.toolsUI.constructionMode.ToString() : "none") + " (" + editor.currentStateName + "); selected " + Describe(EditorLogic.SelectedPart) +
+                "; symmetry " + (editor.symmetryMode + 1));
             Camera camera = editor.editorCamera;
             var pointer = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y);
             output.WriteLine("pointer @" + Num(pointer.x) + "," + Num(pointer.y) + " over " + Describe(PartUnder(camera, pointer)));

@@ -115,7 +115,8 @@ public class EditorLogic : EditorLogicBase {
         if (fetch == this) fetch = null;
     }
 
-    // Ctrl+Z and Ctrl+Y step through the undo states; a left click picks, drops or selects a part under the cursor.
+    // Ctrl+Z and Ctrl+Y step through the undo states; X steps the symmetry count up and Shift+X down (1 to 8 parts,
+    // round); a left click picks, drops or selects a part under the cursor.
     private void Update() {
         if (!HighLogic.LoadedSceneIsEditor) return;
         bool control = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
@@ -123,6 +124,8 @@ public class EditorLogic : EditorLogicBase {
             if (Input.GetKeyDown(KeyCode.Z)) RestoreState(-1);
             else if (Input.GetKeyDown(KeyCode.Y)) RestoreState(1);
         }
+        if (!control && Input.GetKeyDown(KeyCode.X) && InputLockManager.IsUnlocked(ControlTypes.EDITOR_SYM_SNAP_UI))
+            symmetryMode = (symmetryMode + (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? 7 : 1)) % 8;
         if (Input.GetMouseButtonDown(0) && editorScreen == EditorScreen.Parts && !PointerOverUi()) ClickWorld();
     }
 

@@ -45,6 +45,17 @@ public class MeasureJobTests
     }
 
     [Fact]
+    public void PinsHoldTheSymmetryAtOneWhilePlacedOrHeldAndGiveItBack()
+    {
+        using (var game = new GameRun())
+        {
+            string output = Run(game, "Sample", new[] { "key x", "key x", "editor", "click Measure length", "editor" }, Length, new[] { "editor", "lclick CraftSettingsRulerMarker_11", "editor" });
+            Assert.Equal(new[] { "3", "1", "3", "1" }, Regex.Matches(output, @"symmetry (\d)").Cast<Match>().Select(m => m.Groups[1].Value));
+            Assert.Contains("over CraftSettingsRulerMarker_11", output);
+        }
+    }
+
+    [Fact]
     public void AngleShowsTheExteriorAndInteriorAngleAtTheSecondPin()
     {
         using (var game = new GameRun())

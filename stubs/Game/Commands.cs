@@ -24,7 +24,7 @@ namespace GameStart {
 
         public static readonly string Help =
             "load <craft|path> · frames <n> · click <text|tooltip|@x,y> · dclick <text|tooltip|@x,y> · drag [right|middle] [shift|ctrl|alt] <text|@x,y> @x,y · scroll <text|@x,y> <lines> · lclick <part> · rclick <part> · pick <part> · drop [part] · select <part> · where <part> · gizmo <[-]x|y|z> <amount> [shift] | gizmo release · " +
-            "delete <part> · panel <parts|actions> · actions [part [item]] · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher · screen [all] · craft · editor · roster · " +
+            "delete <part> · panel <parts|actions> · actions [part [item]] · paw · slide <part> <field|resource> <value> · amount <part> <resource> <text> · key [ctrl+|shift+|alt+|cmd+]<KeyCode> · type <text> · mouse <x> <y> · launcher [hover|out] · screen [all] · craft · editor · roster · " +
             "log [n] · quit   (parts: craft id, name_id, name or title, name#n, root, held; GUI coordinates from the top left)";
 
         // Runs one command line; false when the game should end.
@@ -58,7 +58,7 @@ namespace GameStart {
                     case "key": Key(arg); break;
                     case "type": Type(space < 0 ? "" : raw.Substring(raw.IndexOf(' ') + 1)); break;
                     case "mouse": MouseTo(arg); break;
-                    case "launcher": Launcher(); break;
+                    case "launcher": Launcher(arg); break;
                     case "paw": PartWindows(null); break;
                     case "panel": Panel(arg); break;
                     case "actions": Actions(arg); break;
@@ -284,10 +284,19 @@ namespace GameStart {
             output.WriteLine("typed " + Quote(text));
         }
 
-        void Launcher() {
+        // The toolbar button: a click toggles it; `hover` and `out` are the pointer coming over it and leaving it.
+        void Launcher(string arg) {
             ApplicationLauncher launcher = ApplicationLauncher.Instance;
             ApplicationLauncherButton button = launcher == null ? null : launcher.appList.LastOrDefault(b => b != null);
             if (button == null) { output.WriteLine("no launcher button"); return; }
+            bool hover = arg.Equals("hover", StringComparison.OrdinalIgnoreCase);
+            if (hover || arg.Equals("out", StringComparison.OrdinalIgnoreCase)) {
+                button.HostHover(hover);
+                host.Frames(Settle);
+                output.WriteLine("launcher button " + (hover ? "hovered" : "left"));
+                return;
+            }
+            if (arg.Length > 0) { output.WriteLine("usage: launcher [hover|out]"); return; }
             button.HostClick();
             host.Frames(Settle);
             output.WriteLine("launcher button " + (button.IsOn ? "on" : "off"));

@@ -34,6 +34,28 @@ public class MeasureJobTests
     }
 
     [Fact]
+    public void ShiftHeldWhilePlacingPutsTheEndPinOnAnAxisFromTheFirst()
+    {
+        using (var game = new GameRun())
+        {
+            string output = game.Run("Sample", "click Measure length", "drop fuelTank", "drag shift @960,637 @960,660", "screen", "craft");
+            Assert.Contains("Box \"23.863 m\"", Screens(output)[0]);
+            Assert.Contains("pos = 0,13.2625,-24.5016632", output);
+        }
+    }
+
+    [Fact]
+    public void PinsHoldTheSymmetryAtOneWhilePlacedOrHeldAndGiveItBack()
+    {
+        using (var game = new GameRun())
+        {
+            string output = Run(game, "Sample", new[] { "key x", "key x", "editor", "click Measure length", "editor" }, Length, new[] { "editor", "lclick CraftSettingsRulerMarker_11", "editor" });
+            Assert.Equal(new[] { "3", "1", "3", "1" }, Regex.Matches(output, @"symmetry (\d)").Cast<Match>().Select(m => m.Groups[1].Value));
+            Assert.Contains("over CraftSettingsRulerMarker_11", output);
+        }
+    }
+
+    [Fact]
     public void AngleShowsTheExteriorAndInteriorAngleAtTheSecondPin()
     {
         using (var game = new GameRun())

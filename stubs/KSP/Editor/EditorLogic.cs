@@ -126,7 +126,17 @@ public class EditorLogic : EditorLogicBase {
         }
         if (!control && Input.GetKeyDown(KeyCode.X) && InputLockManager.IsUnlocked(ControlTypes.EDITOR_SYM_SNAP_UI))
             symmetryMode = (symmetryMode + (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? 7 : 1)) % 8;
+        if (!SelectedPartIsAttachedOrNone() && !PointerOverUi()) FollowPointer();
         if (Input.GetMouseButtonDown(0) && editorScreen == EditorScreen.Parts && !PointerOverUi()) ClickWorld();
+    }
+
+    // A held part follows the pointer: onto the craft part under it, else along the pointer's ray at its distance.
+    private void FollowPointer() {
+        Camera camera = editorCamera != null ? editorCamera : Camera.main;
+        if (camera == null) return;
+        if (pickPart(-1, true, false) != null) { selectedPart.transform.position = lastPickPoint; return; }
+        Ray ray = camera.ScreenPointToRay(Input.mousePosition);
+        selectedPart.transform.position = ray.GetPoint(Vector3.Distance(ray.origin, selectedPart.transform.position));
     }
 
     private bool SelectedPartIsAttachedOrNone() { return selectedPart == null || ship.parts.Contains(selectedPart); }

@@ -39,8 +39,8 @@ public class MeasureJobTests
         using (var game = new GameRun())
         {
             string output = game.Run("Sample", "click Measure length", "drop fuelTank", "drag shift @960,637 @960,660", "screen", "craft");
-            Assert.Contains("Box \"23.863 m\"", Screens(output)[0]);
-            Assert.Contains("pos = 0,13.2625,-24.5016632", output);
+            Assert.Contains("Box \"1.854 m\"", Screens(output)[0]);
+            Assert.Contains("pos = 0,11.4086838,-0.638439834", output);
         }
     }
 

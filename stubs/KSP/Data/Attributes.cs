@@ -11,9 +11,6 @@ public class KSPField : Attribute {
     public bool isPersistant;
     public string category = "";
     public bool advancedTweakable;
-    public string groupName = "";
-    public string groupDisplayName = "";
-    public bool groupStartCollapsed;
 }
 
 [AttributeUsage(AttributeTargets.Method)]
@@ -126,7 +123,6 @@ public abstract class UI_Control : Attribute {
     public bool controlEnabled = true;
     public bool affectSymCounterparts = true;
     public Callback<BaseField, object> onFieldChanged;
-    public Callback<BaseField, object> onSymmetryFieldChanged;
 }
 
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]

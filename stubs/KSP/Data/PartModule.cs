@@ -121,11 +121,6 @@ public class PartModuleList : IEnumerable<PartModule> {
 
     public int IndexOf(PartModule module) { return modules.IndexOf(module); }
 
-    public T GetModule<T>() where T : class {
-        foreach (PartModule m in modules) if (m is T typed) return typed;
-        return null;
-    }
-
     public List<T> GetModules<T>() where T : class {
         List<T> result = new List<T>();
         foreach (PartModule m in modules) if (m is T typed) result.Add(typed);

@@ -104,8 +104,6 @@ public class FlightLog
     public List<Entry> Entries = new List<Entry>();
     public int Flight;
 
-    public void AddEntry(string type, string target) { Entries.Add(new Entry(Flight, type, target)); }
-
     // An entry is saved as "<flight> = <type>,<target>", the target left out when empty.
     public void Save(ConfigNode node) {
         node.AddValue("flight", Flight.ToString(CultureInfo.InvariantCulture));

@@ -14,8 +14,6 @@ public class ModuleEngines : PartModule
     public bool allowShutdown = true;
     [KSPField(guiActiveEditor = false)]
     public bool allowRestart = true;
-    [KSPField(guiActiveEditor = false)]
-    public bool throttleLocked;
     [KSPField(isPersistant = true, guiActiveEditor = false)]
     public bool staged;
     [KSPField(isPersistant = true, guiActiveEditor = false)]

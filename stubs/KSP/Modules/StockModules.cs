@@ -22,8 +22,6 @@ public class ModuleDecouple : ModuleDecouplerBase
 {
     [KSPField(guiActiveEditor = false)]
     public string explosiveNodeID = "";
-    [KSPField(guiActiveEditor = false)]
-    public bool isOmniDecoupler;
 }
 
 public class ModuleAnchoredDecoupler : ModuleDecouplerBase
@@ -105,12 +103,6 @@ public class ModuleJettison : PartModule
 {
     [KSPField(guiActiveEditor = false)]
     public string jettisonName = "";
-    [KSPField(guiActiveEditor = false)]
-    public string bottomNodeName = "";
-    [KSPField(guiActiveEditor = false)]
-    public float jettisonForce = 5f;
-    [KSPField(guiActiveEditor = false)]
-    public float jettisonedObjectMass = 0.1f;
     [KSPField(isPersistant = true, guiActiveEditor = false)]
     public bool isJettisoned;
     [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "Shroud")]

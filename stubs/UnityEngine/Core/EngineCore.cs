@@ -23,7 +23,7 @@ namespace UnityEngine {
         // ---- messages ----
 
         internal sealed class Messages {
-            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationFocus;
+            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnGUI, OnDisable, OnDestroy;
             public int Order;
         }
 
@@ -36,8 +36,7 @@ namespace UnityEngine {
             m = new Messages {
                 Awake = Find(type, "Awake"), OnEnable = Find(type, "OnEnable"), Start = Find(type, "Start"),
                 Update = Find(type, "Update"), LateUpdate = Find(type, "LateUpdate"), FixedUpdate = Find(type, "FixedUpdate"),
-                OnGUI = Find(type, "OnGUI"), OnDisable = Find(type, "OnDisable"), OnDestroy = Find(type, "OnDestroy"),
-                OnApplicationFocus = Find(type, "OnApplicationFocus", typeof(bool))
+                OnGUI = Find(type, "OnGUI"), OnDisable = Find(type, "OnDisable"), OnDestroy = Find(type, "OnDestroy")
             };
             var order = (DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder), true);
             m.Order = order == null ? 0 : order.order;
@@ -425,11 +424,6 @@ namespace UnityEngine {
                 Debug.LogException(e);
             }
             Event.current = null;
-        }
-
-        internal static void SendFocus(bool focused) {
-            foreach (MonoBehaviour mb in Behaviours())
-                if (mb.m_OnEnableCalled && !mb.m_Destroyed) Call(mb, For(mb).OnApplicationFocus, focused);
         }
 
         // ---- scenes ----

@@ -1,5 +1,5 @@
 // Stand-in for Unity's engine (UnityEngine): the public hooks the start program and the tests use to run
-// the engine: one frame at a time in Unity's order, input, focus, quit, scene change and reset.
+// the engine: one frame at a time in Unity's order, input, quit, scene change and reset.
 using System;
 
 namespace UnityEngine {
@@ -37,13 +37,6 @@ namespace UnityEngine {
         public static void MouseMove(Vector2 screenPos) { Input.Enqueue(new Input.Queued { kind = Input.QueuedKind.Move, value = screenPos }); }
         // Input.mouseScrollDelta for one frame (y > 0 scrolls up).
         public static void MouseScroll(Vector2 delta) { Input.Enqueue(new Input.Queued { kind = Input.QueuedKind.Scroll, value = delta }); }
-
-        // Application.isFocused, and OnApplicationFocus(bool) to the active behaviours.
-        public static void SetFocus(bool focused) {
-            if (Application.isFocused == focused) return;
-            Application.isFocused = focused;
-            EngineCore.SendFocus(focused);
-        }
 
         // Scene change: destroys now every root object not kept by DontDestroyOnLoad or HideFlags.DontSave.
         public static void DestroyScene() { EngineCore.DestroyScene(false); }

@@ -109,17 +109,6 @@ namespace UnityEngine {
             return new Vector3((clip.x / clip.w + 1f) * 0.5f * pixelWidth, (clip.y / clip.w + 1f) * 0.5f * pixelHeight, -view.z);
         }
 
-        public Vector3 ScreenToWorldPoint(Vector3 position) {
-            Vector3 near, far;
-            ViewRay(position, out near, out far);
-            float span = far.z - near.z;
-            float t = span == 0f ? 0f : (-position.z - near.z) / span;
-            return cameraToWorldMatrix.MultiplyPoint3x4(near + (far - near) * t);
-        }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position) =>
-            ScreenToWorldPoint(new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z));
-
         // Starts on the near plane, as Unity's does.
         public Ray ScreenPointToRay(Vector3 pos) {
             Vector3 near, far;

@@ -12,8 +12,6 @@ namespace UnityEngine.EventSystems {
 
         public bool IsPointerOverGameObject() => HostPointerOverGameObject;
 
-        public void SetSelectedGameObject(GameObject selected) { currentSelectedGameObject = selected; }
-
         protected virtual void OnEnable() { if (current == null) current = this; }
         protected virtual void OnDisable() { if (current == this) current = null; }
     }

@@ -14,7 +14,6 @@ namespace UnityEngine.Rendering {
 namespace UnityEngine {
     public sealed class Shader : Object {
         static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
-        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
 
         // Any name gives a holder; the same name gives the same shader.
         public static Shader Find(string name) {
@@ -25,12 +24,6 @@ namespace UnityEngine {
                 shaders[name] = shader;
             }
             return shader;
-        }
-
-        public static int PropertyToID(string name) {
-            int id;
-            if (!ids.TryGetValue(name, out id)) { id = ids.Count + 1; ids[name] = id; }
-            return id;
         }
     }
 
@@ -79,7 +72,6 @@ namespace UnityEngine {
         public string GetTag(string tag, bool searchFallbacks) { string v; return tags.TryGetValue(tag, out v) ? v : ""; }
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         public bool SetPass(int pass) => shader != null;
 

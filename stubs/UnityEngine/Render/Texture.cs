@@ -1,6 +1,5 @@
 // Stand-in for Unity's engine (UnityEngine): textures that hold their pixels, render targets, image decoding and encoding.
 using System;
-using System.Collections.Generic;
 using System.IO;
 
 namespace UnityEngine {
@@ -76,17 +75,10 @@ namespace UnityEngine {
 
         static float Quantize(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f) / 255f;
 
-        public Color GetPixel(int x, int y) {
-            x = Math.Min(Math.Max(x, 0), width - 1); y = Math.Min(Math.Max(y, 0), height - 1);
-            return pixels[y * width + x];
-        }
-
         public void SetPixel(int x, int y, Color color) {
             if (x < 0 || y < 0 || x >= width || y >= height) return;
             pixels[y * width + x] = Store(color);
         }
-
-        public Color[] GetPixels() => (Color[])pixels.Clone();
 
         public Color32[] GetPixels32() {
             var result = new Color32[pixels.Length];
@@ -179,7 +171,6 @@ namespace UnityEngine {
     }
 
     public class RenderTexture : Texture {
-        static readonly List<RenderTexture> temporaries = new List<RenderTexture>();
         bool created;
 
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
@@ -203,25 +194,6 @@ namespace UnityEngine {
         public bool IsCreated() => created;
 
         public void Release() { created = false; pixels = null; }
-
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) {
-            for (int i = 0; i < temporaries.Count; i++) {
-                RenderTexture free = temporaries[i];
-                if (free != null && free.width == width && free.height == height && free.depth == depthBuffer && free.format == format) {
-                    temporaries.RemoveAt(i);
-                    return free;
-                }
-            }
-            var texture = new RenderTexture(width, height, depthBuffer, format);
-            texture.Create();
-            return texture;
-        }
-
-        public static void ReleaseTemporary(RenderTexture temp) {
-            if (temp != null && !temporaries.Contains(temp)) temporaries.Add(temp);
-        }
 
         // Rendering with nothing drawn clears the target to the camera's background.
         internal void Clear(Color color) {

@@ -40,8 +40,6 @@ namespace UnityEngine.UI {
     public class InputField : MonoBehaviour {
         public string text { get; set; } = "";
         public bool isFocused { get; private set; }
-        public void ActivateInputField() { isFocused = true; }
-        public void DeactivateInputField() { isFocused = false; }
     }
 
     public class Slider : MonoBehaviour {
@@ -59,7 +57,5 @@ namespace TMPro {
     public class TMP_InputField : UnityEngine.MonoBehaviour {
         public string text { get; set; } = "";
         public bool isFocused { get; private set; }
-        public void ActivateInputField() { isFocused = true; }
-        public void DeactivateInputField() { isFocused = false; }
     }
 }

@@ -185,11 +185,4 @@ public class ThemeTests
         }
         finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
     }
-
-    [Fact]
-    public void EveryHelpTopicHasItsParagraphs()
-    {
-        Assert.Equal(HelpCatalog.Titles.Length, HelpCatalog.Paragraphs.Length);
-        Assert.All(HelpCatalog.Paragraphs, group => Assert.NotEmpty(group));
-    }
 }

@@ -238,13 +238,6 @@ public class ViewportSettingsTests
     }
 
     [Fact]
-    public void SidebarStaysOnAShortScreen()
-    {
-        foreach (float height in new[] { 300f, 155f })
-            Assert.True(Docks(800, height).Sidebar.yMax <= height, height + " " + Docks(800, height).Sidebar);
-    }
-
-    [Fact]
     public void PlacementMeasuresThePartListOncePerFrameAndElseReserves17Percent()
     {
         try

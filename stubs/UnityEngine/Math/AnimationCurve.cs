@@ -1,6 +1,5 @@
-// Stand-in for Unity's engine (UnityEngine): Keyframe, WeightedMode and AnimationCurve. Evaluate is
-// linear between neighbouring keys (the plug-in writes chord tangents, which make Unity's curve a
-// straight line per segment) and holds the end values outside the keys.
+// Stand-in for Unity's engine (UnityEngine): Keyframe, WeightedMode and AnimationCurve. Evaluate is a
+// cubic Hermite curve between neighbouring keys and holds the end values outside the keys.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -65,10 +64,14 @@ namespace UnityEngine {
             if (time <= m_Keys[0].time) return m_Keys[0].value;
             for (int i = 1; i < count; i++) {
                 Keyframe a = m_Keys[i - 1], b = m_Keys[i];
-                if (time <= b.time) {
-                    double span = (double)b.time - a.time;
-                    return span <= 0 ? b.value : (float)(a.value + ((double)b.value - a.value) * ((double)time - a.time) / span);
-                }
+                if (time > b.time) continue;
+                double span = (double)b.time - a.time;
+                if (span <= 0) return b.value;
+                // An infinite tangent on either side steps: the left key's value holds up to the right key.
+                if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return time < b.time ? a.value : b.value;
+                // The left key's out-tangent and the right key's in-tangent, scaled by the time between the keys.
+                double t = ((double)time - a.time) / span, t2 = t * t, t3 = t2 * t;
+                return (float)((2 * t3 - 3 * t2 + 1) * a.value + (t3 - 2 * t2 + t) * span * a.outTangent + (3 * t2 - 2 * t3) * b.value + (t3 - t2) * span * b.inTangent);
             }
             return m_Keys[count - 1].value;
         }

@@ -177,8 +177,8 @@ public class EditorBounds : MonoBehaviour {
 // Keeps the view centred on the part of the screen the editor panels leave free; drawing is the engine's, so nothing shifts here.
 public class CameraOffCenter : MonoBehaviour { }
 
-// The VAB orbit camera: right drag turns heading and pitch (radians) around a pivot at scrollHeight above endPos,
-// the wheel moves the pivot up and down, Shift+wheel zooms.
+// The VAB orbit camera: right drag turns heading and pitch (radians) around a pivot over endPos at the height
+// scrollHeight, the wheel moves the pivot up and down, Shift+wheel zooms.
 public class VABCamera : MonoBehaviour {
     public float distance = 35f, startDistance = 35f, minDistance = 5f, maxDistance = 100f;
     public float minHeight = 2f, maxHeight = 60f, scrollHeight = 15f, clampedScrollHeight = 15f, startHeight = 15f;
@@ -229,14 +229,14 @@ public class VABCamera : MonoBehaviour {
         scrollHeight = Mathf.Clamp(scrollHeight, minHeight, maxHeight);
         clampedScrollHeight = scrollHeight;
         endRot = Quaternion.AngleAxis(camHdg * Mathf.Rad2Deg, Vector3.up) * Quaternion.AngleAxis(camPitch * Mathf.Rad2Deg, Vector3.right);
-        Vector3 center = endPos + Vector3.up * clampedScrollHeight;
+        Vector3 center = new Vector3(endPos.x, clampedScrollHeight, endPos.z);
         if (pivot != null) pivot.transform.position = center;
         transform.SetPositionAndRotation(center - endRot * Vector3.forward * distance, endRot);
     }
 }
 
-// The SPH orbit camera: right drag turns heading and pitch, middle drag pans the pivot (within maxDisplaceX/Z, faster
-// when far), the wheel zooms and Shift+wheel moves the pivot up and down.
+// The SPH orbit camera: its pivot as the VAB's plus the pan offset; right drag turns heading and pitch, middle drag
+// pans the pivot (within maxDisplaceX/Z, faster when far), the wheel zooms and Shift+wheel moves the pivot up and down.
 public class SPHCamera : MonoBehaviour {
     public float distance = 35f, startDistance = 35f, minDistance = 5f, maxDistance = 120f;
     public float minHeight = 2f, maxHeight = 50f, scrollHeight = 8f, clampedScrollHeight = 8f, startHeight = 8f;
@@ -298,7 +298,7 @@ public class SPHCamera : MonoBehaviour {
         offset.z = Mathf.Clamp(offset.z, -maxDisplaceZ, maxDisplaceZ);
         offset.y = 0f;
         endRot = Quaternion.AngleAxis(camHdg * Mathf.Rad2Deg, Vector3.up) * Quaternion.AngleAxis(camPitch * Mathf.Rad2Deg, Vector3.right);
-        Vector3 center = endPos + offset + Vector3.up * clampedScrollHeight;
+        Vector3 center = new Vector3(endPos.x, clampedScrollHeight, endPos.z) + offset;
         if (pivot != null) pivot.transform.position = center;
         transform.SetPositionAndRotation(center - endRot * Vector3.forward * distance, endRot);
     }

@@ -64,10 +64,10 @@ public class ViewportJobTests
     {
         using (var game = new GameRun())
         {
-            string output = game.Run("Sample", "click 3D", "click X", "editor", "drag right @900,600 @1000,620", "editor");
-            Assert.Contains("camera orthographic", After(output, "editor", 1));
-            Assert.Contains("looking (-1,0,0)", After(output, "editor", 1));
-            Assert.Contains("camera perspective", After(output, "editor", 2));
+            string output = game.Run("Sample", "click 3D", "click X", "editor", "drag right @900,600 @1000,600", "editor");
+            Assert.Contains("camera orthographic size 20.2 at (35,15,0) looking (-1,0,0)", After(output, "editor", 1));
+            // The orbit resumes around the axis view's centre, at its height.
+            Assert.Contains("camera perspective fov 60 at (30.7,15,-16.8)", After(output, "editor", 2));
         }
     }
 

@@ -47,13 +47,16 @@ public class EditorDriver : MonoBehaviour {
         foreach (string clip in new[] { "partGrabClip", "partReleaseClip", "attachClip", "deletePartClip", "cannotPlaceClip", "tweakGrabClip", "tweakReleaseClip", "reRootClip" })
             typeof(EditorLogic).GetField(clip).SetValue(logic, new AudioClip { name = clip });
 
-        // The top bar as the game lays it out at 1920x1080: the panel buttons at the top left, the name field
-        // in the middle (x, y from the top left of the screen).
-        ScreenRect(logic.shipNameField.gameObject, 880f, 4f, 300f, 28f);
+        // The editor's screen canvas: the top bar, anchored to the top left of the screen, the panel buttons at the
+        // left, the name field in the middle (x, y from the top left as at 1920x1080), and the part action windows.
+        GameObject ui = new GameObject("EditorUI");
+        ui.AddComponent<RectTransform>();
+        ui.AddComponent<Canvas>();
+        ScreenRect(logic.shipNameField.gameObject, ui.transform, 880f, 4f, 300f, 28f);
         string[] buttons = { "partPanelBtn", "actionPanelBtn", "crewPanelBtn", "cargoPanelBtn", "switchEditorBtn" };
         for (int i = 0; i < buttons.Length; i++)
-            typeof(EditorLogic).GetField(buttons[i]).SetValue(logic, ScreenRect(new GameObject(buttons[i]), 306f + 36f * i, 2f, 32f, 32f));
-        new GameObject("UIPartActionController").AddComponent<UIPartActionController>();
+            typeof(EditorLogic).GetField(buttons[i]).SetValue(logic, ScreenRect(new GameObject(buttons[i]), ui.transform, 306f + 36f * i, 2f, 32f, 32f));
+        ui.AddComponent<UIPartActionController>();
         new GameObject("EditorActionGroups").AddComponent<EditorActionGroups>();
         if (KSP.UI.UIMasterController.Instance == null) {
             GameObject master = new GameObject("UIMaster");
@@ -94,11 +97,12 @@ public class EditorDriver : MonoBehaviour {
         sound.Play();
     }
 
-    static RectTransform ScreenRect(GameObject item, float x, float y, float width, float height) {
+    static RectTransform ScreenRect(GameObject item, Transform canvas, float x, float y, float width, float height) {
         RectTransform rect = item.AddComponent<RectTransform>();
-        rect.pivot = new Vector2(0f, 1f);
+        rect.SetParent(canvas, false);
+        rect.pivot = rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
         rect.sizeDelta = new Vector2(width, height);
-        rect.position = new Vector3(x, Screen.height - y, 0f);
+        rect.anchoredPosition = new Vector2(x, -y);
         return rect;
     }
 }

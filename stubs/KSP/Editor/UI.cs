@@ -182,7 +182,7 @@ public class UIPartActionController : MonoBehaviour {
         UIPartActionWindow open = windows.Find(w => w != null && w.part == part);
         if (open != null) { open.Close(); return; }
         GameObject holder = new GameObject("UIPartActionWindow");
-        holder.AddComponent<RectTransform>();
+        holder.AddComponent<RectTransform>().SetParent(transform, false);
         UIPartActionWindow window = holder.AddComponent<UIPartActionWindow>();
         window.Setup(part, UIPartActionWindow.DisplayType.Selected, HighLogic.LoadedSceneIsEditor ? UI_Scene.Editor : UI_Scene.Flight);
         windows.Add(window);

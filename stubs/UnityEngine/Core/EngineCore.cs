@@ -362,6 +362,7 @@ namespace UnityEngine {
         internal static void RunFrame() {
             Time.Advance();
             Input.BeginFrame();
+            Canvas.FitScreen();
             RunStarts();
             while (s_FixedTime + FixedStep <= Time.s_Time + 1e-9) {
                 s_FixedTime += FixedStep;

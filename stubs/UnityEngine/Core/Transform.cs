@@ -1,5 +1,5 @@
 // Stand-in for Unity's engine (UnityEngine): Transform with a real parent/child hierarchy and world/local
-// pose, RectTransform (size and corners) and RectTransformUtility.
+// pose, RectTransform (size, point anchors and corners) and RectTransformUtility.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -132,10 +132,36 @@ namespace UnityEngine {
     public sealed class RectTransform : Transform {
         public enum Axis { Horizontal, Vertical }
 
+        Vector2 m_SizeDelta, m_Pivot = new Vector2(0.5f, 0.5f);
+
         internal RectTransform() { }
 
-        public Vector2 sizeDelta { get; set; }
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 sizeDelta { get { return m_SizeDelta; } set { Resize(value, m_Pivot); } }
+        public Vector2 pivot { get { return m_Pivot; } set { Resize(m_SizeDelta, value); } }
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+
+        // The pivot's place from the anchors' point in the parent's rect (the point between anchorMin and anchorMax at the pivot).
+        public Vector2 anchoredPosition {
+            get { Vector2 a = AnchorPoint(); return new Vector2(m_LocalPosition.x - a.x, m_LocalPosition.y - a.y); }
+            set { Vector2 a = AnchorPoint(); m_LocalPosition = new Vector3(a.x + value.x, a.y + value.y, m_LocalPosition.z); }
+        }
+
+        Vector2 AnchorPoint() {
+            RectTransform parent = m_Parent as RectTransform;
+            if (parent == null) return new Vector2();
+            Rect r = parent.rect;
+            return new Vector2(r.x + r.width * (anchorMin.x + (anchorMax.x - anchorMin.x) * m_Pivot.x), r.y + r.height * (anchorMin.y + (anchorMax.y - anchorMin.y) * m_Pivot.y));
+        }
+
+        // A new size or pivot keeps each child rect at its anchored position, as the engine's layout does.
+        void Resize(Vector2 size, Vector2 pivot) {
+            var kept = new List<KeyValuePair<RectTransform, Vector2>>();
+            foreach (Transform child in m_Children) if (child is RectTransform rect) kept.Add(new KeyValuePair<RectTransform, Vector2>(rect, rect.anchoredPosition));
+            m_SizeDelta = size;
+            m_Pivot = pivot;
+            foreach (var child in kept) child.Key.anchoredPosition = child.Value;
+        }
 
         public Rect rect {
             get { Vector2 size = sizeDelta, p = pivot; return new Rect(-p.x * size.x, -p.y * size.y, size.x, size.y); }

@@ -1,10 +1,21 @@
-// Stand-in for Unity's uGUI (UnityEngine.UI, Canvas) and TextMeshPro (TMPro): plain holders for the members the plug-in reads.
+// Stand-in for Unity's uGUI (UnityEngine.UI, Canvas) and TextMeshPro (TMPro): plain holders for the members the plug-in reads;
+// a root overlay canvas covers the screen.
 namespace UnityEngine {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
     public sealed class Canvas : Behaviour {
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
+
+        // Before each frame a root overlay canvas covers the screen (in pixels), so its children follow their anchors.
+        internal static void FitScreen() {
+            foreach (Canvas canvas in Object.FindObjectsOfType<Canvas>()) {
+                RectTransform rect = canvas.transform as RectTransform;
+                if (canvas.renderMode != RenderMode.ScreenSpaceOverlay || rect == null || rect.parent != null) continue;
+                rect.sizeDelta = new Vector2(Screen.width, Screen.height);
+                rect.position = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+            }
+        }
     }
 
     public sealed class CanvasRenderer : Component {

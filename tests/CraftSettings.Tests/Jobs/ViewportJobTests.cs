@@ -47,8 +47,10 @@ public class ViewportJobTests
     {
         using (var game = new GameRun())
         {
-            game.Run("Sample", "click Settings", "click 1920 × 1080  ▼", "click 1600 × 900", "click Borderless window  ▼", "click Windowed",
-                "click Advanced tweakables", "click m/t  ▼", "click ft/lb", "click Apply");
+            string output = game.Run("Sample", "click Settings", "click 1920 × 1080  ▼", "click 1600 × 900", "click Borderless window  ▼", "click Windowed",
+                "click Advanced tweakables", "click m/t  ▼", "click ft/lb", "click Apply", "click Close", "click File");
+            // The header stays beside the top bar at the new size.
+            Assert.Contains("clicked Button \"File\" at 551,18", output);
             string data = Path.Combine(game.Root, "GameData", "CraftHelper", "PluginData");
             string display = File.ReadAllText(Path.Combine(data, "display.cfg"));
             Assert.Contains("width = 1600", display);

@@ -1,4 +1,5 @@
-// Stand-in for Unity's UI event system (UnityEngine.EventSystems): the current EventSystem and the input-module methods the plug-in patches.
+// Stand-in for Unity's UI event system (UnityEngine.EventSystems): the current EventSystem, whether the pointer is over
+// uGUI, and the input-module methods the plug-in patches.
 using System.Runtime.CompilerServices;
 
 namespace UnityEngine.EventSystems {
@@ -7,10 +8,26 @@ namespace UnityEngine.EventSystems {
 
         public GameObject currentSelectedGameObject { get; private set; }
 
-        // Host hook: whether the pointer is over a uGUI object; nothing here lays out uGUI, so it stays false unless set.
-        public bool HostPointerOverGameObject { get; set; }
+        int rayFrame = -1;
+        bool pointerOver;
+        readonly Vector3[] corners = new Vector3[4];
 
-        public bool IsPointerOverGameObject() => HostPointerOverGameObject;
+        // The pointer's raycast, once a frame: is an active rect of a screen canvas (not the canvas itself) under the pointer?
+        public bool IsPointerOverGameObject() {
+            if (rayFrame == Time.frameCount) return pointerOver;
+            rayFrame = Time.frameCount;
+            pointerOver = false;
+            Vector3 pointer = Input.mousePosition;
+            foreach (Canvas canvas in FindObjectsOfType<Canvas>()) {
+                if (canvas.renderMode != RenderMode.ScreenSpaceOverlay || !canvas.enabled) continue;
+                foreach (RectTransform rect in canvas.GetComponentsInChildren<RectTransform>(false)) {
+                    if (rect == canvas.transform) continue;
+                    rect.GetWorldCorners(corners);
+                    if (pointer.x >= corners[0].x && pointer.x <= corners[2].x && pointer.y >= corners[0].y && pointer.y <= corners[2].y) pointerOver = true;
+                }
+            }
+            return pointerOver;
+        }
 
         protected virtual void OnEnable() { if (current == null) current = this; }
         protected virtual void OnDisable() { if (current == this) current = null; }

@@ -59,6 +59,18 @@ public class PropertyJobTests
     }
 
     [Fact]
+    public void PickingPassesOverAClickOnAStockPartWindow()
+    {
+        using (var game = new GameRun())
+        {
+            // The left hinge's window covers the right half of the tank.
+            string output = game.Run("Sample", "rclick hinge.01#2", "click Edit", "click Part properties", "click @968,600", "screen", "click @950,600", "screen");
+            Assert.DoesNotContain("FL-T400 Fuel Tank", After(output, "screen"));
+            Assert.Contains("Label \"FL-T400 Fuel Tank\"", After(output, "screen", 2));
+        }
+    }
+
+    [Fact]
     public void ResetPutsThePartsOwnValuesBackOnItAndItsCounterparts()
     {
         using (var game = new GameRun())

@@ -106,7 +106,6 @@ namespace GameStart {
                 output.WriteLine("usage: mouse <x> <y>");
                 return;
             }
-            SetHoveredPart(null);
             MoveMouse(new Vector2(x, y));
             host.Frames(Settle);
             output.WriteLine("mouse " + Num(x) + "," + Num(y));
@@ -141,7 +140,6 @@ namespace GameStart {
             Vector2 at;
             string what;
             if (!Point(text, out at, out what)) return;
-            SetHoveredPart(null);
             MoveMouse(at);
             for (int n = 1; n <= count; n++) {
                 Host.MouseButton(0, true);
@@ -163,7 +161,6 @@ namespace GameStart {
             string what, unused;
             if (split < 0) { output.WriteLine("usage: drag [right] <text|@x,y> @x,y"); return; }
             if (!Point(arg.Substring(0, split), out from, out what) || !Point(arg.Substring(split + 1), out to, out unused)) return;
-            SetHoveredPart(null);
             MoveMouse(from);
             host.Frames(1);
             Host.MouseButton(button, true);
@@ -189,7 +186,6 @@ namespace GameStart {
             string what;
             if (split < 0 || !float.TryParse(arg.Substring(split + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out lines)) { output.WriteLine("usage: scroll <text|@x,y> <lines>"); return; }
             if (!Point(arg.Substring(0, split), out at, out what)) return;
-            SetHoveredPart(null);
             MoveMouse(at);
             GUIHost.QueueScroll(at, new Vector2(0f, lines));
             host.Frames(1 + Settle);
@@ -445,9 +441,6 @@ namespace GameStart {
                 " up " + VectorText(part.transform.rotation * Vector3.up));
         }
 
-        // Mouse.HoveredPart is the game's part under the pointer.
-        static void SetHoveredPart(Part part) { Mouse.HoveredPart = part; }
-
         // The nearest part a ray from the editor camera through a screen point (GUI coordinates) hits, as the game's
         // part picking does; parts without a collider are never hit.
         static Part PartUnder(Camera camera, Vector2 gui) {
@@ -497,7 +490,7 @@ namespace GameStart {
             Host.MouseButton(0, false);
             GUIHost.QueueMouseUp(at, 0);
             host.Frames(1 + Settle);
-            output.WriteLine("left-clicked " + Describe(part) + " at " + Num(at.x) + "," + Num(at.y) + " over " + Describe(PartUnder(camera, at)));
+            output.WriteLine("left-clicked " + Describe(part) + " at " + Num(at.x) + "," + Num(at.y) + " over " + Describe(Mouse.HoveredPart));
         }
 
         // A screen point (GUI coordinates) where a ray from the camera hits the part first: points of its body's box, the centre first.
@@ -519,36 +512,30 @@ namespace GameStart {
             return false;
         }
 
-        // A short right click on a part: the pointer moves onto it and the right button goes down and up over two frames.
-        // When the part can be hit there (it has a collider), the game's own mouse-up handling picks it; otherwise the part
-        // action controller takes the click on the hovered part through its host hook in the frame of the release.
+        // A short right click on a part: the pointer moves onto a point where the part is seen (its aim point first) and the
+        // right button goes down and up over two frames; the game opens the window of the part its ray hits there, and a
+        // click whose ray misses the part opens nothing.
         void RightClick(string text) {
             Part part = RequirePart(text);
             if (part == null) return;
             UIPartActionController controller = UIPartActionController.Instance;
             if (controller == null) { output.WriteLine("no part action controller"); return; }
             Camera camera = Editor().editorCamera != null ? Editor().editorCamera : Camera.main;
-            bool hit = false;
             if (camera != null) {
                 Vector3 screen = camera.WorldToScreenPoint(AimPoint(part));
                 var at = new Vector2(screen.x, UnityEngine.Screen.height - screen.y);
-                Part under = screen.z > 0f ? PartUnder(camera, at) : null;
+                Vector2 seen;
                 // Another part in front of the aim point: a point of the part's own body that the player sees instead.
-                if (under != null && under != part && SeenAt(camera, part, out at)) under = part;
-                hit = under == part;
+                if (PartUnder(camera, at) != part && SeenAt(camera, part, out seen)) at = seen;
                 // The pointer comes to rest there before the button goes down, so the camera's right drag does not turn it.
-                if (screen.z > 0f && (hit || under == null)) { MoveMouse(at); host.Frames(1); }
+                if (screen.z > 0f) { MoveMouse(at); host.Frames(1); }
             }
-            SetHoveredPart(hit ? part : null);
             Host.MouseButton(1, true);
             host.Frames(1);
             Host.MouseButton(1, false);
-            host.Frames(1);
-            SetHoveredPart(part);
-            if (!hit) controller.HostRightClick(part);
-            host.Frames(Settle);
+            host.Frames(1 + Settle);
             bool open = controller.windows.Any(w => w != null && w.part == part);
-            output.WriteLine("right-clicked " + Describe(part) + "; part window " + (open ? "open" : "closed"));
+            output.WriteLine("right-clicked " + Describe(part) + " over " + Describe(Mouse.HoveredPart) + "; part window " + (open ? "open" : "closed"));
         }
 
         // Where a part shows on screen (GUI coordinates): the centre and box of its enabled renderers' world bounds, or
@@ -693,7 +680,7 @@ namespace GameStart {
             output.WriteLine("tool " + (editor.toolsUI != null ? editor.toolsUI.constructionMode.ToString() : "none") + " (" + editor.currentStateName + "); selected " + Describe(EditorLogic.SelectedPart));
             Camera camera = editor.editorCamera;
             var pointer = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y);
-            output.WriteLine("pointer @" + Num(pointer.x) + "," + Num(pointer.y) + " over " + Describe(PartUnder(camera, pointer)));
+            output.WriteLine("pointer @" + Num(pointer.x) + "," + Num(pointer.y) + " over " + Describe(Mouse.HoveredPart));
             if (camera != null) {
                 Transform t = camera.transform;
                 output.WriteLine("camera " + (camera.orthographic ? "orthographic size " + Num(camera.orthographicSize) : "perspective fov " + Num(camera.fieldOfView)) +

@@ -115,9 +115,11 @@ public class EditorLogic : EditorLogicBase {
         if (fetch == this) fetch = null;
     }
 
-    // Ctrl+Z and Ctrl+Y step through the undo states; a left click picks, drops or selects a part under the cursor.
+    // The part under the pointer; Ctrl+Z and Ctrl+Y step through the undo states; a left click picks, drops or selects
+    // a part under the cursor.
     private void Update() {
         if (!HighLogic.LoadedSceneIsEditor) return;
+        Mouse.HoveredPart = PartUnderPointer();
         bool control = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
         if (control && InputLockManager.IsUnlocked(ControlTypes.EDITOR_UNDO_REDO) && SelectedPartIsAttachedOrNone()) {
             if (Input.GetKeyDown(KeyCode.Z)) RestoreState(-1);
@@ -147,6 +149,19 @@ public class EditorLogic : EditorLogicBase {
             return;
         }
         SelectPart(hit);
+    }
+
+    // The part whose collider a ray from the editor camera through the pointer hits first, or null.
+    private Part PartUnderPointer() {
+        Camera camera = editorCamera != null ? editorCamera : Camera.main;
+        if (camera == null) return null;
+        Part best = null;
+        float nearest = float.MaxValue;
+        foreach (RaycastHit hit in Physics.RaycastAll(camera.ScreenPointToRay(Input.mousePosition), 100000f)) {
+            Part part = hit.collider == null ? null : hit.collider.GetComponentInParent<Part>();
+            if (part != null && hit.distance < nearest) { nearest = hit.distance; best = part; }
+        }
+        return best;
     }
 
     // The part under the cursor (the nearest hit of a ray from the editor camera), or null. The held part is never picked.

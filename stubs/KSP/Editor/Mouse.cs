@@ -2,7 +2,7 @@
 using UnityEngine;
 
 public static class Mouse {
-    // The game sets this from its own raycast each frame; the host sets it when it points at a part.
+    // The part under the pointer: the editor sets it from its own ray each frame.
     public static Part HoveredPart;
 }
 

@@ -147,11 +147,10 @@ namespace KSP.UI {
     }
 }
 
-// Opens and closes the part action windows: a right click (mouse up) on a part toggles the part's window.
+// Opens and closes the part action windows: a right click (mouse up) on the hovered part toggles the part's window.
 public class UIPartActionController : MonoBehaviour {
     public static UIPartActionController Instance { get; private set; }
     public List<UIPartActionWindow> windows = new List<UIPartActionWindow>();
-    private Part clickTarget;
 
     private void Awake() { Instance = this; }
     private void OnDestroy() { if (Instance == this) Instance = null; }
@@ -163,16 +162,7 @@ public class UIPartActionController : MonoBehaviour {
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void TrySelect() {
-        Part part = clickTarget;
-        if (part == null) {
-            Camera camera = EditorLogic.fetch != null && EditorLogic.fetch.editorCamera != null ? EditorLogic.fetch.editorCamera : Camera.main;
-            if (camera == null) return;
-            float nearest = float.MaxValue;
-            foreach (RaycastHit hit in Physics.RaycastAll(camera.ScreenPointToRay(Input.mousePosition), 100000f)) {
-                Part hitPart = hit.collider == null ? null : hit.collider.GetComponentInParent<Part>();
-                if (hitPart != null && hit.distance < nearest) { nearest = hit.distance; part = hitPart; }
-            }
-        }
+        Part part = Mouse.HoveredPart;
         if (part != null) HandleMouseClick(part);
     }
 
@@ -186,13 +176,6 @@ public class UIPartActionController : MonoBehaviour {
         UIPartActionWindow window = holder.AddComponent<UIPartActionWindow>();
         window.Setup(part, UIPartActionWindow.DisplayType.Selected, HighLogic.LoadedSceneIsEditor ? UI_Scene.Editor : UI_Scene.Flight);
         windows.Add(window);
-    }
-
-    // Host hook: a right click on the part (through TrySelect, as the game's mouse up would).
-    public void HostRightClick(Part part) {
-        clickTarget = part;
-        try { TrySelect(); }
-        finally { clickTarget = null; }
     }
 }
 

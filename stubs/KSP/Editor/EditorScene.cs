@@ -47,13 +47,16 @@ public class EditorDriver : MonoBehaviour {
         foreach (string clip in new[] { "partGrabClip", "partReleaseClip", "attachClip", "deletePartClip", "cannotPlaceClip", "tweakGrabClip", "tweakReleaseClip", "reRootClip" })
             typeof(EditorLogic).GetField(clip).SetValue(logic, new AudioClip { name = clip });
 
-        // The top bar as the game lays it out at 1920x1080: the panel buttons at the top left, the name field
-        // in the middle (x, y from the top left of the screen).
-        ScreenRect(logic.shipNameField.gameObject, 880f, 4f, 300f, 28f);
+        // The editor's screen canvas: the top bar, anchored to the top left of the screen, the panel buttons at the
+        // left, the name field in the middle (x, y from the top left as at 1920x1080), and the part action windows.
+        GameObject ui = new GameObject("EditorUI");
+        ui.AddComponent<RectTransform>();
+        ui.AddComponent<Canvas>();
+        ScreenRect(logic.shipNameField.gameObject, ui.transform, 880f, 4f, 300f, 28f);
         string[] buttons = { "partPanelBtn", "actionPanelBtn", "crewPanelBtn", "cargoPanelBtn", "switchEditorBtn" };
         for (int i = 0; i < buttons.Length; i++)
-            typeof(EditorLogic).GetField(buttons[i]).SetValue(logic, ScreenRect(new GameObject(buttons[i]), 306f + 36f * i, 2f, 32f, 32f));
-        new GameObject("UIPartActionController").AddComponent<UIPartActionController>();
+            typeof(EditorLogic).GetField(buttons[i]).SetValue(logic, ScreenRect(new GameObject(buttons[i]), ui.transform, 306f + 36f * i, 2f, 32f, 32f));
+        ui.AddComponent<UIPartActionController>();
         new GameObject("EditorActionGroups").AddComponent<EditorActionGroups>();
         if (KSP.UI.UIMasterController.Instance == null) {
             GameObject master = new GameObject("UIMaster");
@@ -94,11 +97,12 @@ public class EditorDriver : MonoBehaviour {
         sound.Play();
     }
 
-    static RectTransform ScreenRect(GameObject item, float x, float y, float width, float height) {
+    static RectTransform ScreenRect(GameObject item, Transform canvas, float x, float y, float width, float height) {
         RectTransform rect = item.AddComponent<RectTransform>();
-        rect.pivot = new Vector2(0f, 1f);
+        rect.SetParent(canvas, false);
+        rect.pivot = rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
         rect.sizeDelta = new Vector2(width, height);
-        rect.position = new Vector3(x, Screen.height - y, 0f);
+        rect.anchoredPosition = new Vector2(x, -y);
         return rect;
     }
 }
@@ -177,8 +181,8 @@ public class EditorBounds : MonoBehaviour {
 // Keeps the view centred on the part of the screen the editor panels leave free; drawing is the engine's, so nothing shifts here.
 public class CameraOffCenter : MonoBehaviour { }
 
-// The VAB orbit camera: right drag turns heading and pitch (radians) around a pivot at scrollHeight above endPos,
-// the wheel moves the pivot up and down, Shift+wheel zooms.
+// The VAB orbit camera: right drag turns heading and pitch (radians) around a pivot over endPos at the height
+// scrollHeight, the wheel moves the pivot up and down, Shift+wheel zooms.
 public class VABCamera : MonoBehaviour {
     public float distance = 35f, startDistance = 35f, minDistance = 5f, maxDistance = 100f;
     public float minHeight = 2f, maxHeight = 60f, scrollHeight = 15f, clampedScrollHeight = 15f, startHeight = 15f;
@@ -229,14 +233,14 @@ public class VABCamera : MonoBehaviour {
         scrollHeight = Mathf.Clamp(scrollHeight, minHeight, maxHeight);
         clampedScrollHeight = scrollHeight;
         endRot = Quaternion.AngleAxis(camHdg * Mathf.Rad2Deg, Vector3.up) * Quaternion.AngleAxis(camPitch * Mathf.Rad2Deg, Vector3.right);
-        Vector3 center = endPos + Vector3.up * clampedScrollHeight;
+        Vector3 center = new Vector3(endPos.x, clampedScrollHeight, endPos.z);
         if (pivot != null) pivot.transform.position = center;
         transform.SetPositionAndRotation(center - endRot * Vector3.forward * distance, endRot);
     }
 }
 
-// The SPH orbit camera: right drag turns heading and pitch, middle drag pans the pivot (within maxDisplaceX/Z, faster
-// when far), the wheel zooms and Shift+wheel moves the pivot up and down.
+// The SPH orbit camera: its pivot as the VAB's plus the pan offset; right drag turns heading and pitch, middle drag
+// pans the pivot (within maxDisplaceX/Z, faster when far), the wheel zooms and Shift+wheel moves the pivot up and down.
 public class SPHCamera : MonoBehaviour {
     public float distance = 35f, startDistance = 35f, minDistance = 5f, maxDistance = 120f;
     public float minHeight = 2f, maxHeight = 50f, scrollHeight = 8f, clampedScrollHeight = 8f, startHeight = 8f;
@@ -298,7 +302,7 @@ public class SPHCamera : MonoBehaviour {
         offset.z = Mathf.Clamp(offset.z, -maxDisplaceZ, maxDisplaceZ);
         offset.y = 0f;
         endRot = Quaternion.AngleAxis(camHdg * Mathf.Rad2Deg, Vector3.up) * Quaternion.AngleAxis(camPitch * Mathf.Rad2Deg, Vector3.right);
-        Vector3 center = endPos + offset + Vector3.up * clampedScrollHeight;
+        Vector3 center = new Vector3(endPos.x, clampedScrollHeight, endPos.z) + offset;
         if (pivot != null) pivot.transform.position = center;
         transform.SetPositionAndRotation(center - endRot * Vector3.forward * distance, endRot);
     }

@@ -1,10 +1,21 @@
-// Stand-in for Unity's uGUI (UnityEngine.UI, Canvas) and TextMeshPro (TMPro): plain holders for the members the plug-in reads.
+// Stand-in for Unity's uGUI (UnityEngine.UI, Canvas) and TextMeshPro (TMPro): plain holders for the members the plug-in reads;
+// a root overlay canvas covers the screen.
 namespace UnityEngine {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
     public sealed class Canvas : Behaviour {
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
+
+        // Before each frame a root overlay canvas covers the screen (in pixels), so its children follow their anchors.
+        internal static void FitScreen() {
+            foreach (Canvas canvas in Object.FindObjectsOfType<Canvas>()) {
+                RectTransform rect = canvas.transform as RectTransform;
+                if (canvas.renderMode != RenderMode.ScreenSpaceOverlay || rect == null || rect.parent != null) continue;
+                rect.sizeDelta = new Vector2(Screen.width, Screen.height);
+                rect.position = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+            }
+        }
     }
 
     public sealed class CanvasRenderer : Component {
@@ -40,8 +51,6 @@ namespace UnityEngine.UI {
     public class InputField : MonoBehaviour {
         public string text { get; set; } = "";
         public bool isFocused { get; private set; }
-        public void ActivateInputField() { isFocused = true; }
-        public void DeactivateInputField() { isFocused = false; }
     }
 
     public class Slider : MonoBehaviour {
@@ -59,7 +68,5 @@ namespace TMPro {
     public class TMP_InputField : UnityEngine.MonoBehaviour {
         public string text { get; set; } = "";
         public bool isFocused { get; private set; }
-        public void ActivateInputField() { isFocused = true; }
-        public void DeactivateInputField() { isFocused = false; }
     }
 }

@@ -47,8 +47,10 @@ public class ViewportJobTests
     {
         using (var game = new GameRun())
         {
-            game.Run("Sample", "click Settings", "click 1920 × 1080  ▼", "click 1600 × 900", "click Borderless window  ▼", "click Windowed",
-                "click Advanced tweakables", "click m/t  ▼", "click ft/lb", "click Apply");
+            string output = game.Run("Sample", "click Settings", "click 1920 × 1080  ▼", "click 1600 × 900", "click Borderless window  ▼", "click Windowed",
+                "click Advanced tweakables", "click m/t  ▼", "click ft/lb", "click Apply", "click Close", "click File");
+            // The header stays beside the top bar at the new size.
+            Assert.Contains("clicked Button \"File\" at 551,18", output);
             string data = Path.Combine(game.Root, "GameData", "CraftHelper", "PluginData");
             string display = File.ReadAllText(Path.Combine(data, "display.cfg"));
             Assert.Contains("width = 1600", display);
@@ -65,9 +67,10 @@ public class ViewportJobTests
         using (var game = new GameRun())
         {
             string output = game.Run("Sample", "click 3D", "click X", "scroll @960,540 -2", "drag right shift @900,600 @1000,620", "editor",
-                "drag right @900,600 @1000,620", "editor");
+                "drag right @900,600 @1000,600", "editor");
             Assert.Contains("camera orthographic size 14.6 at (35,15.5,-2.7) looking (-1,0,0)", After(output, "editor", 1));
-            Assert.Contains("camera perspective", After(output, "editor", 2));
+            // The orbit resumes around the axis view's panned centre, at its height and zoomed distance.
+            Assert.Contains("camera perspective fov 60 at (22.2,15.5,-14.8)", After(output, "editor", 2));
         }
     }
 

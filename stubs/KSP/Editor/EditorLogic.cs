@@ -133,12 +133,15 @@ public class EditorLogic : EditorLogicBase {
 
     // A held part follows the pointer: onto the craft part under it, else along the pointer's ray at its distance.
     private void FollowPointer() {
-        Camera camera = editorCamera != null ? editorCamera : Camera.main;
+        Camera camera = ViewCamera;
         if (camera == null) return;
         if (pickPart(-1, true, false) != null) { selectedPart.transform.position = lastPickPoint; return; }
         Ray ray = camera.ScreenPointToRay(Input.mousePosition);
         selectedPart.transform.position = ray.GetPoint(Vector3.Distance(ray.origin, selectedPart.transform.position));
     }
+
+    // The camera the editor is seen through: its own, else the main one.
+    private Camera ViewCamera { get { return editorCamera != null ? editorCamera : Camera.main; } }
 
     private bool SelectedPartIsAttachedOrNone() { return selectedPart == null || ship.parts.Contains(selectedPart); }
 
@@ -165,7 +168,7 @@ public class EditorLogic : EditorLogicBase {
 
     // The part whose collider a ray from the editor camera through the pointer hits first, or null.
     private Part PartUnderPointer() {
-        Camera camera = editorCamera != null ? editorCamera : Camera.main;
+        Camera camera = ViewCamera;
         if (camera == null) return null;
         Part best = null;
         float nearest = float.MaxValue;
@@ -179,7 +182,7 @@ public class EditorLogic : EditorLogicBase {
     // The part under the cursor (the nearest hit of a ray from the editor camera), or null. The held part is never picked.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private Part pickPart(int layerMask, bool pickRooted, bool pickRootIfFrozen) {
-        Camera camera = editorCamera != null ? editorCamera : Camera.main;
+        Camera camera = ViewCamera;
         if (camera == null) return null;
         Ray ray = camera.ScreenPointToRay(Input.mousePosition);
         Part best = null;
@@ -307,7 +310,7 @@ public class EditorLogic : EditorLogicBase {
         Part part = ShipConstruction.CreatePart(partInfo);
         part.craftID = ShipConstruction.NewCraftID(ship.parts);
         part.persistentId = NewPersistentId();
-        Camera camera = editorCamera != null ? editorCamera : Camera.main;
+        Camera camera = ViewCamera;
         Vector3 position = camera != null ? camera.transform.position + camera.transform.rotation * Vector3.forward * 10f : Vector3.zero;
         part.transform.SetPositionAndRotation(position, vesselRotation);
         part.initRotation = vesselRotation;
@@ -629,7 +632,7 @@ public class EditorLogic : EditorLogicBase {
     }
 
     private Vector3 SurfacePoint(Part target) {
-        Camera camera = editorCamera != null ? editorCamera : Camera.main;
+        Camera camera = ViewCamera;
         Vector3 center = target.transform.position;
         Vector3 toCamera = camera != null ? camera.transform.position - center : -Vector3.forward;
         toCamera.y = 0f;

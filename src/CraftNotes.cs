@@ -54,7 +54,7 @@ namespace CraftSettings
     {
         string text = "";
         Vector2 scroll;
-        bool loaded, dirty, reportedFailure;
+        bool loaded, dirty, reportedFailure, loadFailed;
         float saveAt;
 
         private string NotesPath
@@ -78,6 +78,8 @@ namespace CraftSettings
             }
             catch (Exception ex)
             {
+                // Saving stays off so the unread file is not overwritten.
+                loadFailed = true;
                 ReportFailure("load", ex);
             }
         }
@@ -121,7 +123,7 @@ namespace CraftSettings
 
         private void Flush()
         {
-            if (!dirty) return;
+            if (!dirty || loadFailed) return;
             try
             {
                 CraftNotesStorage.Save(NotesPath, text);

@@ -339,7 +339,7 @@ namespace CraftSettings
                             // UVs are scaled, rotated and offset, then V is flipped. For example,
                             // (0.25, 0.5) with offset (0.1, 0.1) and no rotation or scaling gives
                             // (0.35, 0.4).
-                            Vector2 uv = new Vector2((float)(Math.Cos(angle) * su - Math.Sin(angle) * sv + surface.offset[0]), (float)(1 - (Math.Sin(angle) * su + Math.Cos(angle) * sv + surface.offset[1])));
+                            Vector2 uv = new Vector2((float)(Math.Cos(angle) * su + Math.Sin(angle) * sv + surface.offset[0]), (float)(1 - (-Math.Sin(angle) * su + Math.Cos(angle) * sv + surface.offset[1])));
                             data.positions.Add(p); data.positions.Add(p); data.normals.Add(n); data.normals.Add(-n); data.uv.Add(uv); data.uv.Add(uv);
                         }
                         int indexAccessor = Int(primitive, "indices", -1);

@@ -257,22 +257,22 @@ namespace CraftSettings
 			if (GUILayout.Button(reverse ? historyReverseSort : historyNormalSort, historySortStyle, GUILayout.Width(26f), GUILayout.Height(26f))) pendingReverse = !reverse;
 			GUILayout.EndHorizontal();
 			float viewHeight = Mathf.Max(50f, height - 36f);
-			Rect invoked = GUILayoutUtility.GetRect(width, viewHeight, GUILayout.Width(width), GUILayout.Height(viewHeight));
-			BeginHistoryHover(invoked);
+			Rect viewport = GUILayoutUtility.GetRect(width, viewHeight, GUILayout.Width(width), GUILayout.Height(viewHeight));
+			BeginHistoryHover(viewport);
 			EnsureLayout(width - 17f, historyTitleStyle, historyResourceStyle);
 			// Nothing is drawn until the first commit fills the roster.
-			if (rows.Length == 0) { GUI.Label(invoked, L10n.Text(owner == null || owner.parts.Count == 0 ? "기체를 불러오세요." : "기록 준비 중"), GUI.skin.label); return; }
+			if (rows.Length == 0) { GUI.Label(viewport, L10n.Text(owner == null || owner.parts.Count == 0 ? "기체를 불러오세요." : "기록 준비 중"), GUI.skin.label); return; }
 			Vector2 position = currentScroll;
 			// Clamped to the content height minus the view height. With offsets ending at 500 and
 			// a 300 px view, y stays within 0..200; content shorter than the view clamps to 0.
-			position.y = Mathf.Clamp(position.y, 0f, Mathf.Max(0f, offsets[offsets.Length - 1] - invoked.height));
-			position = GUI.BeginScrollView(invoked, position, new Rect(0f, 0f, width - 17f, offsets[offsets.Length - 1]), false, false);
+			position.y = Mathf.Clamp(position.y, 0f, Mathf.Max(0f, offsets[offsets.Length - 1] - viewport.height));
+			position = GUI.BeginScrollView(viewport, position, new Rect(0f, 0f, width - 17f, offsets[offsets.Length - 1]), false, false);
 			// Cards are drawn and hover targets recorded only on Repaint. Offsets already fix the
 			// scroll extent, so other events need no per-row controls.
 			if (Event.current.type == EventType.Repaint) {
-				DrawGroupBars(position.y, invoked.height);
+				DrawGroupBars(position.y, viewport.height);
 				int first = FirstVisible(position.y);
-				for (int index = first; index < rows.Length && offsets[index] < position.y + invoked.height; ++index) {
+				for (int index = first; index < rows.Length && offsets[index] < position.y + viewport.height; ++index) {
 					Row row = rows[index];
 					CraftHistoryPart part = row.difference.Part;
 					Rect card = new Rect(7f, offsets[index] + 2f, width - 26f, offsets[index + 1] - offsets[index] - 4f);

@@ -36,12 +36,12 @@ var kerbal = GetComponent<KerbalPropertiesWindow>();
 if (kerbal != null && kerbal.PointerOverWindow()) return true;
 var measurement = GetComponent<MeasurementPropertiesWindow>();
 if (measurement != null && measurement.PointerOverWindow()) return true;
-var calculator = GetComponent<MeasurementWindow>();
-if (calculator != null && calculator.PointerOverWindow()) return true;
+var measurementDock = GetComponent<MeasurementWindow>();
+if (measurementDock != null && measurementDock.PointerOverWindow()) return true;
 var reference = GetComponent<ReferenceImageController>();
 if (reference != null && reference.PointerOverWindow()) return true;
-var calculators = GetComponent<KalControllerWindow>();
-if (calculators != null && calculators.PointerOverWindow()) return true;
+var kal = GetComponent<KalControllerWindow>();
+if (kal != null && kal.PointerOverWindow()) return true;
 var settings = GetComponent<EditorSettingsWindow>();
 // While any of these windows is under the pointer, the widget reports no hover and those windows
 // keep the click.

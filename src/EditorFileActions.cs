@@ -263,9 +263,9 @@ namespace CraftSettings
             using (Stream input = typeof(NativeCraftSaveDialog).Assembly.GetManifestResourceStream("CraftHelper.SaveDialogHelper.exe"))
             {
                 if (input == null) throw new IOException("CraftHelper save dialog helper is missing. Reinstall the updated mod.");
-                using (var first = new MemoryStream()) {
-                    input.CopyTo(first);
-                    byte[] bytes = first.ToArray();
+                using (var buffer = new MemoryStream()) {
+                    input.CopyTo(buffer);
+                    byte[] bytes = buffer.ToArray();
                     // The written file is read back and hashed. A mismatch throws before the
                     // helper is ever started.
                     File.WriteAllBytes(path, bytes);
@@ -273,7 +273,7 @@ namespace CraftSettings
                     using (FileStream written = File.OpenRead(path)) {
                         byte[] expected = sha.ComputeHash(bytes), actual = sha.ComputeHash(written);
                         if (expected.Length != actual.Length) throw new IOException("Save dialog helper verification failed.");
-                        for (int item = 0; item < expected.Length; item++) if (expected[item] != actual[item]) throw new IOException("Save dialog helper verification failed.");
+                        for (int i = 0; i < expected.Length; i++) if (expected[i] != actual[i]) throw new IOException("Save dialog helper verification failed.");
                     }
                 }
             }

@@ -255,8 +255,8 @@ namespace CraftSettings
             // afterwards.
             if (AutomaticPartProperties && !PartOriginRules.IsCraftHelperPart(part))
             {
-                var editor_window = window.GetComponent<PartPropertyEditor>();
-                if (editor_window != null) editor_window.OpenForPart(part);
+                var partEditor = window.GetComponent<PartPropertyEditor>();
+                if (partEditor != null) partEditor.OpenForPart(part);
             }
             return true;
         }

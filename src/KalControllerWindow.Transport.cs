@@ -26,7 +26,7 @@ namespace CraftSettings {
                 Rect bounds = transport.Panel;
                 GUI.WindowFunction draw = delegate(int windowId) {
                     IconTooltipUi.BeginWindow(windowId, transport.Panel.width, transport.Panel.height);
-                    Color gui = GUI.color;
+                    Color previousColor = GUI.color;
                     GUI.color = new Color(0.19f, 0.205f, 0.23f, 0.7f);
                     // The lighter band ends 4 px above the ruler. The darker band covers the rest,
                     // and a 1 px divider sits just above it.
@@ -36,7 +36,7 @@ namespace CraftSettings {
                                              transport.Panel.height - transport.Ruler.y + 4), Texture2D.whiteTexture);
                     GUI.color = new Color(0.36f, 0.39f, 0.44f, 0.8f);
                     GUI.DrawTexture(new Rect(0, transport.Ruler.y - 5, transport.Panel.width, 1), Texture2D.whiteTexture);
-                    GUI.color = gui;
+                    GUI.color = previousColor;
                     DrawTransport(windowId);
                     IconTooltipUi.EndWindow(windowId);
                     // Called after every control has handled the event.
@@ -163,9 +163,9 @@ namespace CraftSettings {
                     if (ReferenceEquals(candidate, controller))
                         style.normal.background = style.onNormal.background;
                     float maxWidth = Mathf.Max(1, contentWidth - 18);
-                    UFS width = (string value) => style.CalcSize(new GUIContent(value)).x;
+                    UFS measure = (string value) => style.CalcSize(new GUIContent(value)).x;
                     // The caption is shortened to fit, and the full text is kept as the tooltip.
-                    string shown = KalCaption.Fit(raw, maxWidth, width);
+                    string shown = KalCaption.Fit(raw, maxWidth, measure);
                     if (GUI.Button(row, new GUIContent(shown, raw), style)) {
                         SelectController(candidate);
                         menu = 0;

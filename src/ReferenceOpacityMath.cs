@@ -226,10 +226,10 @@ namespace CraftSettings
                 // Clears selections in the other tools so only one of them is selecting at a time.
                 PartPropertyEditor properties = GetComponent<PartPropertyEditor>();
                 if (properties != null) properties.CancelSelection();
-                ReferenceImageController pasteSource = GetComponent<ReferenceImageController>();
-                if (pasteSource != null) pasteSource.CancelSelection();
-                KalControllerWindow snapSource = GetComponent<KalControllerWindow>();
-                if (snapSource != null) snapSource.CancelSelection();
+                ReferenceImageController references = GetComponent<ReferenceImageController>();
+                if (references != null) references.CancelSelection();
+                KalControllerWindow kal = GetComponent<KalControllerWindow>();
+                if (kal != null) kal.CancelSelection();
                 // FocusControl is only valid while a GUI event is being processed.
                 if (Event.current != null) GUI.FocusControl(null);
             }
@@ -274,10 +274,10 @@ namespace CraftSettings
                 return;
             }
             RulerController ruler = GetComponent<RulerController>();
-            KalControllerWindow snapSource = GetComponent<KalControllerWindow>();
+            KalControllerWindow kal = GetComponent<KalControllerWindow>();
             Part heldPart = EditorLogic.SelectedPart;
             if ((ruler != null && ruler.IsPlacing) ||
-                (snapSource != null && snapSource.SelectionActive) ||
+                (kal != null && kal.SelectionActive) ||
                 (heldPart != null && EditorLogic.fetch != null && EditorLogic.fetch.ship != null &&
                  !EditorLogic.fetch.ship.parts.Contains(heldPart)))
             {
@@ -368,13 +368,13 @@ namespace CraftSettings
                 markedRotation = target.part.transform.rotation;
                 markedWidth = target.width;
                 markedHistory = target.sliceOperations;
-                Vector2 continueMouse = new Vector2(Input.mousePosition.x,
+                Vector2 mouse = new Vector2(Input.mousePosition.x,
                     Screen.height - Input.mousePosition.y);
                 // Places the window 20 px below and right of the cursor, clamped so it stays on
                 // screen.
-                options.x = Mathf.Clamp(continueMouse.x + 20f, 0f,
+                options.x = Mathf.Clamp(mouse.x + 20f, 0f,
                     Mathf.Max(0f, Screen.width - options.width));
-                options.y = Mathf.Clamp(continueMouse.y + 20f, 0f,
+                options.y = Mathf.Clamp(mouse.y + 20f, 0f,
                     Mathf.Max(0f, Screen.height - options.height));
                 return;
             }
@@ -467,14 +467,14 @@ namespace CraftSettings
             // The left/top (or generic negative) label always goes on the first button. The
             // negative label always maps to mode 1 and the positive to mode 0; only the button
             // order swaps.
-            bool negativeKeep = negative == "왼쪽 제거" || negative == "위쪽 제거" ||
+            bool negativeFirst = negative == "왼쪽 제거" || negative == "위쪽 제거" ||
                 negative == "음의 방향 제거";
             GUILayout.BeginArea(new Rect(10f, 45f, options.width - 20f, 58f));
             GUILayout.BeginHorizontal();
-            if (Ui.Button(negativeKeep ? negative : positive, GUILayout.Height(30f)))
-                ApplyCut(negativeKeep ? 1 : 0, firstPoint);
-            if (Ui.Button(negativeKeep ? positive : negative, GUILayout.Height(30f)))
-                ApplyCut(negativeKeep ? 0 : 1, firstPoint);
+            if (Ui.Button(negativeFirst ? negative : positive, GUILayout.Height(30f)))
+                ApplyCut(negativeFirst ? 1 : 0, firstPoint);
+            if (Ui.Button(negativeFirst ? positive : negative, GUILayout.Height(30f)))
+                ApplyCut(negativeFirst ? 0 : 1, firstPoint);
             GUILayout.EndHorizontal();
             GUILayout.EndArea();
             // The drag area leaves the rightmost 42 px free for the close button.

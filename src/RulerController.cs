@@ -1387,8 +1387,8 @@ namespace CraftSettings
                 var frame = AngleFrame();
                 var pinRotation = PinRotation(frame);
                 SetRotation(vertex, pinRotation);
-                var anglePart = vertex.FindModuleImplementing<ModuleCraftRulerMarker>();
-                StorePlane(anglePart, vertex.transform.position, frame * Vector3.forward, frame * Vector3.right);
+                var vertexMarker = vertex.FindModuleImplementing<ModuleCraftRulerMarker>();
+                StorePlane(vertexMarker, vertex.transform.position, frame * Vector3.forward, frame * Vector3.right);
                 for (int index = 1; index <= 2; index++)
                 {
                     var availablePart = PartLoader.getPartInfoByName(PartName);
@@ -1424,7 +1424,7 @@ namespace CraftSettings
                     marker.endpoint = index;
                     marker.colorIndex = pairColor;
                     marker.tool = 1;
-                    CopyPlane(anglePart, marker);
+                    CopyPlane(vertexMarker, marker);
                     marker.RefreshAppearance();
                 }
                 Message = "각도기 배치 완료. Move(2)로 2번 끝 핀을 움직여 각도를 측정하세요.";
@@ -1432,8 +1432,8 @@ namespace CraftSettings
             catch (Exception exception)
             {
                 deletingGroup = true;
-                foreach (var created1 in created.Where(p => p != null).OrderByDescending(PinDepth))
-                    DeletePin(created1);
+                foreach (var pin in created.Where(p => p != null).OrderByDescending(PinDepth))
+                    DeletePin(pin);
                 if (vertex != null) DeletePin(vertex);
                 deletingGroup = false;
                 Message = "각도기 배치를 취소했습니다: " + exception.Message;
@@ -1850,9 +1850,9 @@ namespace CraftSettings
                     Vector3 normal = vertex.part.transform.up;
                     if (threePoint)
                     {
-                        var first1 = group.First(m => m.endpoint == 2);
+                        var third = group.First(m => m.endpoint == 2);
                         Vector3 cross = Vector3.Cross(reference.part.transform.position - vertex.part.transform.position,
-                            first1.part.transform.position - vertex.part.transform.position);
+                            third.part.transform.position - vertex.part.transform.position);
                         normal = cross.normalized;
                         if (normal.sqrMagnitude < 1e-6f) normal = vertex.part.transform.up;
                     }
@@ -2587,14 +2587,14 @@ namespace CraftSettings
                 Part.parent = target;
                 Part.potentialParent = target;
                 if (!target.children.Contains(Part)) target.children.Add(Part);
-                bool noParent = target != parent || nodes.Any(BlocksParent);
+                bool surfaceAttach = target != parent || nodes.Any(BlocksParent);
                 foreach (var node in nodes)
-                    if (!noParent && node.attachedPart == null)
+                    if (!surfaceAttach && node.attachedPart == null)
                     {
                         node.attachedPart = Part;
                         node.attachedPartId = Part.craftID;
                     }
-                if (noParent)
+                if (surfaceAttach)
                 {
                     Part.attachMode = AttachModes.SRF_ATTACH;
                     foreach (var node in Part.attachNodes)

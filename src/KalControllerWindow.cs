@@ -167,7 +167,7 @@ namespace CraftSettings
             ShipConstruct ship=HighLogic.LoadedSceneIsEditor&&EditorLogic.fetch!=null?EditorLogic.fetch.ship:null;
             // A selected controller whose part has left the ship forces a roster rebuild, even
             // inside the refresh interval.
-            bool detached=(UnityEngine.Object)controller!=null&&(ship==null||ship.parts==null||!ship.parts.Contains(controller.part));
+            bool detached=controller!=null&&(ship==null||ship.parts==null||!ship.parts.Contains(controller.part));
             if(!force&&ReferenceEquals(ship,controllerRosterShip)&&!detached)
             {
                 // Rebuilds are limited to one every 0.15 s and are skipped while both windows are

@@ -326,8 +326,7 @@ namespace CraftSettings {
                 foreach (var action in controller.ControlledActions)
                     if (action != null)
                         foreach (float rawTime in action.times) {
-                            float value = rawTime;
-                            float x = ruler.x + ruler.width * Mathf.Clamp01(value);
+                            float x = ruler.x + ruler.width * Mathf.Clamp01(rawTime);
                             GUI.color = new Color(0.84f, 0.69f, 0.43f, 0.7f);
                             GUI.DrawTexture(new Rect(x - 1, ruler.y + 34, 3, 5), Texture2D.whiteTexture);
                         }
@@ -429,7 +428,7 @@ namespace CraftSettings {
         /// </summary>
         static float Number(string text)
         { double value; if (!PropertyOverrides.TryNumber(text, out value) || value > float.MaxValue || value < -float.MaxValue) throw new ArgumentException("유한한 숫자를 입력하세요."); return (float)value; }
-        void Backup() { ShipConstruct ship = EditorLogic.fetch.ship; CraftBackup.Save(ship, "BeforeKalEdit"); EditorLogic.fetch.SetBackup(); }
+        void Backup() { CraftBackup.Save(EditorLogic.fetch.ship, "BeforeKalEdit"); EditorLogic.fetch.SetBackup(); }
         /// <summary>
         /// Any error is both shown and logged, with reflection wrappers unwrapped to their inner
         /// message. Success clears the warning.

@@ -151,8 +151,7 @@ namespace CraftSettings
             // the menu.
             if(menu==0)
             {
-                Rect bar=TransportBounds().Panel;
-                return bar.Contains(mouse);
+                return TransportBounds().Panel.Contains(mouse);
             }
             return true;
         }

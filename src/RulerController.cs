@@ -1864,8 +1864,7 @@ namespace CraftSettings
                     StorePlane(vertex, vertex.part.transform.position, normal, direction);
                 }
                 var origin = root.TransformPoint(vertex.planeOrigin);
-                var normalValue = root.TransformDirection(vertex.planeNormal);
-                var normalized = normalValue.normalized;
+                var normalized = root.TransformDirection(vertex.planeNormal).normalized;
                 foreach (var other in group)
                 {
                     if (!other.planeValid) CopyPlane(vertex, other);
@@ -1970,9 +1969,8 @@ namespace CraftSettings
                         : m.endpoint == (marker.tool == 2 ? (marker.endpoint == 1 ? 0 : 1) : 0))));
             if (constraint == null) return;
             snappedMovePart = marker.part;
-            var basis = Basis();
             snappedMovePosition = RulerMath.Constrain(constraint.part.transform.position,
-                marker.part.transform.position, basis);
+                marker.part.transform.position, Basis());
             SetPosition(snappedMovePart, snappedMovePosition);
         }
 

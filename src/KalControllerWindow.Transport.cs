@@ -144,7 +144,7 @@ namespace CraftSettings {
             // Rows are 28 px tall on a 30 px pitch, and the content is 26 px narrower than the
             // menu.
             float contentWidth = Mathf.Max(1, menuRect.width - 26);
-            float contentHeight = Mathf.Max(1, controllers.Count * 30);
+            float contentHeight = Mathf.Max(1, controllers.Count * KalControllerPickerGeometry.RowHeight);
             Rect view = new Rect(4, 4,
                                  Mathf.Max(1, menuRect.width - 8),
                                  Mathf.Max(1, menuRect.height - 8));
@@ -155,7 +155,7 @@ namespace CraftSettings {
                 for (int i = 0; i < controllers.Count; i++) {
                     ModuleRoboticController candidate = controllers[i];
                     string raw = ControllerCaption(candidate, true);
-                    Rect row = new Rect(0, i * 30, contentWidth, 28);
+                    Rect row = new Rect(0, i * KalControllerPickerGeometry.RowHeight, contentWidth, 28);
                     GUIStyle style = new GUIStyle(GUI.skin.button) {
                         alignment = TextAnchor.MiddleLeft, wordWrap = false, clipping = TextClipping.Clip
                     };

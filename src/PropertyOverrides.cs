@@ -325,9 +325,9 @@ public static void ResetPartProperties(Part part)
         var name=module.moduleName;int index;indexes.TryGetValue(name,out index);indexes[name]=index+1;
         var source=prefab.Modules.Cast<PartModule>().Where(m=>m.moduleName==name).Skip(index).FirstOrDefault();
         if(source==null)continue;
-        foreach(BaseField source0 in ((BaseFieldList<BaseField,KSPField>)module.Fields))
+        foreach(BaseField source0 in module.Fields)
         {
-            var field=((BaseFieldList<BaseField,KSPField>)source.Fields)[source0.name];
+            var field=source.Fields[source0.name];
             if(field==null)continue;
             var value=field.GetValue(source);if(value==null)continue;
             var type=value.GetType();
@@ -574,10 +574,10 @@ private static void Apply(PartModule module)
     {
         try
         {
-            var field=((BaseFieldList<BaseField,KSPField>)module.Fields)[pair.Key];
+            var field=module.Fields[pair.Key];
             // The text is parsed to the field's current runtime type. A null current value or a
             // bad string is logged, that entry is skipped, and the others still apply.
-            if(field!=null)((BaseField<KSPField>)field).SetValue(ParseValue(pair.Value,((BaseField<KSPField>)field).GetValue(module).GetType()),module);
+            if(field!=null)field.SetValue(ParseValue(pair.Value,field.GetValue(module).GetType()),module);
         }
         catch(Exception e){UnityEngine.Debug.LogWarning("[CraftSettings] Property "+pair.Key+": "+e.Message);}
     }

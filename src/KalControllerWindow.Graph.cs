@@ -258,9 +258,9 @@ namespace CraftSettings {
             if (ev.type != EventType.MouseDown || ev.rawType != EventType.MouseDown || ev.button != 0 || ev.clickCount != 2) return false;
             var owner = controller;
             if (!GraphInsertCurrent(track, owner)) return false;
-            float value, position;
+            float time, value;
             Func<float, float> raw = track.axis == null ? (Func<float, float>)(at => .5f) : track.axis.timeValue.Curve.Evaluate;
-            if (!KalGraphInsertMath.TryHitCurve(ev.mousePosition, plot, view, scale, track.points.Select(point => point.time), raw, out value, out position)) return false;
+            if (!KalGraphInsertMath.TryHitCurve(ev.mousePosition, plot, view, scale, track.points.Select(point => point.time), raw, out time, out value)) return false;
             ResetKeyEditorGraphGesture();
             ResetDelayPopup();
             GUI.FocusControl(null);
@@ -269,14 +269,14 @@ namespace CraftSettings {
             try {
                 // This is a dry run whose result is discarded. It surfaces an error now, before
                 // the insert is queued for TickGraphInsertion.
-                if (track.axis != null) KalGraphInsertMath.Insert(Points(track.axis), value, position, KalDelayLinks.Get(track.axis));
-                else KalGraphInsertMath.InsertEvent(track.action.times, value);
+                if (track.axis != null) KalGraphInsertMath.Insert(Points(track.axis), time, value, KalDelayLinks.Get(track.axis));
+                else KalGraphInsertMath.InsertEvent(track.action.times, time);
                 graphInsertTrack = track;
                 graphInsertOwner = owner;
                 graphInsertSignature = GraphSignature(track);
                 // The first out value from TryHitCurve is what InsertGraphPoint receives as time.
-                graphInsertTime = value;
-                graphInsertValue = position;
+                graphInsertTime = time;
+                graphInsertValue = value;
                 warning = "";
             } catch (Exception e) { warning = e.Message; Debug.LogWarning("[CraftHelper] KAL graph insert: " + e); }
             // The click is consumed even when the dry run fails.
@@ -355,8 +355,8 @@ namespace CraftSettings {
             var item = TrackItem(track);
             if (item == null) return "";
             // BaseName is read by reflection, public or not. The type name is the fallback.
-            var name = item.GetType().GetProperty("BaseName", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            object value = name == null ? null : name.GetValue(item, null);
+            var property = item.GetType().GetProperty("BaseName", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            object value = property == null ? null : property.GetValue(item, null);
             return KalCaption.OneLine(value == null ? item.GetType().Name : value.ToString());
         }
         private static string EditorPartName(Part part) { return LocalizedEditorPartName(part); }

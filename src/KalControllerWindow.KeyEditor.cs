@@ -70,9 +70,9 @@ namespace CraftSettings
                     float textWidth = Mathf.Max(1f, itemRect.width - 58f);
                     Rect nameRect = new Rect(itemRect.x + 53f, itemRect.y + 10f, textWidth, 18f);
                     GUI.Label(nameRect, new GUIContent(KalCaption.Fit(partName, textWidth, text => muted.CalcSize(new GUIContent(text)).x), partName), muted);
-                    GUIStyle selectedActionStyle = new GUIStyle(name);
-                    if (selected) selectedActionStyle.normal.textColor = new Color(0.60f, 0.74f, 0.91f, 1f);
-                    GUI.Label(new Rect(itemRect.x + 53f, itemRect.y + 29f, textWidth, 24f), new GUIContent(KalCaption.Fit(trackName, textWidth, text => selectedActionStyle.CalcSize(new GUIContent(text)).x), trackName), selectedActionStyle);
+                    GUIStyle trackNameStyle = new GUIStyle(name);
+                    if (selected) trackNameStyle.normal.textColor = new Color(0.60f, 0.74f, 0.91f, 1f);
+                    GUI.Label(new Rect(itemRect.x + 53f, itemRect.y + 29f, textWidth, 24f), new GUIContent(KalCaption.Fit(trackName, textWidth, text => trackNameStyle.CalcSize(new GUIContent(text)).x), trackName), trackNameStyle);
                     yPosition += 70f;
                 }
             }
@@ -459,7 +459,7 @@ namespace CraftSettings
         private void DrawTrack(TrackView track)
         {
             if (track == null || track.rows == null || track.points == null) return;
-            float graphWidth = Mathf.Clamp(KeyEditorBodyWidth - 270f, 55f, 110f);
+            float inputWidth = Mathf.Clamp(KeyEditorBodyWidth - 270f, 55f, 110f);
             int i = 0;
             // The closures in this loop read the shared i rather than a per-row copy. Each one is
             // invoked in the same iteration that creates it, so it sees the index of the row being
@@ -484,7 +484,7 @@ namespace CraftSettings
                 // On axis tracks the first and last keys keep their times; only interior key times
                 // can be edited. On action tracks every key time can be edited.
                 GUI.enabled = oldEnabled && !delayed && (track.axis == null || (i > 0 && i < track.points.Length - 1));
-                row.time = DrawKeyInput(track, i, row, false, GUILayout.Width(graphWidth), GUILayout.Height(28f));
+                row.time = DrawKeyInput(track, i, row, false, GUILayout.Width(inputWidth), GUILayout.Height(28f));
                 GUI.enabled = oldEnabled && !delayed;
                 GUILayout.FlexibleSpace();
                 GUILayout.EndHorizontal();
@@ -492,7 +492,7 @@ namespace CraftSettings
                 {
                     GUILayout.BeginHorizontal();
                     Ui.Label("값", GUILayout.Width(57f));
-                    row.value = DrawKeyInput(track, i, row, true, GUILayout.Width(graphWidth), GUILayout.Height(28f));
+                    row.value = DrawKeyInput(track, i, row, true, GUILayout.Width(inputWidth), GUILayout.Height(28f));
                     GUILayout.FlexibleSpace();
                     GUILayout.EndHorizontal();
                 }

@@ -233,30 +233,30 @@ namespace CraftSettings {
 
     public static class KalKeyEditorGeometry {
         public static KalKeyEditorRects Calculate(float width, float height, float warningHeight) {
-            const float margin = 12, gap = 12, sidebar = 36, footer = 78, rowGap = 6, toolsHeight = 28, graphMinimum = 100;
+            const float margin = 12, gap = 12, sidebar = 36, header = 78, rowGap = 6, toolsHeight = 28, graphMinimum = 100;
             width = Mathf.Max(1, Finite(width) ? width : 1);
             height = Mathf.Max(1, Finite(height) ? height : 1);
-            float horizontal = Mathf.Min(margin, width * .02f), vertical = Mathf.Min(gap, width * .02f), contentWidth = Mathf.Max(1, width - horizontal * 2);
-            float lowerArea = Mathf.Min(footer, Mathf.Max(0, height - 1));
+            float horizontal = Mathf.Min(margin, width * .02f), vertical = Mathf.Min(gap, width * .02f), innerWidth = Mathf.Max(1, width - horizontal * 2);
+            float contentTop = Mathf.Min(header, Mathf.Max(0, height - 1));
             // The warning is capped at 20% of the height, and adds a row gap when present.
-            float warning = Finite(warningHeight) ? Mathf.Clamp(warningHeight, 0, Mathf.Max(0, height * .2f)) : 0, footerArea = Mathf.Max(1, height - lowerArea - gap - warning - (warning > 0 ? rowGap : 0));
+            float warning = Finite(warningHeight) ? Mathf.Clamp(warningHeight, 0, Mathf.Max(0, height * .2f)) : 0, contentHeight = Mathf.Max(1, height - contentTop - gap - warning - (warning > 0 ? rowGap : 0));
             // The sidebar takes 28% of the content width, clamped to 148..240 but capped at 42%.
             // At 800 px wide that gives 776 px of content and a 217.28 px sidebar.
-            float rawSidebar = Mathf.Clamp(contentWidth * .28f, 148, 240); float sidebarWidth = Mathf.Min(rawSidebar, Mathf.Max(1, contentWidth * .42f)); float sidebarGap = sidebarWidth + vertical;
-            float contentWidth1 = Mathf.Max(1, width - horizontal - sidebarGap);
+            float rawSidebar = Mathf.Clamp(innerWidth * .28f, 148, 240); float sidebarWidth = Mathf.Min(rawSidebar, Mathf.Max(1, innerWidth * .42f)); float sidebarGap = sidebarWidth + vertical;
+            float contentWidth = Mathf.Max(1, width - horizontal - sidebarGap);
             // The graph takes 32% of the area, clamped to 100..190, then at most 48% of the space
             // left after the tool rows.
-            float toolHeight = Mathf.Min(48, footerArea * .2f), actionHeight = Mathf.Min(toolsHeight, footerArea * .1f), rawGraph = Mathf.Clamp(footerArea * .32f, graphMinimum, 190), graphHeight = Mathf.Min(rawGraph, Mathf.Max(1, (footerArea - toolHeight - actionHeight - vertical) * .48f));
+            float toolHeight = Mathf.Min(48, contentHeight * .2f), actionHeight = Mathf.Min(toolsHeight, contentHeight * .1f), rawGraph = Mathf.Clamp(contentHeight * .32f, graphMinimum, 190), graphHeight = Mathf.Min(rawGraph, Mathf.Max(1, (contentHeight - toolHeight - actionHeight - vertical) * .48f));
             // This keeps at least 80 px for the key list where the area allows.
-            graphHeight = Mathf.Min(graphHeight, Mathf.Max(1, footerArea - toolHeight - actionHeight - vertical - 80));
+            graphHeight = Mathf.Min(graphHeight, Mathf.Max(1, contentHeight - toolHeight - actionHeight - vertical - 80));
             return new KalKeyEditorRects {
-                Controller = new Rect(sidebarGap, 44, contentWidth1, 24),
+                Controller = new Rect(sidebarGap, 44, contentWidth, 24),
                 Sidebar = new Rect(0, sidebar, sidebarWidth, Mathf.Max(1, height - sidebar)),
-                Content = new Rect(sidebarGap, lowerArea, contentWidth1, footerArea),
-                Tools = new Rect(sidebarGap, lowerArea + toolHeight, contentWidth1, actionHeight),
-                Graph = new Rect(sidebarGap, lowerArea + toolHeight + actionHeight, contentWidth1, graphHeight),
-                Keys = new Rect(sidebarGap, lowerArea + toolHeight + actionHeight + graphHeight + vertical, contentWidth1, Mathf.Max(1, footerArea - toolHeight - actionHeight - graphHeight - vertical)),
-                Warning = new Rect(sidebarGap, height - margin - warning, contentWidth1, warning)
+                Content = new Rect(sidebarGap, contentTop, contentWidth, contentHeight),
+                Tools = new Rect(sidebarGap, contentTop + toolHeight, contentWidth, actionHeight),
+                Graph = new Rect(sidebarGap, contentTop + toolHeight + actionHeight, contentWidth, graphHeight),
+                Keys = new Rect(sidebarGap, contentTop + toolHeight + actionHeight + graphHeight + vertical, contentWidth, Mathf.Max(1, contentHeight - toolHeight - actionHeight - graphHeight - vertical)),
+                Warning = new Rect(sidebarGap, height - margin - warning, contentWidth, warning)
             };
         }
         static bool Finite(float value) { return !float.IsNaN(value) && !float.IsInfinity(value); }

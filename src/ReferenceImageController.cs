@@ -274,22 +274,22 @@ namespace CraftSettings {
             if (DarkTheme.ReferenceIconButton(propertyRects.Grow, "size_up", L10n.Text("확대"))) QueueWidthStep(0.5f);
             GUI.Label(propertyRects.WidthLabel, L10n.Text(selected.IsModel ? "길이" : "너비"));
             GUI.SetNextControlName(PropertyFocus + "width");
-            string nextWidth = GUI.TextField(propertyRects.Width, widthMeters, new GUIStyle(GUI.skin.textField) { alignment = TextAnchor.MiddleRight });
-            if (nextWidth != widthMeters) { widthMeters = nextWidth; widthDirty = true; editedDimension = 0; }
+            string typed = GUI.TextField(propertyRects.Width, widthMeters, new GUIStyle(GUI.skin.textField) { alignment = TextAnchor.MiddleRight });
+            if (typed != widthMeters) { widthMeters = typed; widthDirty = true; editedDimension = 0; }
             var unitRight = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleRight };
             var textRight = new GUIStyle(GUI.skin.textField) { alignment = TextAnchor.MiddleRight };
             GUI.Label(propertyRects.WidthUnit, "m", unitRight);
             if (selected.IsModel) {
                 GUI.Label(propertyRects.LengthLabel, L10n.Text("너비"));
                 GUI.SetNextControlName(PropertyFocus + "depth");
-                nextWidth = GUI.TextField(propertyRects.LengthValue, depthMeters, textRight);
-                if (nextWidth != depthMeters) { depthMeters = nextWidth; widthDirty = true; editedDimension = 1; }
+                typed = GUI.TextField(propertyRects.LengthValue, depthMeters, textRight);
+                if (typed != depthMeters) { depthMeters = typed; widthDirty = true; editedDimension = 1; }
                 GUI.Label(propertyRects.LengthUnit, "m", unitRight);
             }
             GUI.Label(propertyRects.HeightLabel, L10n.Text("높이"));
             GUI.SetNextControlName(PropertyFocus + "height");
-            nextWidth = GUI.TextField(propertyRects.HeightValue, heightMeters, textRight);
-            if (nextWidth != heightMeters) { heightMeters = nextWidth; widthDirty = true; editedDimension = 2; }
+            typed = GUI.TextField(propertyRects.HeightValue, heightMeters, textRight);
+            if (typed != heightMeters) { heightMeters = typed; widthDirty = true; editedDimension = 2; }
             GUI.Label(propertyRects.HeightUnit, "m", unitRight);
             GUI.Box(propertyRects.OpacityCard, GUIContent.none, DarkTheme.ListStyle);
             GUI.Label(propertyRects.OpacityLabel, L10n.Text("투명도"));
@@ -487,8 +487,8 @@ namespace CraftSettings {
             Rect row = GUILayoutUtility.GetRect(0f, 30f, GUILayout.Width(width), GUILayout.Height(30f));
             GUI.Label(MediaColumn(row, 0), L10n.Text("이름"), mediaHeader);
             GUI.Label(MediaColumn(row, 1), L10n.Text("날짜"), mediaHeader);
-            var right = new GUIStyle(mediaHeader) { alignment = TextAnchor.MiddleCenter, wordWrap = false, clipping = TextClipping.Clip };
-            GUI.Label(MediaColumn(row, 2), L10n.Text("파일형식"), right);
+            var centered = new GUIStyle(mediaHeader) { alignment = TextAnchor.MiddleCenter, wordWrap = false, clipping = TextClipping.Clip };
+            GUI.Label(MediaColumn(row, 2), L10n.Text("파일형식"), centered);
             DrawMediaDivider(row);
         }
 
@@ -750,24 +750,24 @@ namespace CraftSettings {
                 if (version == referenceSpawnVersion) spawning = false;
                 yield break;
             }
-            Part new_part = null;
+            Part spawned = null;
             try {
                 editor.SpawnPart(info);
                 // SpawnPart can hand control to other editor code, so the workflow is re-checked
                 // before trusting the editor's selected part.
                 if (!ReferenceSpawnCurrent(editor, ship, root, version)) throw new OperationCanceledException();
                 Part inner = EditorLogic.SelectedPart;
-                var part = inner == null ? null : inner.FindModuleImplementing<ModuleCraftReferenceImage>();
+                var reference = inner == null ? null : inner.FindModuleImplementing<ModuleCraftReferenceImage>();
                 // The held part must be a fresh, unattached instance of this part type. A part
                 // already in the ship means the selection is not the one just spawned.
-                if (part == null || inner.partInfo == null || inner.partInfo.name != info.name || ship.parts.Contains(inner)) {
+                if (reference == null || inner.partInfo == null || inner.partInfo.name != info.name || ship.parts.Contains(inner)) {
                     throw new InvalidOperationException("이미지 파츠 선택에 실패했습니다.");
                 }
-                new_part = inner;
-                part.SetImage(file);
+                spawned = inner;
+                reference.SetImage(file);
                 // Loading the file can take long enough for the editor to change, so it is checked
                 // again before the placement prompt is shown.
-                if (!ReferenceSpawnCurrent(editor, ship, root, version) || EditorLogic.SelectedPart != new_part) {
+                if (!ReferenceSpawnCurrent(editor, ship, root, version) || EditorLogic.SelectedPart != spawned) {
                     throw new OperationCanceledException();
                 }
                 message = "기체 표면을 좌클릭해 배치하세요. Move(2)로 기체 옆까지 옮길 수 있습니다.";
@@ -775,8 +775,8 @@ namespace CraftSettings {
                 // Cleanup and messages happen only while this run is still current. Otherwise a
                 // newer workflow owns the editor and its held part.
                 if (ReferenceSpawnCurrent(editor, ship, root, version)) {
-                    if (new_part != null && EditorLogic.SelectedPart == new_part
-                        && !ship.parts.Contains(new_part) && CanDeleteReference(new_part)) editor.DestroySelectedPart();
+                    if (spawned != null && EditorLogic.SelectedPart == spawned
+                        && !ship.parts.Contains(spawned) && CanDeleteReference(spawned)) editor.DestroySelectedPart();
                     message = "이미지 추가 실패: " + ex.Message; Ui.Message(message, 5f); UnityEngine.Debug.LogException(ex);
                 }
             } finally {

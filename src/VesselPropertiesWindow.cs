@@ -200,14 +200,14 @@ namespace CraftSettings
             VesselPreviewSet rendered=null;
             // After rendering, the export is cancelled if the scene, editor, ship, root or set of
             // parts has changed. The rendered textures are always released in finally.
-            try{EditorLogic editor=EditorLogic.fetch;Part active=EditorLogic.RootPart;if(editor==null||editor.ship==null||active==null)throw new InvalidOperationException("기체를 불러오세요.");ShipConstruct ship=editor.ship;Part[] refreshTargets=ship.parts.ToArray();rendered=VesselPreviewRenderer.Build(refreshTargets,active.transform.position);if(!HighLogic.LoadedSceneIsEditor||EditorLogic.fetch!=editor||!ReferenceEquals(editor.ship,ship)||EditorLogic.RootPart!=active||!new HashSet<Part>(refreshTargets).SetEquals(ship.parts))throw new InvalidOperationException("기체가 변경되어 작업을 취소했습니다.");VesselPreviewPng.Export(rendered.Textures,ship.shipName);message=L10n.Text("PNG 저장 완료: ")+CraftBackup.ImageFolder;}catch(Exception ex){message=L10n.Text("PNG 내보내기 실패: ")+L10n.Text(ex.Message);UnityEngine.Debug.LogException(ex);}finally{if(rendered!=null)VesselPreviewRenderer.Release(rendered.Textures);}
+            try{EditorLogic editor=EditorLogic.fetch;Part root=EditorLogic.RootPart;if(editor==null||editor.ship==null||root==null)throw new InvalidOperationException("기체를 불러오세요.");ShipConstruct ship=editor.ship;Part[] refreshTargets=ship.parts.ToArray();rendered=VesselPreviewRenderer.Build(refreshTargets,root.transform.position);if(!HighLogic.LoadedSceneIsEditor||EditorLogic.fetch!=editor||!ReferenceEquals(editor.ship,ship)||EditorLogic.RootPart!=root||!new HashSet<Part>(refreshTargets).SetEquals(ship.parts))throw new InvalidOperationException("기체가 변경되어 작업을 취소했습니다.");VesselPreviewPng.Export(rendered.Textures,ship.shipName);message=L10n.Text("PNG 저장 완료: ")+CraftBackup.ImageFolder;}catch(Exception ex){message=L10n.Text("PNG 내보내기 실패: ")+L10n.Text(ex.Message);UnityEngine.Debug.LogException(ex);}finally{if(rendered!=null)VesselPreviewRenderer.Release(rendered.Textures);}
         }
         /// <summary>
         /// The new textures are swapped in before the old ones are released, so views never holds
         /// released textures.
         /// </summary>
         private void BuildViews()
-        {var transaction=VesselPreviewRenderer.Build(EditorLogic.fetch.ship.parts,EditorLogic.RootPart.transform.position);var old=views;views=transaction.Textures;size=transaction.Size;VesselPreviewRenderer.Release(old);}
+        {var previews=VesselPreviewRenderer.Build(EditorLogic.fetch.ship.parts,EditorLogic.RootPart.transform.position);var old=views;views=previews.Textures;size=previews.Size;VesselPreviewRenderer.Release(old);}
         private void OnDestroy(){GameEvents.onEditorShipModified.Remove(ShipChanged);InputLockManager.RemoveControlLock(LockId);foreach(var t in views)if(t!=null){t.Release();UnityEngine.Object.Destroy(t);}}
     }
 }

@@ -85,14 +85,14 @@ namespace CraftSettings {
   static IEnumerable<AttachNode> Nodes(Part part) { return part.attachNodes.Where(n=>n!=null).Concat(part.srfAttachNode==null?new AttachNode[0]:new[]{part.srfAttachNode}); }
   public bool TryRestore() {
    // Parts added since capture are kept and placed after the original order.
-   if(!OwnsContext||states.Any(s=>s.part==null)||ship.parts.Any(p=>p==null)) return false;Part[] restored=ship.parts.Where(p=>!states.Any(s=>s.part==p)).Distinct().ToArray();
-   foreach(State state in states)state.RestoreMetadata();ship.parts.Clear();ship.parts.AddRange(members);ship.parts.AddRange(restored);
+   if(!OwnsContext||states.Any(s=>s.part==null)||ship.parts.Any(p=>p==null)) return false;Part[] added=ship.parts.Where(p=>!states.Any(s=>s.part==p)).Distinct().ToArray();
+   foreach(State state in states)state.RestoreMetadata();ship.parts.Clear();ship.parts.AddRange(members);ship.parts.AddRange(added);
    // Each added part must hang from a part still in the ship.
-   foreach(Part part in restored){ if(part.parent==null||!ship.parts.Contains(part.parent))return false; if(!part.parent.children.Contains(part))part.parent.children.Add(part); }
+   foreach(Part part in added){ if(part.parent==null||!ship.parts.Contains(part.parent))return false; if(!part.parent.children.Contains(part))part.parent.children.Add(part); }
    // Ownership is rechecked after each Unity call.
    foreach(State state in states){ RequireOwner();state.part.transform.SetParent(state.transformParent,true);RequireOwner();state.part.transform.SetPositionAndRotation(state.position,state.rotation);RequireOwner();state.part.gameObject.SetActive(state.active); }
    // Added parts make ship.parts differ from members, so a fresh snapshot is checked instead.
-   if(restored.Length==0)RequireCurrent();else new HelperRemovalSnapshot(editor,states.Select(s=>s.part)).RequireCurrent();return true;
+   if(added.Length==0)RequireCurrent();else new HelperRemovalSnapshot(editor,states.Select(s=>s.part)).RequireCurrent();return true;
   }
  }
 }

@@ -288,11 +288,11 @@ namespace CraftSettings
         public static PartOrigin Classify(string url)
         {
             if (string.IsNullOrEmpty(url)) return PartOrigin.Unknown;
-            var path = url.Replace('\\', '/').Trim('/'); int loaded = path.IndexOf("/GameData/", StringComparison.OrdinalIgnoreCase);
+            var path = url.Replace('\\', '/').Trim('/'); int gameData = path.IndexOf("/GameData/", StringComparison.OrdinalIgnoreCase);
             // 10 and 9 are the lengths of "/GameData/" and "GameData/". Example:
             // "Game/GameData/Squad/Parts/tank.cfg" leaves "Squad" as the first segment and is
             // Stock.
-            if (loaded >= 0) path = path.Substring(loaded + 10); else if (path.StartsWith("GameData/", StringComparison.OrdinalIgnoreCase)) path = path.Substring(9);
+            if (gameData >= 0) path = path.Substring(gameData + 10); else if (path.StartsWith("GameData/", StringComparison.OrdinalIgnoreCase)) path = path.Substring(9);
             string root = path.Split('/')[0];
             if (root.Equals("Squad", StringComparison.OrdinalIgnoreCase)) return PartOrigin.Stock;
             if (root.Equals("SquadExpansion", StringComparison.OrdinalIgnoreCase)) return PartOrigin.Dlc;

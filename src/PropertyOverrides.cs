@@ -148,7 +148,7 @@ private sealed class ModuleEditState
     public ModuleEditState(PartModule value)
     {
         module=value;var savedFields=new List<FieldEditState>();
-        foreach(BaseField item in value.Fields){var item0=item.GetValue(value);if(Capturable(item0))savedFields.Add(new FieldEditState(item,item0));}
+        foreach(BaseField item in value.Fields){var fieldValue=item.GetValue(value);if(Capturable(fieldValue))savedFields.Add(new FieldEditState(item,fieldValue));}
         fields=savedFields.ToArray();isEnabled=value.isEnabled;enabled=value.enabled;staging=value.stagingEnabled;
         actions=value.Actions==null?new ActionEditState[0]:value.Actions.Cast<BaseAction>().Select(item=>new ActionEditState(item)).ToArray();
         events=value.Events==null?new EventEditState[0]:value.Events.Cast<BaseEvent>().Select(item=>new EventEditState(item)).ToArray();
@@ -325,22 +325,22 @@ public static void ResetPartProperties(Part part)
         var name=module.moduleName;int index;indexes.TryGetValue(name,out index);indexes[name]=index+1;
         var source=prefab.Modules.Cast<PartModule>().Where(m=>m.moduleName==name).Skip(index).FirstOrDefault();
         if(source==null)continue;
-        foreach(BaseField source0 in module.Fields)
+        foreach(BaseField moduleField in module.Fields)
         {
-            var field=source.Fields[source0.name];
+            var field=source.Fields[moduleField.name];
             if(field==null)continue;
             var value=field.GetValue(source);if(value==null)continue;
             var type=value.GetType();
-            if(type!=typeof(float)&&type!=typeof(double)&&type!=typeof(int)&&type!=typeof(bool)&&type!=typeof(Vector2)&&!(module.GetType().Name=="ModulePartFirework"&&type==typeof(string)&&source0.guiActiveEditor))continue;
+            if(type!=typeof(float)&&type!=typeof(double)&&type!=typeof(int)&&type!=typeof(bool)&&type!=typeof(Vector2)&&!(module.GetType().Name=="ModulePartFirework"&&type==typeof(string)&&moduleField.guiActiveEditor))continue;
             // Fields hidden in the editor and not persisted are skipped, except gimbalRange with its
             // four axis ranges, and maxShots.
-            if(!source0.guiActiveEditor&&!source0.isPersistant&&!source0.name.StartsWith("gimbalRange",StringComparison.Ordinal)&&source0.name!="maxShots")continue;
+            if(!moduleField.guiActiveEditor&&!moduleField.isPersistant&&!moduleField.name.StartsWith("gimbalRange",StringComparison.Ordinal)&&moduleField.name!="maxShots")continue;
             // Staging is never reset through the field path. Parachutes get it from the prefab
             // below.
-            if(source0.name=="stagingEnabled")continue;
+            if(moduleField.name=="stagingEnabled")continue;
             // Firework shots are reset to the prefab's maxShots.
-            if(module.GetType().Name=="ModulePartFirework"&&source0.name=="fireworkShots"){value=source.GetType().GetField("maxShots").GetValue(source);}
-            SetField(module,source0,value);
+            if(module.GetType().Name=="ModulePartFirework"&&moduleField.name=="fireworkShots"){value=source.GetType().GetField("maxShots").GetValue(source);}
+            SetField(module,moduleField,value);
         }
         // Clearing Enabled drops the saved on/off override. The values just reset through SetField
         // remain recorded, so they are still written on save.

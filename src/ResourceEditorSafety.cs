@@ -43,7 +43,7 @@ namespace CraftSettings
                 MethodInfo setup = Required(typeof(UIPartActionResourceEditor), "Setup",
                     typeof(UIPartActionWindow), typeof(Part), typeof(UI_Scene),
                     typeof(UI_Control), typeof(PartResource));
-                MethodInfo all = Required(typeof(UIPartActionResourceItem),
+                MethodInfo amount = Required(typeof(UIPartActionResourceItem),
                     "SetSymCounterpartsAmount", typeof(double));
                 MethodInfo flow = Required(typeof(UIPartActionResourceItem),
                     "SetSymCounterpartsFlowState", typeof(bool));
@@ -61,7 +61,7 @@ namespace CraftSettings
                 harmony.Patch(input,
                     prefix: new HarmonyMethod(typeof(ResourceEditorSafety), "BeginNumericInput"),
                     finalizer: new HarmonyMethod(typeof(ResourceEditorSafety), "EndNumericInput"));
-                harmony.Patch(all,
+                harmony.Patch(amount,
                     prefix: new HarmonyMethod(typeof(ResourceEditorSafety), "AmountPrefix"));
                 harmony.Patch(flow,
                     prefix: new HarmonyMethod(typeof(ResourceEditorSafety), "FlowPrefix"));

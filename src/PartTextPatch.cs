@@ -222,10 +222,7 @@ namespace CraftSettings
                 // Bindings must be leaf blocks on both sides.
                 if (i >= destinationNodes.Length || !SameIdentity(baseNodes[i], destinationNodes[i]) || baseNodes[i].nodes.Count != 0 || editedNodes[i].nodes.Count != 0)
                     throw new FormatException("A corresponding editable binding could not be found.");
-                ConfigNode currentBefore = baseNodes[i];
-                ConfigNode currentAfter = editedNodes[i];
-                ConfigNode currentTarget = destinationNodes[i];
-                MergeTypedFields(currentBefore, currentAfter, currentTarget, field => BindingType(before.name, field));
+                MergeTypedFields(baseNodes[i], editedNodes[i], destinationNodes[i], field => BindingType(before.name, field));
             }
         }
 

@@ -372,13 +372,11 @@ namespace CraftSettings {
             };
         }
         void QueuePropertyCommit(bool dismiss, bool keepFocus = false) {
-            Action commit = null;
-            commit = delegate {
+            propertyOperation = delegate {
                 if (!CommitPropertyWidth()) return;
                 propertyClearFocus = !keepFocus; propertiesPopup.Applied(true, dismiss);
                 if (!propertiesPopup.Visible) CloseProperties();
             };
-            propertyOperation = commit;
         }
         bool CommitPropertyWidth() {
             if (selected == null) return false;

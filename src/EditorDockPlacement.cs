@@ -69,7 +69,7 @@ namespace CraftSettings {
     foreach(var item in tools.GetComponentsInChildren<RectTransform>(false)){
      // Only considers toolbar-sized items that start within 100 px of the top.
      if(!item.gameObject.activeInHierarchy || !TryBounds(item,out var rect) || rect.yMin<0f || rect.yMin>100f || rect.height<8f || rect.height>80f || rect.width<8f || rect.width>Screen.width*0.6f) continue;
-     measuredSidebarTop=EditorDockLayout.AvoidNativeToolbar(measuredRight,46f,measuredSidebarTop,rect);
+     measuredSidebarTop=EditorDockLayout.AvoidNativeToolbar(measuredRight,EditorDockLayout.BarWidth,measuredSidebarTop,rect);
     }
    }
   }

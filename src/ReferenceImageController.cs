@@ -25,7 +25,7 @@ namespace CraftSettings {
         bool visible;
         bool spawning;
         int referenceSpawnVersion;
-        Rect window = new Rect(730f, 160f, 288f, 324f);
+        Rect window = new Rect(730f, 160f, WindowWidth, 324f);
         MediaFile[] files = new MediaFile[0];
         MediaFile[] models = new MediaFile[0];
         Vector2 scroll;

@@ -341,7 +341,7 @@ namespace CraftSettings
             if (!revealCraftCaret && (editor.hasSelection || (now - craftCaretSince) % 1.1f > .65f)) return;
             int line = craftTextLineStarts.BinarySearch(index); if (line < 0) line = ~line - 1;
             string text = CraftTextLine(line);
-            Vector2 position = (Vector2)craftInputStyle.GetCursorPixelPosition(view, new GUIContent(text), Mathf.Clamp(index - craftTextLineStarts[line], 0, text.Length)) - editor.scrollOffset;
+            Vector2 position = craftInputStyle.GetCursorPixelPosition(view, new GUIContent(text), Mathf.Clamp(index - craftTextLineStarts[line], 0, text.Length)) - editor.scrollOffset;
             float top = view.y + craftInputStyle.padding.top + line * lineHeight - editor.scrollOffset.y;
             if (revealCraftCaret)
             {

@@ -31,9 +31,9 @@ public sealed class PartRemovalController : MonoBehaviour {
         public Saved(Part p) {
             part = p;
             parent = p.parent;
-            transformParent = ((UnityEngine.Component)p).transform.parent;
-            position = ((UnityEngine.Component)p).transform.position;
-            rotation = ((UnityEngine.Component)p).transform.rotation;
+            transformParent = p.transform.parent;
+            position = p.transform.position;
+            rotation = p.transform.rotation;
             attPos = p.attPos0;
             attRotation = p.attRotation;
             attRotation0 = p.attRotation0;
@@ -60,18 +60,18 @@ public sealed class PartRemovalController : MonoBehaviour {
             attRotation0 = other.attRotation0;
             mode = other.mode;
             origin = other.origin;
-            symmetry = Enumerable.ToList<Part>((System.Collections.Generic.IEnumerable<Part>)other.symmetry);
+            symmetry = Enumerable.ToList<Part>(other.symmetry);
             surface = other.surface;
             nodes = Enumerable.ToList<AttachNode>(other.nodes);
-            targets = Enumerable.ToList<Part>((System.Collections.Generic.IEnumerable<Part>)other.targets);
-            ids = Enumerable.ToList<uint>((System.Collections.Generic.IEnumerable<uint>)other.ids);
+            targets = Enumerable.ToList<Part>(other.targets);
+            ids = Enumerable.ToList<uint>(other.ids);
         }
         /// <summary>
         /// Visible parts see a null link where the target is hidden; links to hidden parts are
         /// taken back from the earlier snapshot so that restoring reconnects them.
         /// </summary>
         public void RestoreHiddenLinks(Saved prior, HashSet<Part> concealed) {
-            foreach (Part p in (IEnumerable<Part>)prior.symmetry)
+            foreach (Part p in prior.symmetry)
                 if (p != null && concealed.Contains(p) && !symmetry.Contains(p))
                     symmetry.Add(p);
 
@@ -84,7 +84,7 @@ public sealed class PartRemovalController : MonoBehaviour {
             }
         }
         public bool HasExternalLinks(HashSet<Part> all) =>
-            Enumerable.Any<Part>((System.Collections.Generic.IEnumerable<Part>)targets, (Part p) => (UnityEngine.Object)p != (UnityEngine.Object)null && !all.Contains(p)) ||
+            Enumerable.Any<Part>(targets, (Part p) => p != null && !all.Contains(p)) ||
             Enumerable.Any(symmetry, p => p != null && !all.Contains(p)) || (part is CompoundPart cp && cp.target != null && !all.Contains(cp.target));
         public void RestoreNodes() {
             part.srfAttachNode = surface;
@@ -342,7 +342,7 @@ public sealed class PartRemovalController : MonoBehaviour {
             for (int i = 0; i < saved.Count; i++) {
                 var s = saved[i]; var part = s.part;
                 part.symmetryCounterparts.Clear();
-                part.symmetryCounterparts.AddRange(Enumerable.Where<Part>((System.Collections.Generic.IEnumerable<Part>)s.symmetry, (Part p) => p != null && map.ContainsKey(p) && !removed[map[p]]));
+                part.symmetryCounterparts.AddRange(Enumerable.Where<Part>(s.symmetry, (Part p) => p != null && map.ContainsKey(p) && !removed[map[p]]));
                 if (removed[i]) { hidden.Add(part); part.parent = null; part.potentialParent = null; }
                 else {
                     Part np = effectiveParents[i] < 0 ? null : saved[effectiveParents[i]].part;

@@ -121,10 +121,10 @@ namespace CraftSettings
             // Poses are stored in ship.parts order. CraftTextPoseChanged compares by index, so
             // reordering the parts counts as a change.
             craftTextPoses.Clear();
-            foreach (Part changed in craftTextShip.parts)
+            foreach (Part part in craftTextShip.parts)
             {
-                Transform transform = changed.transform;
-                craftTextPoses.Add(new CraftPartPose { Part = changed, Parent = changed.parent, Transform = transform, Position = transform.position, Rotation = transform.rotation });
+                Transform transform = part.transform;
+                craftTextPoses.Add(new CraftPartPose { Part = part, Parent = part.parent, Transform = transform, Position = transform.position, Rotation = transform.rotation });
             }
             nextCraftTextCheck = Time.unscaledTime;
             craftTextStale = craftTextCheckRequested = false;
@@ -847,13 +847,13 @@ namespace CraftSettings
                 (Event.current.rawType == EventType.KeyDown && (Event.current.keyCode == KeyCode.Return || Event.current.keyCode == KeyCode.KeypadEnter) && ContextPopupState.OwnsFocus(GUI.GetNameOfFocusedControl(), FocusPrefix));
             if (confirm && Event.current.type != EventType.Used) Event.current.Use();
             Event basicEvent = Event.current;
-            bool basicPointerConfirm = basicEvent.rawType == EventType.MouseDown && basicEvent.button == 0;
-            bool basicEnterConfirm = propertyTab == 0 && BasicPointerConfirmRequested(basicPointerConfirm);
+            bool leftMouseDown = basicEvent.rawType == EventType.MouseDown && basicEvent.button == 0;
+            bool basicPointerConfirm = propertyTab == 0 && BasicPointerConfirmRequested(leftMouseDown);
             // Cleared before the cards draw. Toggles set it while drawing, and the commit routing
             // at the end reads it.
             basicToggleChanged = false;
             string addedFocus = focusedAddedResource;
-            bool addedOutsideConfirm = basicPointerConfirm && addedFocus != null && !focusedAddedResourceRect.Contains(new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y));
+            bool addedOutsideConfirm = leftMouseDown && addedFocus != null && !focusedAddedResourceRect.Contains(new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y));
             float sidebarWidth = PropertySidebarWidth;
             DarkTheme.DrawShell(window.width, window.height, sidebarWidth, false);
             if (standalone) { if (Ui.CloseButton(window.width)) { Close(); return; } }
@@ -906,7 +906,7 @@ namespace CraftSettings
                 if (confirm) QueueAddedResourceConfirmation(false);
                 else if (addedOutsideConfirm && !resourcePickerVisible) QueueAddedResourceSave(addedFocus);
             }
-            else if (propertyTab == 0 && (confirm || basicEnterConfirm || basicToggleChanged)) QueueBasicAutoCommit(false);
+            else if (propertyTab == 0 && (confirm || basicPointerConfirm || basicToggleChanged)) QueueBasicAutoCommit(false);
             // The drag strip leaves 42 px at the right for the close or pin button.
             GUI.DragWindow(new Rect(0f, 0f, window.width - 42f, 32f));
         }
@@ -1480,7 +1480,7 @@ namespace CraftSettings
                 bool alreadyCurrent = targets.All(part => { PartResource live = AddedLiveResource(part, name); return live != null && live.maxAmount == newCapacity && live.amount == newAmount; });
                 // The target is checked before and after each per-part change. A failed check
                 // throws inside Change, which then restores the parts.
-                bool saved = alreadyCurrent || Change(() => { foreach (Part fleet in targets) { RequireAddedResourceTarget(target, ship, editor, root, generation, symmetry); PropertyOverrides.SetResourceAmounts(fleet, name, newCapacity, newAmount); RequireAddedResourceTarget(target, ship, editor, root, generation, symmetry); } });
+                bool saved = alreadyCurrent || Change(() => { foreach (Part part in targets) { RequireAddedResourceTarget(target, ship, editor, root, generation, symmetry); PropertyOverrides.SetResourceAmounts(part, name, newCapacity, newAmount); RequireAddedResourceTarget(target, ship, editor, root, generation, symmetry); } });
                 if (!saved || !AddedResourceTargetCurrent(target, ship, editor, root, generation, symmetry)) return;
                 // The row stays dirty if the player typed more after this commit was queued.
                 if (row.capacity == commit.capacity && row.amount == commit.amount) row.dirty = false;
@@ -1502,7 +1502,7 @@ namespace CraftSettings
                 Part[] targets = PropertyOverrides.EditTargets(target, symmetry);
                 // A missing resource is added with 100 as both maximum and amount, the same
                 // defaults a new draft row shows.
-                if (!Change(() => { foreach (Part fleet in targets) { RequireAddedResourceTarget(target, ship, editor, root, generation, symmetry); if (AddedLiveResource(fleet, name) == null) PropertyOverrides.SetResourceAmounts(fleet, name, 100d, 100d); RequireAddedResourceTarget(target, ship, editor, root, generation, symmetry); } }))
+                if (!Change(() => { foreach (Part part in targets) { RequireAddedResourceTarget(target, ship, editor, root, generation, symmetry); if (AddedLiveResource(part, name) == null) PropertyOverrides.SetResourceAmounts(part, name, 100d, 100d); RequireAddedResourceTarget(target, ship, editor, root, generation, symmetry); } }))
                 { AddedResourceDraft row; if (AddedResourceTargetCurrent(target, ship, editor, root, generation, symmetry) && addedResourceDrafts.TryGetValue(name, out row)) row.dirty = true; return; }
                 if (AddedResourceTargetCurrent(target, ship, editor, root, generation, symmetry)) GetAddedResourceDraft(name, AddedLiveResource(target, name));
             };
@@ -1523,7 +1523,7 @@ namespace CraftSettings
                     if (!AddedResourceTargetCurrent(target, ship, editor, root, generation, symmetry)) return;
                     Part[] targets = PropertyOverrides.EditTargets(target, symmetry);
                     bool removed = targets.All(part => AddedLiveResource(part, name) == null);
-                    bool saved = removed || Change(() => { foreach (Part fleet in targets) { RequireAddedResourceTarget(target, ship, editor, root, generation, symmetry); PropertyOverrides.RemoveResource(fleet, name); RequireAddedResourceTarget(target, ship, editor, root, generation, symmetry); } });
+                    bool saved = removed || Change(() => { foreach (Part part in targets) { RequireAddedResourceTarget(target, ship, editor, root, generation, symmetry); PropertyOverrides.RemoveResource(part, name); RequireAddedResourceTarget(target, ship, editor, root, generation, symmetry); } });
                     if (saved && AddedResourceTargetCurrent(target, ship, editor, root, generation, symmetry)) addedResourceDrafts.Remove(name);
                 }
                 finally { if (addedResourceRemovals.TryGetValue(name, out latest) && ReferenceEquals(latest, deletion)) addedResourceRemovals.Remove(name); }
@@ -1559,8 +1559,8 @@ namespace CraftSettings
             if (slice != null) slice.SetActive(false);
             ReferenceImageController images = GetComponent<ReferenceImageController>();
             if (images != null) images.CancelSelection();
-            KalControllerWindow baseline = GetComponent<KalControllerWindow>();
-            if (baseline != null) baseline.CancelSelection();
+            KalControllerWindow kalWindow = GetComponent<KalControllerWindow>();
+            if (kalWindow != null) kalWindow.CancelSelection();
             // If picking is cancelled, the window reopens only if it was open before.
             restoreAfterPicking = visible;
             standalone = true; popup.Close(); SetCraftTextFocus(false);

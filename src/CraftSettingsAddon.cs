@@ -690,9 +690,9 @@ public sealed class CraftSettingsAddon : MonoBehaviour {
     /// auto-strut would reach across robotics.
     /// </summary>
     static bool GrandparentCrossesRobotics(Part p, HashSet<Part> robotic) {
-        Part grandparent = p.parent;
-        return grandparent != null && (robotic.Contains(grandparent) ||
-            grandparent.parent != null && robotic.Contains(grandparent.parent));
+        Part parent = p.parent;
+        return parent != null && (robotic.Contains(parent) ||
+            parent.parent != null && robotic.Contains(parent.parent));
     }
     /// <summary>
     /// Depth of the root is 0 and of its direct child is 1. The walk stops at the first repeated

@@ -113,7 +113,7 @@ namespace CraftSettings
         private static IEnumerable<CodeInstruction> ReplaceFineLimit(IEnumerable<CodeInstruction> instructions)
         {
             FieldInfo field = typeof(GameSettings).GetField(
-                "VAB_FINE_OFFSET_THRESHOLD", AllFlags);
+                "VAB_FINE_OFFSET_THRESHOLD", StaticFlags);
             MethodInfo method = typeof(EditorMoveLimit).GetMethod(
                 "ReadFineThreshold", PrivateStaticFlags);
             int replacements = 0;
@@ -165,7 +165,7 @@ namespace CraftSettings
 
         private const BindingFlags Flags = BindingFlags.Public | BindingFlags.NonPublic |
             BindingFlags.Instance;
-        private const BindingFlags AllFlags = BindingFlags.Public | BindingFlags.NonPublic |
+        private const BindingFlags StaticFlags = BindingFlags.Public | BindingFlags.NonPublic |
             BindingFlags.Static;
         private const BindingFlags PrivateStaticFlags = BindingFlags.NonPublic | BindingFlags.Static;
     }

@@ -258,10 +258,10 @@ namespace CraftSettings
             // All request fields are cleared before any early return, so a queued request runs at
             // most once even when it is dropped or fails.
             waveformRequest = 0; waveformRequestTrack = null; waveformRequestOwner = null; waveformRequestSignature = null; waveformRequestSnapshot = null;
-            var launcher = GetComponent<CraftSettingsAddon>();
+            var addon = GetComponent<CraftSettingsAddon>();
             // Requests are dropped while the main UI is hidden. A pending uniform placement also
             // closes its popup.
-            if (launcher != null && !launcher.MainUiVisible)
+            if (addon != null && !addon.MainUiVisible)
             {
                 if (operation == 5) ResetUniformPlacementPopup();
                 return;

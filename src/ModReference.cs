@@ -30,8 +30,8 @@ public static class ReferenceImageMath
     public static float NextWidth(float width, float dial, float seconds)
     {
         if(float.IsNaN(width)||float.IsInfinity(width)) width=2f;
-        double i=Math.Max(-1,Math.Min(1,dial));
-        double v=width*Math.Pow(2,i*2*Math.Max(0,seconds));
+        double clampedDial=Math.Max(-1,Math.Min(1,dial));
+        double v=width*Math.Pow(2,clampedDial*2*Math.Max(0,seconds));
         return (float)Math.Max(.01,Math.Min(10000,v));
     }
 }
@@ -40,9 +40,9 @@ public static class ReferenceWindowLayout
     public const float ListHeight=324f;
     public static ReferencePropertyRects Properties(float width, float fileHeight, bool model, float messageHeight)
     {
-        float right=14,lw=Mathf.Max(1,width-28),y=44;
+        float left=14,lw=Mathf.Max(1,width-28),y=44;
         var r=new ReferencePropertyRects();
-        r.File=new Rect(right,y,lw,Mathf.Max(20,fileHeight));
+        r.File=new Rect(left,y,lw,Mathf.Max(20,fileHeight));
         y=r.File.yMax+6;
         float sliceWidth,sliceX;
         if(model)
@@ -50,7 +50,7 @@ public static class ReferenceWindowLayout
             // Four buttons with three 6px gaps fill sliceWidth*4+18 and are right-aligned. With
             // lw=200 each button is capped at 28, so the row starts at 14+200-130=84.
             sliceWidth=Mathf.Min(28f,Mathf.Max(1,(lw-18)/4));
-            sliceX=right+lw-(sliceWidth*4+18);
+            sliceX=left+lw-(sliceWidth*4+18);
             r.SliceUndo=new Rect(sliceX,y,sliceWidth,28);
             r.SliceRedo=new Rect(sliceX+sliceWidth+6,y,sliceWidth,28);
             r.SliceRestore=new Rect(sliceX+(sliceWidth+6)*2,y,sliceWidth,28);
@@ -59,39 +59,39 @@ public static class ReferenceWindowLayout
         }
         float available=Mathf.Max(1,lw-16),labelW=Mathf.Min(84,available*.38f);
         float button=22;
-        float controlX=right+8+labelW+6;
+        float controlX=left+8+labelW+6;
         float valueW=Mathf.Max(1,available-labelW-6);
         float sizeY=y;y+=8;
-        r.DialLabel=new Rect(right+8,y,labelW,28);
+        r.DialLabel=new Rect(left+8,y,labelW,28);
         r.Shrink=new Rect(controlX,y+3,button,button);
-        r.Grow=new Rect(right+8+available-button,y+3,button,button);
+        r.Grow=new Rect(left+8+available-button,y+3,button,button);
         r.Dial=new Rect(r.Shrink.xMax+4,y,Mathf.Max(1,r.Grow.x-r.Shrink.xMax-8),28);
         y+=34;
-        r.WidthLabel=new Rect(right+8,y,labelW,28);
+        r.WidthLabel=new Rect(left+8,y,labelW,28);
         r.Width=new Rect(controlX,y,Mathf.Max(1,valueW-button),28);
-        r.WidthUnit=new Rect(right+8+available-18,y,18,28);
+        r.WidthUnit=new Rect(left+8+available-18,y,18,28);
         y+=34;
         if(model)
         {
-            r.LengthLabel=new Rect(right+8,y,labelW,28);
+            r.LengthLabel=new Rect(left+8,y,labelW,28);
             r.LengthValue=new Rect(controlX,y,r.Width.width,28);
             r.LengthUnit=new Rect(r.WidthUnit.x,y,r.WidthUnit.width,28);
             y+=34;
         }
-        r.HeightLabel=new Rect(right+8,y,labelW,28);
+        r.HeightLabel=new Rect(left+8,y,labelW,28);
         r.HeightValue=new Rect(controlX,y,r.Width.width,28);
         r.HeightUnit=new Rect(r.WidthUnit.x,y,r.WidthUnit.width,28);
         y+=34;
-        r.SizeCard=new Rect(right,sizeY,lw,y-sizeY);
+        r.SizeCard=new Rect(left,sizeY,lw,y-sizeY);
         y+=8;
-        r.OpacityCard=new Rect(right,y,lw,44);
-        r.OpacityLabel=new Rect(right+8,y+8,labelW,28);
+        r.OpacityCard=new Rect(left,y,lw,44);
+        r.OpacityLabel=new Rect(left+8,y+8,labelW,28);
         r.Opacity=new Rect(controlX,y+8,valueW,28);
         y=r.OpacityCard.yMax;
         if(messageHeight>0)
         {
             y+=6;
-            r.Message=new Rect(right,y,lw,messageHeight);
+            r.Message=new Rect(left,y,lw,messageHeight);
             y+=messageHeight;
         }
         r.Height=y+12;

@@ -406,7 +406,7 @@ public sealed class CraftSettingsAddon : MonoBehaviour {
     /// </summary>
     Rect SidebarButtonRect(int index, bool screenSpace) {
         return new Rect((screenSpace ? docks.Sidebar.x : 0f) + 6f,
-            (screenSpace ? docks.Sidebar.y : 0f) + 6f + index * 42f, 34f, 34f);
+            (screenSpace ? docks.Sidebar.y : 0f) + 6f + index * EditorDockLayout.RowPitch, EditorDockLayout.ButtonSize, EditorDockLayout.ButtonSize);
     }
     void DrawSidebar(int id) {
         for (int i = 0; i < sidebarIcons.Length; i++) {

@@ -124,7 +124,7 @@ namespace CraftSettings
             int parsed;
             // NumberStyles.None rejects signs, whitespace and separators, so only plain digits
             // from 1 to 10000 pass.
-            if (!int.TryParse(uniformCount, NumberStyles.None, CultureInfo.InvariantCulture, out parsed) || parsed < 1 || parsed > 10000)
+            if (!int.TryParse(uniformCount, NumberStyles.None, CultureInfo.InvariantCulture, out parsed) || parsed < 1 || parsed > KalUniformPlacement.MaximumCount)
             {
                 uniformError = "키 개수는 1부터 10000 사이의 정수로 입력하세요."; uniformFocus = true; return;
             }

@@ -147,10 +147,10 @@ namespace CraftSettings
                 if (sphere)
                 {
                     var collider = pin.AddComponent<SphereCollider>();
-                    collider.radius = 0.045f;
+                    collider.radius = CircleHandleGeometry.Radius;
                     // Lift it from the seam so the editor's mouse raycast
                     // reaches the raised sphere before selecting the tail.
-                    collider.center = new Vector3(0f, 0.20f, 0f);
+                    collider.center = new Vector3(0f, CircleHandleGeometry.Elevation, 0f);
                     // The editor picks the part through this collider. RefreshHighlighter then
                     // picks up the new renderer.
                     part.collider = collider;

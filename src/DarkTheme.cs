@@ -387,10 +387,10 @@ namespace CraftSettings
         {
             EnsureReferenceSliders();
             float normalized = Mathf.InverseLerp(minimum, 1f, value);
-            float sliderStyleCompensatedValue = GUI.HorizontalSlider(ReferenceSliderLayout.Control(rect), normalized, 0f, 1f, referenceOpacityInputTrack, referenceOpacityInputThumb);
+            float sliderValue = GUI.HorizontalSlider(ReferenceSliderLayout.Control(rect), normalized, 0f, 1f, referenceOpacityInputTrack, referenceOpacityInputThumb);
             GUI.DrawTexture(ReferenceSliderLayout.Track(rect), referenceOpacityTrack.normal.background);
-            GUI.DrawTexture(ReferenceSliderLayout.Thumb(rect, sliderStyleCompensatedValue), referenceOpacityThumb.normal.background);
-            return Mathf.Lerp(minimum, 1f, sliderStyleCompensatedValue);
+            GUI.DrawTexture(ReferenceSliderLayout.Thumb(rect, sliderValue), referenceOpacityThumb.normal.background);
+            return Mathf.Lerp(minimum, 1f, sliderValue);
         }
 
         /// <summary>
@@ -407,11 +407,11 @@ namespace CraftSettings
             {
                 Texture2D icon; if (!icons.TryGetValue(key, out icon)) icon = icons["part"];
                 Color previous = GUI.color;
-                Color vector = rect.Contains(Event.current.mousePosition) ? Accent : Muted;
+                Color tint = rect.Contains(Event.current.mousePosition) ? Accent : Muted;
                 // Icons are white, so GUI.color sets their colour. The tint is Accent on hover and
                 // Muted otherwise, multiplied into the current tint, with alpha cut to 0.45 while
                 // GUI is disabled.
-                GUI.color = new Color(previous.r * vector.r, previous.g * vector.g, previous.b * vector.b, previous.a * (GUI.enabled ? 1f : .45f));
+                GUI.color = new Color(previous.r * tint.r, previous.g * tint.g, previous.b * tint.b, previous.a * (GUI.enabled ? 1f : .45f));
                 // The icon is at most 18 pixels, keeps 3 pixels on each side in narrow buttons,
                 // and is never smaller than 1.
                 float iconSize = Mathf.Min(18f, Mathf.Max(1f, rect.width - 6f));
@@ -432,8 +432,8 @@ namespace CraftSettings
                 if (!icons.TryGetValue(iconKey, out icon)) icon = icons["part"];
                 Color previous = GUI.color;
                 // Highlighted while on, as well as on hover.
-                Color vector = enabled || rect.Contains(Event.current.mousePosition) ? Accent : Muted;
-                GUI.color = new Color(previous.r * vector.r, previous.g * vector.g, previous.b * vector.b, previous.a * (GUI.enabled ? 1f : .45f));
+                Color tint = enabled || rect.Contains(Event.current.mousePosition) ? Accent : Muted;
+                GUI.color = new Color(previous.r * tint.r, previous.g * tint.g, previous.b * tint.b, previous.a * (GUI.enabled ? 1f : .45f));
                 // The icon is at most 22 pixels with 4 pixels on each side of the shorter edge,
                 // then scaled by iconScale clamped to 0.1..1. At scale 1, a 30 by 30 rect gives 22
                 // and a 24 by 30 rect gives 16.
@@ -582,8 +582,8 @@ namespace CraftSettings
                 // Falls back to "home" rather than "part". A null key is looked up as the empty
                 // string, which no icon uses, so it also gets the fallback.
                 Texture2D icon; if (!icons.TryGetValue(iconKey ?? "", out icon)) icon = icons["home"];
-                Color previous = GUI.color; Color vector = selected || rect.Contains(Event.current.mousePosition) ? Accent : Muted;
-                GUI.color = new Color(previous.r * vector.r, previous.g * vector.g, previous.b * vector.b, previous.a * (GUI.enabled ? 1f : .45f));
+                Color previous = GUI.color; Color tint = selected || rect.Contains(Event.current.mousePosition) ? Accent : Muted;
+                GUI.color = new Color(previous.r * tint.r, previous.g * tint.g, previous.b * tint.b, previous.a * (GUI.enabled ? 1f : .45f));
                 GUI.DrawTexture(new Rect(rect.x + (rect.width - 20f) * .5f, rect.y + (rect.height - 20f) * .5f, 20f, 20f), icon);
                 GUI.color = previous;
             }
@@ -635,8 +635,8 @@ namespace CraftSettings
                 Texture2D icon;
                 if (!icons.TryGetValue(iconKey ?? "", out icon)) icon = icons["part"];
                 Color previous = GUI.color;
-                Color vector = rect.Contains(Event.current.mousePosition) ? Accent : Muted;
-                GUI.color = new Color(previous.r * vector.r, previous.g * vector.g, previous.b * vector.b, previous.a * (GUI.enabled ? 1f : .45f));
+                Color tint = rect.Contains(Event.current.mousePosition) ? Accent : Muted;
+                GUI.color = new Color(previous.r * tint.r, previous.g * tint.g, previous.b * tint.b, previous.a * (GUI.enabled ? 1f : .45f));
                 GUI.DrawTexture(new Rect(rect.x + 5f, rect.y + 4f, 18f, 18f), icon);
                 GUI.color = previous;
             }
@@ -671,19 +671,19 @@ namespace CraftSettings
             Ensure();
             Rect rect = GUILayoutUtility.GetRect(new GUIContent(localizedLabel), navigation, options);
             // Returns true on a click; no selection state is kept.
-            bool selected = GUI.Button(rect, localizedLabel, navigation);
+            bool clicked = GUI.Button(rect, localizedLabel, navigation);
             if (Event.current.type == EventType.Repaint)
             {
                 Texture2D icon;
                 if (!icons.TryGetValue(iconKey ?? "", out icon)) icon = icons["part"];
                 Color previous = GUI.color;
-                Color vector = rect.Contains(Event.current.mousePosition) ? Accent : Muted;
-                GUI.color = new Color(previous.r * vector.r, previous.g * vector.g, previous.b * vector.b, previous.a * (GUI.enabled ? 1f : .45f));
+                Color tint = rect.Contains(Event.current.mousePosition) ? Accent : Muted;
+                GUI.color = new Color(previous.r * tint.r, previous.g * tint.g, previous.b * tint.b, previous.a * (GUI.enabled ? 1f : .45f));
                 // The icon sits inside the 30-pixel left padding of the navigation style.
                 GUI.DrawTexture(new Rect(rect.x + 9f, rect.y + (rect.height - 16f) * .5f, 16f, 16f), icon);
                 GUI.color = previous;
             }
-            return selected;
+            return clicked;
         }
 
         /// <summary>

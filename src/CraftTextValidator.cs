@@ -207,9 +207,9 @@ namespace CraftSettings
             if (separator < 0)
                 return false;
             string target = value.Substring(separator + 1).Trim();
-            int node = target.IndexOf(',');
-            if (node >= 0)
-                target = target.Substring(0, node).Trim();
+            int targetEnd = target.IndexOf(',');
+            if (targetEnd >= 0)
+                target = target.Substring(0, targetEnd).Trim();
             if (target == "Null" || target.StartsWith("Null_", StringComparison.Ordinal))
                 return true;
             if (parts.ContainsKey(target))
@@ -235,9 +235,9 @@ namespace CraftSettings
                 throw InvalidPart(id, "좌표 또는 회전 값이 잘못되었습니다.", field);
             foreach (string value in values)
             {
-                float unused;
-                if (!float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out unused) ||
-                    float.IsNaN(unused) || float.IsInfinity(unused))
+                float parsed;
+                if (!float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed) ||
+                    float.IsNaN(parsed) || float.IsInfinity(parsed))
                     throw InvalidPart(id, "좌표 또는 회전 값이 잘못되었습니다.", field);
             }
         }

@@ -176,7 +176,7 @@ namespace CraftSettings
             var status = crew.rosterStatus;
             var inactive = crew.inactive;
             var inactiveEnd = crew.inactiveTimeEnd;
-            var undertaker = crew.UTaR;
+            var utar = crew.UTaR;
             // Captured before UTaR is reset, because PendingArchivedDeath needs the old UTaR.
             FlightLog.Entry proof = DeathProof(expectedGame, crew);
             try
@@ -191,7 +191,7 @@ namespace CraftSettings
                 // On failure the previous values are restored, falling back to the backing field
                 // when a setter throws, and the original exception is rethrown.
                 crew.inactiveTimeEnd = inactiveEnd;
-                crew.UTaR = undertaker;
+                crew.UTaR = utar;
                 try { if (crew.inactive != inactive) crew.inactive = inactive; }
                 catch { if (InactiveField != null) InactiveField.SetValue(crew, inactive); }
                 try { if (crew.rosterStatus != status) crew.rosterStatus = status; }

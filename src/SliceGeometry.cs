@@ -113,7 +113,7 @@ namespace CraftSettings
                 throw new ArgumentException("Slice operation contains an invalid mode or non-finite value.");
 
             // A second normal counts only in mode 2; in other modes it is cleared below.
-            bool rejection = operation.mode == 2 &&
+            bool ownSecondNormal = operation.mode == 2 &&
                              (operation.secondNormal.x != 0f || operation.secondNormal.y != 0f ||
                               operation.secondNormal.z != 0f);
             double length = Math.Sqrt((double)operation.normal.x * operation.normal.x +
@@ -132,12 +132,12 @@ namespace CraftSettings
                     (float)(operation.normal.z / length));
                 operation.first = (float)(operation.first / length);
                 // When it has its own normal, second is rescaled by that normal's length instead.
-                if (!rejection)
+                if (!ownSecondNormal)
                     operation.second = (float)(operation.second / length);
                 if (!Finite(operation.first) || !Finite(operation.second))
                     throw new ArgumentException("Normalized slice offsets exceed the supported range.");
             }
-            if (rejection)
+            if (ownSecondNormal)
             {
                 double secondLength = Math.Sqrt((double)operation.secondNormal.x * operation.secondNormal.x +
                                                 (double)operation.secondNormal.y * operation.secondNormal.y +
@@ -159,7 +159,7 @@ namespace CraftSettings
             {
                 // A second normal equal to the first after normalization is treated as none, so
                 // both forms validate and serialize alike.
-                bool sameDirection = !rejection ||
+                bool sameDirection = !ownSecondNormal ||
                                      (operation.normal.x == operation.secondNormal.x &&
                                       operation.normal.y == operation.secondNormal.y &&
                                       operation.normal.z == operation.secondNormal.z);
@@ -167,7 +167,7 @@ namespace CraftSettings
                 {
                     // Reversed boundaries are swapped only when they share one normal. A tilted
                     // second plane keeps its meaning, so a reversed pair fails the width check.
-                    if (!rejection && operation.first > operation.second)
+                    if (!ownSecondNormal && operation.first > operation.second)
                     {
                         float swap = operation.first;
                         operation.first = operation.second;

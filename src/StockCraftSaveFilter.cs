@@ -16,7 +16,7 @@ namespace CraftSettings
         /// <summary>
         /// A marker PART is recognised by its "part" value starting with one of these prefixes.
         /// </summary>
-        private static bool IsMarker(ConfigNode part) { string module = part.GetValue("part") ?? ""; return module.StartsWith("CraftSettingsRulerMarker_", StringComparison.Ordinal) || module.StartsWith("CraftSettingsReferenceImage_", StringComparison.Ordinal); }
+        private static bool IsMarker(ConfigNode part) { string id = part.GetValue("part") ?? ""; return id.StartsWith("CraftSettingsRulerMarker_", StringComparison.Ordinal) || id.StartsWith("CraftSettingsReferenceImage_", StringComparison.Ordinal); }
 
         public static ConfigNode CleanCopy(ConfigNode original)
         {

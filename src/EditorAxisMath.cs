@@ -17,8 +17,8 @@ return new Vector2((float)Math.Asin(Math.Max(-1.0, Math.Min(1.0, y / length))), 
 }
 public static Vector3 ViewDirection(Vector2 angles) {
 if (!Finite(angles.x) || !Finite(angles.y)) throw new ArgumentException("Invalid camera angles.");
-double pitch = Math.Cos(angles.x);
-return new Vector3((float)(-Math.Sin(angles.y) * pitch), (float)Math.Sin(angles.x), (float)(-Math.Cos(angles.y) * pitch));
+double horizontal = Math.Cos(angles.x);
+return new Vector3((float)(-Math.Sin(angles.y) * horizontal), (float)Math.Sin(angles.x), (float)(-Math.Cos(angles.y) * horizontal));
 }
 public static Vector3 CameraPosition(Vector3 focus, Vector3 direction, float distance) {
 if (!Finite(focus.x) || !Finite(focus.y) || !Finite(focus.z) || !Finite(distance) || distance <= 0f) throw new ArgumentException("Invalid camera focus or distance.");

@@ -5,12 +5,12 @@ public static class KalTimelineLayout{public const int MaximumMinorTicks=3000;
 /// Left is kept at least 80 px from the right edge. The panel ends at 68.2% of screen width unless
 /// that leaves under 320 px. Below 212 px wide, the name row shrinks.
 /// </summary>
-public static KalTransportRects Calculate(float screenWidth,float screenHeight,float left,bool showWarning=false){screenWidth=Mathf.Max(1,screenWidth);screenHeight=Mathf.Max(1,screenHeight);left=Mathf.Clamp(Finite(left)?left:0,0,Mathf.Max(0,screenWidth-80));float panelRight=screenWidth*.682f;if(panelRight-left<320)panelRight=screenWidth-8;float width=Mathf.Max(1,panelRight-left);KalTransportRects r=new KalTransportRects();float top=24;float smallScale=Mathf.Min(1,Mathf.Max(1,width-16)/196);r.Name=new Rect(8,4,166*smallScale,top);r.Power=new Rect(r.Name.xMax+4*smallScale,4,26*smallScale,top);
-float transportY=width>=800?4:36;float transportX=width>=800?r.Power.xMax+8:8;float transportScale=Mathf.Min(1,Mathf.Max(1,width-transportX-8)/228);r.Priority=new Rect(transportX,transportY,90*transportScale,top);r.Loop=new Rect(r.Priority.xMax+6*transportScale,transportY,132*transportScale,top);
+public static KalTransportRects Calculate(float screenWidth,float screenHeight,float left,bool showWarning=false){screenWidth=Mathf.Max(1,screenWidth);screenHeight=Mathf.Max(1,screenHeight);left=Mathf.Clamp(Finite(left)?left:0,0,Mathf.Max(0,screenWidth-80));float panelRight=screenWidth*.682f;if(panelRight-left<320)panelRight=screenWidth-8;float width=Mathf.Max(1,panelRight-left);KalTransportRects r=new KalTransportRects();float controlHeight=24;float smallScale=Mathf.Min(1,Mathf.Max(1,width-16)/196);r.Name=new Rect(8,4,166*smallScale,controlHeight);r.Power=new Rect(r.Name.xMax+4*smallScale,4,26*smallScale,controlHeight);
+float transportY=width>=800?4:36;float transportX=width>=800?r.Power.xMax+8:8;float transportScale=Mathf.Min(1,Mathf.Max(1,width-transportX-8)/228);r.Priority=new Rect(transportX,transportY,90*transportScale,controlHeight);r.Loop=new Rect(r.Priority.xMax+6*transportScale,transportY,132*transportScale,controlHeight);
 // Groups wrap by width: playback sits on the first row from 1400 px, the second from 800, else the
 // third.
-float playbackY=width>=1400?4:width>=800?36:68;float playbackWidth=Mathf.Min(422,Mathf.Max(1,width-16));float playbackScale=playbackWidth/422;float playbackX=Mathf.Clamp(width*.5f-154*playbackScale,8,Mathf.Max(8,width-playbackWidth-8));r.Direction=new Rect(playbackX,playbackY,100*playbackScale,top);r.First=new Rect(r.Direction.xMax+4*playbackScale,playbackY,30*playbackScale,top);r.Play=new Rect(r.First.xMax+4*playbackScale,playbackY,32*playbackScale,top);r.Last=new Rect(r.Play.xMax+4*playbackScale,playbackY,30*playbackScale,top);r.SpeedLabel=new Rect(r.Last.xMax+8*playbackScale,playbackY,88*playbackScale,top);r.Speed=new Rect(r.SpeedLabel.xMax+4*playbackScale,playbackY,64*playbackScale,top);r.SpeedValue=new Rect(r.Speed.xMax+6*playbackScale,playbackY,48*playbackScale,top);
-float rowY=width>=800?4:width>=560?36:100;float rowWidth=Mathf.Min(270,Mathf.Max(1,width-16));float rowX=width>=560?width-rowWidth-8:8;float rowScale=rowWidth/270;r.SizeLabel=new Rect(rowX,rowY,70*rowScale,top);r.SizeSlider=new Rect(r.SizeLabel.xMax+4*rowScale,rowY+6,90*rowScale,14);r.Editor=new Rect(r.SizeSlider.xMax+6*rowScale,rowY,100*rowScale,top);
+float playbackY=width>=1400?4:width>=800?36:68;float playbackWidth=Mathf.Min(422,Mathf.Max(1,width-16));float playbackScale=playbackWidth/422;float playbackX=Mathf.Clamp(width*.5f-154*playbackScale,8,Mathf.Max(8,width-playbackWidth-8));r.Direction=new Rect(playbackX,playbackY,100*playbackScale,controlHeight);r.First=new Rect(r.Direction.xMax+4*playbackScale,playbackY,30*playbackScale,controlHeight);r.Play=new Rect(r.First.xMax+4*playbackScale,playbackY,32*playbackScale,controlHeight);r.Last=new Rect(r.Play.xMax+4*playbackScale,playbackY,30*playbackScale,controlHeight);r.SpeedLabel=new Rect(r.Last.xMax+8*playbackScale,playbackY,88*playbackScale,controlHeight);r.Speed=new Rect(r.SpeedLabel.xMax+4*playbackScale,playbackY,64*playbackScale,controlHeight);r.SpeedValue=new Rect(r.Speed.xMax+6*playbackScale,playbackY,48*playbackScale,controlHeight);
+float rowY=width>=800?4:width>=560?36:100;float rowWidth=Mathf.Min(270,Mathf.Max(1,width-16));float rowX=width>=560?width-rowWidth-8:8;float rowScale=rowWidth/270;r.SizeLabel=new Rect(rowX,rowY,70*rowScale,controlHeight);r.SizeSlider=new Rect(r.SizeLabel.xMax+4*rowScale,rowY+6,90*rowScale,14);r.Editor=new Rect(r.SizeSlider.xMax+6*rowScale,rowY,100*rowScale,controlHeight);
 // The ruler starts 8 px below the lowest toolbar row. Panel height is 11.4% of the screen within
 // 150–220 px, but at least ruler top plus 72.
 float toolbarBottom=Mathf.Max(r.Last.yMax,r.Editor.yMax);float rulerY=toolbarBottom+8;float availablePanelHeight=Mathf.Clamp(screenHeight*.114f,150,220);float panelHeight=Mathf.Max(rulerY+72,availablePanelHeight);float visibleHeight=Mathf.Max(1,Mathf.Min(panelHeight,screenHeight)-rulerY-22);
@@ -23,10 +23,10 @@ public static float TimeAt(float pointerX,Rect ruler,float seconds){if(!Finite(s
 public static float MagneticTimeAt(float pointerX,Rect ruler,float seconds){
 float time=TimeAt(pointerX,ruler,seconds);if(!Finite(time)||!Finite(seconds)||seconds<=0||!IsUsableRuler(ruler))return 0;
 if(time<=0||time>=seconds)return time;
-double stepDouble=MinorTickStep(seconds,ruler.width);
+double step=MinorTickStep(seconds,ruler.width);
 // Nearest minor tick, clamped to 0..MinorTickCount, which is capped at MaximumMinorTicks.
-int major=(int)Math.Max(0,Math.Min(MinorTickCount(seconds,ruler.width),Math.Round(time/stepDouble,MidpointRounding.AwayFromZero)));
-double snapped=major*stepDouble;
+int tick=(int)Math.Max(0,Math.Min(MinorTickCount(seconds,ruler.width),Math.Round(time/step,MidpointRounding.AwayFromZero)));
+double snapped=tick*step;
 double difference=Math.Abs(time-snapped);
 double endDifference=(double)seconds-time;
 // If the ruler end is nearer than that tick, snap to the end; seconds need not be a tick multiple.

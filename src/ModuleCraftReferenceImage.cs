@@ -231,22 +231,22 @@ public sealed class ModuleCraftReferenceImage : PartModule {
   public void ApplySize() {
     // A NaN or infinite width falls back to 2; anything else is clamped to [0.01, 10000]. Outside
     // the editor the clamped value only scales a model and the saved width is not overwritten.
-    float oldWidth = float.IsNaN(width) || float.IsInfinity(width) ? 2f : Mathf.Clamp(width, .01f, 10000f);
+    float clampedWidth = float.IsNaN(width) || float.IsInfinity(width) ? 2f : Mathf.Clamp(width, .01f, 10000f);
     if (!HighLogic.LoadedSceneIsEditor) {
-      if (board != null && IsModel) board.transform.localScale = Vector3.one * oldWidth;
+      if (board != null && IsModel) board.transform.localScale = Vector3.one * clampedWidth;
       return;
     }
-    width = oldWidth;
+    width = clampedWidth;
     if (board == null) return;
     // Ratio of the new width to the old one. For example, width 4 after 2 gives 2, and a marker at
     // local (0.5, 1, 0.3) moves to (1, 2, 0.3); z is scaled too only for models.
-    float previous = appliedWidth > 0f ? width / appliedWidth : 1f;
+    float ratio = appliedWidth > 0f ? width / appliedWidth : 1f;
     foreach (Part child in part.children) {
       if (child.FindModuleImplementing<ModuleCraftRulerMarker>() == null) continue;
       Vector3 local = part.transform.InverseTransformPoint(child.transform.position);
-      local.x *= previous;
-      local.y *= previous;
-      if (IsModel) local.z *= previous;
+      local.x *= ratio;
+      local.y *= ratio;
+      if (IsModel) local.z *= ratio;
       child.transform.position = part.transform.TransformPoint(local);
       // attPos0 takes the new local position so that the marker keeps its place relative to the
       // part.

@@ -289,13 +289,13 @@ namespace CraftSettings
             {
                 PositionDropdown();
                 bool insidePopup = dropdownWindow.Contains(e.mousePosition);
-                bool anchorOnScreen = DropdownAnchorOnScreen().Contains(e.mousePosition);
+                bool onAnchor = DropdownAnchorOnScreen().Contains(e.mousePosition);
                 // A press on the anchor itself is left to the anchor button, which toggles the
                 // popup closed. Closing here as well would reopen it on the same click.
-                bool pressedFirst = e.type == EventType.MouseDown && !insidePopup && !anchorOnScreen;
-                if (pressedFirst)
+                bool pressedOutside = e.type == EventType.MouseDown && !insidePopup && !onAnchor;
+                if (pressedOutside)
                     EditorUiInput.CaptureCurrentPointerGesture();
-                if (pressedFirst || (e.type == EventType.KeyDown && e.keyCode == KeyCode.Escape))
+                if (pressedOutside || (e.type == EventType.KeyDown && e.keyCode == KeyCode.Escape))
                 {
                     CloseDropdown(); e.Use();
                 }

@@ -253,14 +253,14 @@ namespace CraftSettings {
             }
             // The index refers to the key's position in time-sorted order. Keys must be finite,
             // within 0 to 1 and distinct, or the request is refused.
-            var original = track.action.times.OrderBy(time => time)
+            var sorted = track.action.times.OrderBy(time => time)
                                   .ToArray();
             if (!KalKeyRemovalRules.CanRemove(true, index,
-                    original.Length) ||
-                original.Any(time => float.IsNaN(time) ||
+                    sorted.Length) ||
+                sorted.Any(time => float.IsNaN(time) ||
                                      float.IsInfinity(time) ||
                                      time < 0f || time > 1f) ||
-                original.Distinct().Count() != original.Length) {
+                sorted.Distinct().Count() != sorted.Length) {
                 throw new ArgumentException(
                     "키 목록이 변경되었습니다. 다시 선택하세요.");
             }
@@ -284,7 +284,7 @@ namespace CraftSettings {
                 Parents = ship.parts.Select(part =>
                     part == null ? null : part.parent).ToArray(),
                 Original = track.action.times.ToArray(),
-                Next = original.Where((_, at) => at != index).ToArray(),
+                Next = sorted.Where((_, at) => at != index).ToArray(),
                 Signature = signature,
                 Seconds = owner.SequenceLength
             };

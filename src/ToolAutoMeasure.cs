@@ -251,7 +251,7 @@ namespace CraftSettings
             if (controller == null || controller.windows == null) { ReleaseMassButton(); return; }
             // The id is requested on every event in the same order, so MouseDown and MouseUp see
             // the same id.
-            int hint = GUIUtility.GetControlID(MassButtonHint, FocusType.Passive);
+            int controlId = GUIUtility.GetControlID(MassButtonHint, FocusType.Passive);
             GUISkin skin = DarkTheme.Skin; GUIStyle style = new GUIStyle(skin.button) { alignment = TextAnchor.MiddleCenter, wordWrap = false, padding = new RectOffset(10, 10, 0, 0) };
             style.normal.background = null;
             style.normal.textColor = Color.white;
@@ -272,11 +272,11 @@ namespace CraftSettings
                 double mass = VesselUnits.Mass((double)target.mass + (double)target.GetResourceMass(), imperial);
                 if (double.IsNaN(mass) || double.IsInfinity(mass)) continue;
                 GUIContent massContent = new GUIContent(massPrefix + mass.ToString("N3", CultureInfo.CurrentCulture) + (imperial ? " lb" : " t"));
-                Vector2 content = style.CalcSize(massContent);
+                Vector2 contentSize = style.CalcSize(massContent);
                 // The mass box is at least 90 px wide but leaves room for the button beside it.
-                float width = Mathf.Min(Mathf.Max(1, Screen.width - buttonWidth - 16), Mathf.Max(90, content.x + 10));
+                float width = Mathf.Min(Mathf.Max(1, Screen.width - buttonWidth - 16), Mathf.Max(90, contentSize.x + 10));
                 // For a content height of 18, this gives (18+26)×0.9 = 39.6, which rounds to 40.
-                float height = Mathf.Round(Mathf.Max(26, content.y + 26) * .9f);
+                float height = Mathf.Round(Mathf.Max(26, contentSize.y + 26) * .9f);
                 Rect massRect = new Rect(Mathf.Clamp(box.x, 6, Mathf.Max(6, Screen.width - width - buttonWidth - 10)), Mathf.Min(box.yMax + 4, Screen.height - height - 4), width, height);
                 Rect buttonRect = new Rect(massRect.xMax + 4, massRect.y, buttonWidth, height);
                 // Only the first hovered row in the reverse walk gets hover, so later windows in
@@ -289,8 +289,8 @@ namespace CraftSettings
                     massButtons.Add(new KeyValuePair<UIPartActionWindow, Rect>(window, buttonRect));
                 }
                 else if (rowHover && current.button == 0 && current.type == EventType.MouseDown && GUIUtility.hotControl == 0)
-                { pressedMassWindow = window; massButtonControl = hint; GUIUtility.hotControl = hint; EditorUiInput.CaptureCurrentPointerGesture(); current.Use(); }
-                else if (rowHover && current.button == 0 && current.type == EventType.MouseUp && pressedMassWindow == window && GUIUtility.hotControl == hint)
+                { pressedMassWindow = window; massButtonControl = controlId; GUIUtility.hotControl = controlId; EditorUiInput.CaptureCurrentPointerGesture(); current.Use(); }
+                else if (rowHover && current.button == 0 && current.type == EventType.MouseUp && pressedMassWindow == window && GUIUtility.hotControl == controlId)
                 { ReleaseMassButton(); current.Use(); EditorUiInput.CaptureCurrentPointerGesture(); pendingProperties = target; }
             }
             // rawType still reports a release that was used elsewhere or happened off the button,

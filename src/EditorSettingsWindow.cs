@@ -368,8 +368,7 @@ namespace CraftSettings
         /// </summary>
         void MeasureSettingsCards()
         {
-            float topHeight = DisplayCardHeight(cardWidth);
-            topCardHeight = topHeight;
+            topCardHeight = DisplayCardHeight(cardWidth);
             contentHeight = topCardHeight + CardGap + GameCardHeight;
             if (!twoColumns) contentHeight += 2f * (CardHeight + CardGap);
         }

@@ -65,7 +65,7 @@ static bool Finite(float value)=>!float.IsNaN(value)&&!float.IsInfinity(value);
 public static class KalDisplayLabels{
 static readonly string[][] PartTerms={
 new[]{"Telescoping Hydraulic Cylinder","텔레스코픽 유압 실린더"},new[]{"Turboshaft Engine","터보샤프트 엔진"},new[]{"Alligator Hinge","악어 힌지"},new[]{"Hydraulic Cylinder","유압 실린더"},new[]{"Light Duty Rotor","소형 로터"},new[]{"Standard Rotor","중형 로터"},new[]{"Heavy Rotor","대형 로터"},new[]{"Rotation Servo","회전 서보"},new[]{"Reaction Wheel","리액션휠"},new[]{"Command Pod","사령선"},new[]{"Controller","컨트롤러"},new[]{"Hinge","힌지"},new[]{"Engine","엔진"}};
-public static string Action(string raw,string nativeCaption){raw=raw??"";string direct=PartPropertyEditor.DisplayPropertyName(raw??"");if(!string.Equals(direct,raw??"",StringComparison.Ordinal))return direct;string source=string.IsNullOrWhiteSpace(nativeCaption)?(raw??""):nativeCaption;string translated=L10n.Text(source);if(translated!=source)return translated;string spaced=Regex.Replace(Regex.Replace(source,"([a-z0-9])([A-Z])","$1 $2"),"[_]+"," ").Trim();return spaced;}
+public static string Action(string raw,string nativeCaption){raw=raw??"";string direct=PartPropertyEditor.DisplayPropertyName(raw??"");if(!string.Equals(direct,raw??"",StringComparison.Ordinal))return direct;string source=string.IsNullOrWhiteSpace(nativeCaption)?(raw??""):nativeCaption;string translated=L10n.Text(source);if(translated!=source)return translated;return Regex.Replace(Regex.Replace(source,"([a-z0-9])([A-Z])","$1 $2"),"[_]+"," ").Trim();}
 /// <summary>
 /// Terms run longest first so compound names match before Hinge or Engine; only the first match is
 /// replaced, whole-word and case-insensitive.

@@ -39,7 +39,7 @@ namespace CraftSettings
         /// The addon's sidebar geometry in window space: 34 px buttons, 42 px apart, 6 px in from
         /// the dock edge. Four of them fill the 172 px dock.
         /// </summary>
-        private static Rect ButtonRect(int index) { return new Rect(6f, 6f + index * 42f, 34f, 34f); }
+        private static Rect ButtonRect(int index) { return new Rect(6f, 6f + index * EditorDockLayout.RowPitch, EditorDockLayout.ButtonSize, EditorDockLayout.ButtonSize); }
 
         private static string Label(int index, bool hiddenPins)
         {

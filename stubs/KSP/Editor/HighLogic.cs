@@ -156,7 +156,7 @@ namespace Expansions.Missions {
     }
 }
 
-// The plug-in imports this namespace (KalControllerWindow.7.cs) without naming a type from it; this holder makes it exist.
+// The plug-in imports this namespace (KalControllerWindow.Popups.cs) without naming a type from it; this holder makes it exist.
 namespace Expansions.Missions.Flags {
     internal static class NamespaceHolder { }
 }
